@@ -1,0 +1,10 @@
+namespace Microsoft.Xna.Framework.GamerServices
+{
+    /// <summary>
+    /// Sets who a privilege applies to.
+    /// </summary>
+    public enum GamerPrivilegeSetting
+    {
+        Blocked, Everyone, FriendsOnly
+    }
+}

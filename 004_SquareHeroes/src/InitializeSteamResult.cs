@@ -1,0 +1,12 @@
+namespace SquareHeroes
+{
+	/// <summary>
+	/// Result of starting Steam.
+	/// </summary>
+	public enum InitializeSteamResult
+	{
+		Restarting,
+		Failed,
+		Success
+	}
+}

@@ -1,0 +1,11 @@
+namespace SquareHeroes.Menu
+{
+    /// <summary>
+    /// In which way can we search for games currently running?
+    /// </summary>
+    public enum FindGamesOption
+    {
+        LAN,
+        Internet
+    }
+}

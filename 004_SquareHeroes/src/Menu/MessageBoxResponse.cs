@@ -1,0 +1,11 @@
+namespace SquareHeroes.Menu
+{
+    public enum MessageBoxResponse
+    {
+        OK,
+        Exit,
+        Cancel,
+        Yes,
+        No
+    }
+}

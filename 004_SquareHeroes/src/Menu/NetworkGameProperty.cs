@@ -1,0 +1,10 @@
+using Steamworks;
+
+namespace SquareHeroes.Menu
+{
+    public enum NetworkGameProperty
+    {
+        GameMode,
+        Level
+    }
+}

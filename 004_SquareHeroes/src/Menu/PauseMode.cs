@@ -1,0 +1,9 @@
+namespace SquareHeroes.Menu
+{
+    public enum PauseMode
+    {
+        Paused,
+        Leaderboard,
+        EndLevel,
+    }
+}

@@ -1,0 +1,14 @@
+namespace SquareHeroes
+{
+	/// <summary>
+	/// Kinds of packet that are held back.
+	/// </summary>
+	internal enum StashedNetworkPacketType
+	{
+		StickyBombStuck,
+		RemoveStickyBombJoint,
+		PlayerDeath,
+		PlayerSpawn,
+		StartLevel,
+	}
+}
