@@ -1,0 +1,9 @@
+namespace Velrovia.Inputs
+{
+    public enum MouseButton
+    {
+        Left,
+        Middle,
+        Right
+    }
+}
