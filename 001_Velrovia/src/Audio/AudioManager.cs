@@ -168,17 +168,18 @@ namespace Velrovia.Audio
         }
 
         /// <summary>
-        /// Read once; a song that can't be read is logged once and stays silent.
+        /// Read once; a song that can't be read is logged once and stays silent (null).
         /// </summary>
         private Song GetSong(string id)
         {
-            Song song = null;
-            if (!hasAudioDevice || songs.TryGetValue(id, out song))
+            Song song;
+            if (songs.TryGetValue(id, out song))
                 return song;
             string asset = songAssets[id];
             try
             {
-                song = loadSong(asset);
+                if (hasAudioDevice)
+                    song = loadSong(asset);
             }
             catch (Exception e)
             {

@@ -3,9 +3,7 @@ namespace SquareHeroes.Audio
     using Velrovia;
     using Velrovia.Audio;
     using Velrovia.Entities;
-    using Velrovia.Extensions;
     using Velrovia.IO;
-    using Velrovia.Resources;
     using Velrovia.Util;
     using System;
     using Microsoft.Xna.Framework;
