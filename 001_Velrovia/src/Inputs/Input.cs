@@ -49,8 +49,7 @@ namespace Velrovia.Inputs
         public static int MouseStaticTime;
 
         /// <summary>
-        /// Characters typed since the previous frame, from the window's text input (Backspace
-        /// comes as '\b', Enter as '\r').
+        /// Characters typed since the previous frame, as the window's text input gives them.
         /// </summary>
         public static readonly List<char> TypedCharacters = new List<char>();
         private static readonly List<char> pendingCharacters = new List<char>();
