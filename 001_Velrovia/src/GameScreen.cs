@@ -69,6 +69,12 @@ namespace Velrovia
 		/// </summary>
 		public bool HandleInput = true;
 
+		/// <summary>
+		/// Whether this screen gets input this frame: it handles input and every screen above
+		/// passes input (and update). Input's state itself is seen by every screen.
+		/// </summary>
+		public bool HasInput { get; internal set; }
+
 		public bool DrawEnabled = true;
 
 		protected bool draw2DEnabled = true;
@@ -367,6 +373,7 @@ namespace Velrovia
 			}
 
 			IsActivated = false;
+			HasInput = false;
 			parentGame.OnScreenActiveChanged(this);
 
 			OnDeactivate();

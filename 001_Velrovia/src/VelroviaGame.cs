@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Media;
+using Velrovia.Audio;
 using Velrovia.Core;
+using Velrovia.Inputs;
 using Velrovia.IO;
 
 namespace Velrovia
@@ -13,7 +17,8 @@ namespace Velrovia
 	/// while every screen above passes input; they are drawn from the lowest screen that every screen
 	/// above passes draw to, up to the top. Activation, deactivation and BringToFront take effect at
 	/// ProcessAddRemoveInserts, at the start and end of each update. The top active screen that can
-	/// take focus (handles input, doesn't pass focus) gets OnFocus when it becomes so.
+	/// take focus (handles input, doesn't pass focus) gets OnFocus when it becomes so. Input and
+	/// Audio are updated once a frame, before the screens.
 	/// </summary>
 	public class VelroviaGame : Game
 	{
@@ -22,6 +27,11 @@ namespace Velrovia
 		public SpriteBatch SpriteBatch { get; private set; }
 
 		public CommandLine CommandLine { get; private set; }
+
+		/// <summary>
+		/// Sound effects and songs, read through Content.
+		/// </summary>
+		public AudioManager Audio { get; private set; }
 
 		/// <summary>
 		/// Content is read from the source files (png, wav, xml) beside the program rather than
@@ -91,11 +101,19 @@ namespace Velrovia
 			get { return GraphicsDevice.PresentationParameters.BackBufferHeight; }
 		}
 
+		protected override void Initialize()
+		{
+			Input.Initialize(Window);
+
+			base.Initialize();
+		}
+
 		protected override void LoadContent()
 		{
 			base.LoadContent();
 
 			SpriteBatch = new SpriteBatch(GraphicsDevice);
+			Audio = new AudioManager(asset => Content.Load<SoundEffect>(asset), asset => Content.Load<Song>(asset));
 
 			lastScreenWidth = ScreenWidth;
 			lastScreenHeight = ScreenHeight;
@@ -236,24 +254,29 @@ namespace Velrovia
 				}
 			}
 
+			Input.Update(dt);
+			Audio.Update(dt);
+
 			ProcessAddRemoveInserts();
 			UpdateFocus();
 
 			screensToUpdate.Clear();
 			screensToUpdate.AddRange(ActiveScreens);
 
+			bool isUpdateAllowed = true;
+			bool isInputAllowed = true;
 			for (int i = screensToUpdate.Count - 1; i >= 0; i--)
 			{
 				GameScreen screen = screensToUpdate[i];
-				if (screen.IsActivated)
+				screen.HasInput = isUpdateAllowed && isInputAllowed && screen.HandleInput;
+
+				if (isUpdateAllowed && screen.IsActivated)
 				{
 					screen.Update(dt);
 				}
 
-				if (!screen.PassUpdate)
-				{
-					break;
-				}
+				isUpdateAllowed &= screen.PassUpdate;
+				isInputAllowed &= screen.PassInput;
 			}
 
 			ProcessAddRemoveInserts();

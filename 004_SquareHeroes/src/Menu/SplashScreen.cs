@@ -1,6 +1,5 @@
 using Velrovia;
 using Velrovia.Audio;
-using Velrovia.Graphics.Components;
 using Microsoft.Xna.Framework;
 using Velrovia.Inputs;
 
