@@ -12,4 +12,9 @@ namespace Microsoft.Xna.Framework.Net
         /// </summary>
         public GameEndedEventArgs() { }
     }
+
+    /// <summary>
+    /// Handler raised when a game ends.
+    /// </summary>
+    delegate void GameEndedHandler(object sender, GameEndedEventArgs e);
 }

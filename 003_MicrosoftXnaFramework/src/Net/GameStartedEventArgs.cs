@@ -12,4 +12,9 @@ namespace Microsoft.Xna.Framework.Net
         /// </summary>
         public GameStartedEventArgs() { }
     }
+
+    /// <summary>
+    /// Handler raised when a game starts.
+    /// </summary>
+    delegate void GameStartedHandler(object sender, GameStartedEventArgs e);
 }

@@ -26,4 +26,9 @@ namespace Microsoft.Xna.Framework.Net
         }
         #endregion Methods
     }
+
+    /// <summary>
+    /// Handler raised when a gamer joins a session.
+    /// </summary>
+    delegate void GamerJoinedHandler(object sender, GamerJoinedEventArgs e);
 }

@@ -26,4 +26,9 @@ namespace Microsoft.Xna.Framework.Net
         }
         #endregion Methods
     }
+
+    /// <summary>
+    /// Handler raised when a gamer leaves a session.
+    /// </summary>
+    delegate void GamerLeftHandler(object sender, GamerLeftEventArgs e);
 }

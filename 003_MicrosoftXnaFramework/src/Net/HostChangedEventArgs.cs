@@ -32,4 +32,9 @@ namespace Microsoft.Xna.Framework.Net
             this.OldHost = oldHost;
         }
     }
+
+    /// <summary>
+    /// Handler for a change of session host.
+    /// </summary>
+    delegate void HostChangedHandler(object sender, HostChangedEventArgs e);
 }

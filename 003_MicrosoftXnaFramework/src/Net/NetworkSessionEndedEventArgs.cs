@@ -24,4 +24,9 @@ namespace Microsoft.Xna.Framework.Net
             this.EndReason = reason;
         }
     }
+
+    /// <summary>
+    /// Handler raised when a session ends.
+    /// </summary>
+    delegate void NetworkSessionEndedHandler(object sender, NetworkSessionEndedEventArgs e);
 }

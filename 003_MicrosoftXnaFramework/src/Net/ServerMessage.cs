@@ -5,27 +5,6 @@ using FalconUDP;
 namespace Microsoft.Xna.Framework.Net
 {
     /// <summary>
-    /// Determines the Messages types for Server communications.
-    /// </summary>
-    internal enum ServerMessageType
-    {
-        /// <summary>
-        /// Values are sent as a single byte after the prefix, so new members must be added at the
-        /// end to keep both sides agreeing.
-        /// </summary>
-        GamerLogon = 0,
-        GetGames,
-        GetGamesResponse,
-        PublishGame,
-        UpdateGame,
-        RemoveGame,
-        RequestIntroduction,
-        RequestIntroductionResponse,
-        ConnectToPeer,
-        PingUnknownPeer,
-    }
-
-    /// <summary>
     /// Base class and utilities for Messages that are Serialized over the wire.
     /// </summary>
     internal abstract class ServerMessage
