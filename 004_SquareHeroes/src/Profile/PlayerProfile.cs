@@ -28,7 +28,7 @@ namespace SquareHeroes.Profile
         /// </summary>
         private const ushort            SERIALIZE_VERSION   = 15;
 
-        public PlatformUserType         PlatformUserType    = PlatformUserType.NotSignedIn;
+        public PlatformUserType         PlatformUserType    = PlatformUserType.None;
         public ulong                    PlatformUserId      = 0;
 
         public int                      GamerId             = 0;
@@ -90,13 +90,13 @@ namespace SquareHeroes.Profile
                             profile.PlatformUserType = (PlatformUserType)binaryReader.ReadByte();
                             // The user id is only present when signed in, matching the conditional
                             // write in ToBytes.
-                            if ( profile.PlatformUserType != PlatformUserType.NotSignedIn )
+                            if ( profile.PlatformUserType != PlatformUserType.None )
                             {
                                 profile.PlatformUserId  = binaryReader.ReadUInt64();
 
-                                if ( ( profile.PlatformUserId == 0 ) && (profile.PlatformUserType == PlatformUserType.Local) )
+                                if ( ( profile.PlatformUserId == 0 ) && (profile.PlatformUserType == PlatformUserType.Steam) )
                                 { // if its local and there isn't a match we can default to guest     
-                                    profile.PlatformUserType = PlatformUserType.NotSignedIn;
+                                    profile.PlatformUserType = PlatformUserType.None;
                                 }
                             }
                         }
@@ -202,7 +202,7 @@ namespace SquareHeroes.Profile
 
                     binaryWriter.Write( (byte)PlatformUserType );
                     // Id is omitted for guests; the reader relies on this to skip it.
-                    if ( PlatformUserType != PlatformUserType.NotSignedIn )
+                    if ( PlatformUserType != PlatformUserType.None )
                     {
                         binaryWriter.Write( PlatformUserId );
                     }
