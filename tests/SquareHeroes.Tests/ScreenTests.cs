@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using Velrovia;
+using Velrovia.Entities;
+using Xunit;
+
+namespace SquareHeroes.Tests
+{
+    /// <summary>
+    /// A screen's entities made from its layout file.
+    /// </summary>
+    [Collection("Game window")]
+    public class ScreenTests
+    {
+        public class CounterSettings : EntitySettings
+        {
+            public int Start;
+        }
+
+        public class Counter : Entity
+        {
+            public int Value;
+
+            public override void ApplySettings(EntitySettings settings)
+            {
+                base.ApplySettings(settings);
+                Value = CastSettings<CounterSettings>(settings).Start;
+            }
+
+            public override void Update(float dt)
+            {
+                base.Update(dt);
+                Value++;
+            }
+        }
+
+        [Fact]
+        public void LayoutWithDerivedSettingsMakesEntitiesFoundByNameAndActivatedWithTheScreen()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "SquareHeroesTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            string entityClass = typeof(Counter).AssemblyQualifiedName;
+            File.WriteAllText(Path.Combine(root, "layout.xml"),
+                "<ArrayOfEntitySettings xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">" +
+                "<EntitySettings xsi:type=\"CounterSettings\"><Name>shown</Name><EntityClass>" + entityClass + "</EntityClass><ActivateByDefault>true</ActivateByDefault><Start>5</Start></EntitySettings>" +
+                "<EntitySettings xsi:type=\"CounterSettings\"><Name>hidden</Name><EntityClass>" + entityClass + "</EntityClass><Start>1</Start></EntitySettings>" +
+                "</ArrayOfEntitySettings>");
+
+            using (VelroviaGame game = new VelroviaGame(new string[0]))
+            {
+                game.Content.RootDirectory = root;
+                GameScreen screen = new GameScreen { ObjectSettingsFile = "layout" };
+                screen.Initialize(game);
+
+                Counter shown = screen.GetEntity<Counter>("shown");
+                Counter hidden = screen.GetEntity<Counter>("hidden");
+                Assert.Equal(5, shown.Value);
+                Assert.Null(screen.GetEntity<Counter>("missing"));
+                Assert.False(shown.IsActivated);
+
+                screen.Activate();
+                screen.Update(0.1f);
+
+                Assert.True(shown.IsActivated);
+                Assert.False(hidden.IsActivated);
+                Assert.Equal(new Entity[] { shown }, screen.ActiveEntities);
+                Assert.Equal(6, shown.Value);
+                Assert.Equal(1, hidden.Value);
+            }
+        }
+    }
+}
