@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Xna.Framework.Graphics;
 using Velrovia;
 using Velrovia.IO;
 using SquareHeroes;
@@ -62,6 +63,20 @@ namespace SquareHeroes.Tests
                 Assert.True(fade.IsActivated);
 
                 RunUntil(game, () => !fade.IsActivated, 2);
+            }
+        }
+
+        [Fact]
+        public void MenuFontsAreBuiltWithLatin1()
+        {
+            using (SquareHeroesGame game = StartGame())
+            {
+                foreach (string font in new[] { "Fonts\\MenuFont", "Fonts\\MenuFontBold", "Fonts\\MenuFontHeading" })
+                {
+                    SpriteFont spriteFont = game.Content.Load<SpriteFont>(font);
+                    Assert.True(spriteFont.MeasureString("Héros Ü ñ").X > 0);
+                    Assert.Contains('\u00FF', spriteFont.Characters);
+                }
             }
         }
 
