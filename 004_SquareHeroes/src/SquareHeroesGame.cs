@@ -35,6 +35,8 @@ namespace SquareHeroes
 
         protected override void Initialize()
         {
+            // Config's default level; Config.UpdateFromCommandLine(this) and Config.LogCategory
+            // (the /log switch) come here once Config.cs is in the build (it needs Guide).
             Logger.Init(LogCategory.Error);
 
             base.Initialize();
