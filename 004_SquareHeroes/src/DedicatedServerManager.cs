@@ -56,10 +56,10 @@ namespace SquareHeroes
                 Log("Signing in: {0}", hostGamer.Gamertag);
                 // Sign-in completes through the callback below; the session is only created after
                 // a successful result.
-                Guide.SignInGamer(hostGamer, PlatformUserType.Local, "test",
+                Guide.SignInGamer(hostGamer, PlatformUserType.None, "test",
                     "en", (result, msg) =>
                     {
-                        if (result != SignInResult.Success)
+                        if (result != SignInResult.SignedInOnline)
                         {
                             Log("Failed to Sign-in {0} - {1}: {2}", hostGamer.Gamertag, result.ToString(), msg);
                             game.ExitGame();

@@ -11,6 +11,7 @@ namespace Microsoft.Xna.Framework.GamerServices
     public enum SignInOptions
     {
         None = 0,
+        OnlineSignIn = 1,
         Hidden = 128,
     }
 
@@ -19,5 +20,6 @@ namespace Microsoft.Xna.Framework.GamerServices
         Failed = 0,
         SignedInLocally = 1,
         SignedInOnline = 2,
+        Cancelled = 3,
     }
 }

@@ -140,7 +140,7 @@ namespace Microsoft.Xna.Framework.GamerServices
                         // pending bulk list, yet the old file is still deleted below.
                         if (WriteGamersToFile(oldGamers))
                         {
-                            Logger.Log(LogCategory.Achievement, "MigrateAnyOldGamers", string.Format("Migrated {0} gamers from {1} to {2}", oldGamers.Count, oldFilePath, GamersCacheFilePath));
+                            Logger.Log(LogCategory.Info, "MigrateAnyOldGamers", string.Format("Migrated {0} gamers from {1} to {2}", oldGamers.Count, oldFilePath, GamersCacheFilePath));
                             // Delete the old file to prevent confusion 
                             try
                             {

@@ -346,7 +346,7 @@ namespace Microsoft.Xna.Framework.GamerServices
             }
 
             StringBuilder sb = Logger.AcquireStringBuilder().Append("Gamer: ").Append(gamer.Gamertag);
-            Logger.Log(LogCategory.Achievement, "Guide.SignInGamer()", sb);
+            Logger.Log(LogCategory.Info, "Guide.SignInGamer()", sb);
 
             signInScreen.SignInAsync(gamer, platform, pass, langCode, options, results => ProcessSignInReturnValues(results), false);
         }
@@ -515,7 +515,7 @@ namespace Microsoft.Xna.Framework.GamerServices
                 throw new InvalidOperationException("Sign-in not visible - call ShowSignIn() first");
 
             StringBuilder sb = Logger.AcquireStringBuilder().Append("PlatformUserID: ").Append(platformUserId);
-            Logger.Log(LogCategory.Achievement, "Guide.TrySignInPlatformUser()", sb);
+            Logger.Log(LogCategory.Info, "Guide.TrySignInPlatformUser()", sb);
 
             signInScreen.SignInPlatformUserAsync(userType, platformUserId, langCode, new NetOperationCallback<SignInPlatformUserReturnValues>(result =>
                 {

@@ -136,7 +136,7 @@ namespace Microsoft.Xna.Framework.GamerServices {
                 loginResult = LoginPlatformUserResult.Failed;
                 nonSuccessfulMessage = Strings.GuideMessage_FailedToConnect;
             }
-            else if (response.Result == LoginPlatformUserResult.UserDoesntExist) {
+            else if (response.Result == LoginPlatformUserResult.UnknownPlatformUser) {
                 loginResult = response.Result;
                 nonSuccessfulMessage = Strings.GuideMessage_FailedToSignIn;
             }

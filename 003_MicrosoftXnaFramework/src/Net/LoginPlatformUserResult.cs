@@ -7,6 +7,7 @@ namespace Microsoft.Xna.Framework.Net
     {
         UnknownPlatformUser = 0,
         Failed,
-        Success
+        Success,
+        Cancelled
     }
 }

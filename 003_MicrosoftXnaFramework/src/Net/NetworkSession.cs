@@ -406,7 +406,7 @@ namespace Microsoft.Xna.Framework.Net
                     cat = LogCategory.Debug;
                     break;
                 case FalconUDP.LogLevel.Verbose:
-                    cat = LogCategory.Verbose;
+                    cat = LogCategory.Debug;
                     break;
                 case FalconUDP.LogLevel.Warning:
                     cat = LogCategory.Warning;

@@ -272,14 +272,14 @@ namespace SquareHeroes.Menu
                     text = Strings.FindGamesMenu_JoinError_SessionFull;
                     break;
                 case NetworkSessionJoinResult.SessionNotFound:
-                case NetworkSessionJoinResult.SessionNotAvailable:
-                    text = ResourceExposer.GetString(ResourceString.SessionNotAvailable);
+                case NetworkSessionJoinResult.SessionNotJoinable:
+                    text = Strings.FindGamesMenu_JoinError_SessionNotJoinable;
                     break;
                 case NetworkSessionJoinResult.Success:
                     this.isJoining = true;
                     text = Strings.FindGamesMenu_JoinMessage_Success;
                     break;
-                case NetworkSessionJoinResult.GeneralFailure:
+                case NetworkSessionJoinResult.Failed:
                     text = failReason;
                     break;
             }

@@ -152,29 +152,29 @@ namespace SquareHeroes.Menu
             {
                 // Not-found, missing-field and other failures leave the screen open so the user
                 // can correct the entry; get-failure and success close it.
-                case RequestProfileResult.ProfileNotFoundFailure:
+                case RequestProfileResult.UnkownGamer:
                 {
                     MessageBoxHelper.Show(Strings.MessageBox_ProfileNotFound_Title, Strings.MessageBox_ProfileNotFound_Text);
                     break;
                 }
-                case RequestProfileResult.GetFailure:
+                case RequestProfileResult.NoEmailAddress:
                 {
                     MessageBoxHelper.Show(Strings.MessageBox_CannotRetrieveProfile_Title, Strings.MessageBox_CannotRetrieveProfile_Text);
                     Deactivate();
                     break;
                 }
-                case RequestProfileResult.Success:
+                case RequestProfileResult.EmailSent:
                 {
                     MessageBoxHelper.Show(Strings.MessageBox_EmailSent_Title, Strings.MessageBox_EmailSent_Text);
                     Deactivate();
                     break;
                 }
-                case RequestProfileResult.MissingGametag:
+                case RequestProfileResult.ProfileNameRequried:
                 {
                     MessageBoxHelper.Show(Strings.MessageBox_ProfileNameRequried_Title, Strings.MessageBox_ProfileNameRequried_Text);
                     break;
                 }
-                case RequestProfileResult.MissingEmailAddress:
+                case RequestProfileResult.ProfileEmailRequired:
                 {
                     MessageBoxHelper.Show(Strings.MessageBox_ProfileEmailRequried_Title, Strings.MessageBox_ProfileEmailRequried_Text);
                     break;
@@ -184,7 +184,7 @@ namespace SquareHeroes.Menu
                     MessageBoxHelper.Show(Strings.MessageBox_Error_Title, otherFailureReason);
                     break;
                 }
-                case RequestProfileResult.ProfileFound:
+                case RequestProfileResult.Success:
                 {
                     // A found profile closes the profile select screen behind this one, but this
                     // screen stays open until sign-in completes.
@@ -204,7 +204,7 @@ namespace SquareHeroes.Menu
             switch (result)
             {
                 // Any sign-in result other than signed in or cancelled leaves the screen open.
-                case SignInResult.SignedIn:
+                case SignInResult.SignedInLocally: case SignInResult.SignedInOnline:
                 case SignInResult.Cancelled:
                 {
                     // Guarded because the screen may already have been closed by the profile

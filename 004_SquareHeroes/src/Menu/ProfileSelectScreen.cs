@@ -368,7 +368,7 @@ namespace SquareHeroes.Menu
 					if(validProfile || isGuest)
 					{
 						// A zero platform id signs in as Guest, anything else as Steam.
-						this.SignIn(gamer, item.PlatformId == 0UL ? Microsoft.Xna.Framework.Net.PlatformUserType.Guest : Microsoft.Xna.Framework.Net.PlatformUserType.Steam);
+						this.SignIn(gamer, item.PlatformId == 0UL ? Microsoft.Xna.Framework.Net.PlatformUserType.None : Microsoft.Xna.Framework.Net.PlatformUserType.Steam);
 					}
 				}
 				
@@ -399,7 +399,7 @@ namespace SquareHeroes.Menu
 
 			switch(result)
 			{
-				case SignInResult.Success:
+				case SignInResult.SignedInLocally: case SignInResult.SignedInOnline:
 					EnableInput(true);
 					break;
 				case SignInResult.Failed:
@@ -432,7 +432,7 @@ namespace SquareHeroes.Menu
 
 			if(incognito)
 			{ 
-				so |= SignInOptions.Incognito;
+				so |= SignInOptions.Hidden;
 			}
 
 			// A pending platform sign-in from OnActivate is dropped once a stored gamer is signed
