@@ -1,7 +1,6 @@
 using System;
 using Velrovia;
 using Velrovia.Entities;
-using Velrovia.Net;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -92,7 +91,7 @@ namespace SquareHeroes.Weapons
                         if (GameStatus.Instance.IsNetworkGame)
                         {
                             PacketWriter packetWriter = Network.PacketWriter;
-                            packetWriter.WriteByte((byte)NetworkDataType.FireProjectileWeapon);
+                            packetWriter.WriteByte((byte)NetworkPacketType.BagWeaponFired);
                             packetWriter.WriteUInt16(Holder.NetworkId);
                             this.lastFireDetail.WriteToPacket(packetWriter);
                             Network.SendDataToAll(packetWriter, SendDataOptions.Reliable);
