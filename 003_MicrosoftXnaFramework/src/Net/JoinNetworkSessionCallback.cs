@@ -1,4 +1,4 @@
 namespace Microsoft.Xna.Framework.Net
 {
-    public delegate void JoinNetworkSessionCallback(NetworkSessionJoinResult result, NetworkSession session, string failReason);
+    public delegate void JoinNetworkSessionCallback(NetworkSessionJoinResult result, NetworkSession session, string failReason = null);
 }

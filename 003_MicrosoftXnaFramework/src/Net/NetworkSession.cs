@@ -328,7 +328,7 @@ namespace Microsoft.Xna.Framework.Net
                             {
                                 // if we are joining a session, we are still waiting, in case this peer that was added turns
                                 // out to be the pending one that was missing during the initial session joining request
-                                networkMachinesPendingJoinSessionResponse.Add(Tuple.Create(ourNewMachineId, falconPeerId));
+                                networkMachinesPendingJoinSessionResponse.Add(Tuple.Create((int)ourNewMachineId, falconPeerId));
                             }
                             
                         }
@@ -1526,7 +1526,9 @@ namespace Microsoft.Xna.Framework.Net
         public void Update()
         {
             Read();
-            Send();
+            // Read ends the session when the host has gone.
+            if (!IsDisposed)
+                Send();
         }
         public void EndGame()
         {
