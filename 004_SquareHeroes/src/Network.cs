@@ -499,12 +499,7 @@ namespace SquareHeroes {
 				NetworkSession.__PumpFalconPeer();
 				return;
 			}
-			// Read and Send apart: a session ended while reading is gone before sending.
-			Session.Read();
-			if (Session == null) {
-				return;
-			}
-			Session.Send();
+			Session.Update();
 			IsAnyInOrderSendEnquedToAllPeers = false;
 
 			ApplyStashedPackets(dt);
