@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Velrovia.Core;
 using Velrovia.Entities;
 using Velrovia.Graphics;
+using Velrovia.UI;
 
 namespace Velrovia
 {
@@ -193,6 +195,60 @@ namespace Velrovia
 				}
 			}
 
+			return entity;
+		}
+
+		/// <summary>
+		/// Makes a Text in the font (a SpriteFont asset) with its top left at position (screen
+		/// units) on this screen, activated when isActive.
+		/// </summary>
+		public Text AddText(string fontName, string text, Color tint, Vector2 fontScreenHeight, Vector2 position, bool isActive)
+		{
+			return AddText(fontName, text, tint, fontScreenHeight, position, Vector2.Zero, HorizontalAlignment.Left, isActive, true);
+		}
+
+		/// <summary>
+		/// Makes a Text aligned within the box of that size at position (screen units), of the
+		/// Text class entityClass names when given.
+		/// </summary>
+		public Text AddText(string fontName, string text, Color tint, Vector2 fontScreenHeight, Vector2 position, Vector2 size, HorizontalAlignment alignment, bool isActive, bool isVisible, string entityClass = null)
+		{
+			TextSettings settings = new TextSettings
+			{
+				FontName = fontName,
+				Text = text,
+				Tint = tint,
+				FontScreenHeight = fontScreenHeight,
+				Position = position,
+				Size = size,
+				HorizontalAlignment = alignment
+			};
+			if (entityClass != null)
+			{
+				settings.EntityClass = entityClass;
+			}
+
+			Text entity = (Text)settings.CreateEntity();
+			entity.Initialize(this);
+			entity.IsVisible = isVisible;
+			if (isActive)
+			{
+				entity.Activate();
+			}
+			return entity;
+		}
+
+		/// <summary>
+		/// Makes an active Image of the texture over size at position (screen units), its pivot
+		/// as a fraction of its size.
+		/// </summary>
+		public Image AddSprite(string textureName, Vector2 size, Vector2 position, Vector2 pivot)
+		{
+			ImageSettings settings = new ImageSettings { TextureName = textureName, Size = size, Position = position, Pivot = pivot };
+
+			Image entity = (Image)settings.CreateEntity();
+			entity.Initialize(this);
+			entity.Activate();
 			return entity;
 		}
 

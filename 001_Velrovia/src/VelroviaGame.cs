@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Resources;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Media;
+using Velrovia.Audio;
 using Velrovia.Core;
+using Velrovia.Inputs;
 using Velrovia.IO;
 
 namespace Velrovia
@@ -22,6 +27,16 @@ namespace Velrovia
 		public SpriteBatch SpriteBatch { get; private set; }
 
 		public CommandLine CommandLine { get; private set; }
+
+		/// <summary>
+		/// Sound effects and songs, read through Content.
+		/// </summary>
+		public AudioManager Audio { get; private set; }
+
+		/// <summary>
+		/// The game's string table, where texts find their TranslationTag.
+		/// </summary>
+		public ResourceManager Resources;
 
 		/// <summary>
 		/// Content is read from the source files (png, wav, xml) beside the program rather than
@@ -64,6 +79,15 @@ namespace Velrovia
 
 			Content = new ContentTracker(Services, UseSourceAssets);
 			Content.RootDirectory = "Content";
+
+			Audio = new AudioManager(name => Content.Load<SoundEffect>(name), name => Content.Load<Song>(name));
+		}
+
+		protected override void Initialize()
+		{
+			Input.Initialize(Window);
+
+			base.Initialize();
 		}
 
 		public int ScreenWidth
@@ -238,6 +262,9 @@ namespace Velrovia
 
 			ProcessAddRemoveInserts();
 			UpdateFocus();
+
+			Input.Update(dt);
+			Audio.Update(dt);
 
 			screensToUpdate.Clear();
 			screensToUpdate.AddRange(ActiveScreens);

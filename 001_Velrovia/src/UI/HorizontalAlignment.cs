@@ -1,0 +1,9 @@
+namespace Velrovia.UI
+{
+	public enum HorizontalAlignment
+	{
+		Left,
+		Center,
+		Right
+	}
+}

@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using Velrovia.Entities;
+
+namespace Velrovia.UI
+{
+	/// <summary>
+	/// A UIGroup and its children, whose positions are relative to the group's Position.
+	/// </summary>
+	public class UIGroupSettings : UIEntitySettings
+	{
+		public List<EntitySettings> Children = new List<EntitySettings>();
+
+		public UIGroupSettings()
+		{
+			EntityClass = typeof(UIGroup).AssemblyQualifiedName;
+		}
+	}
+}
