@@ -105,6 +105,16 @@ namespace Velrovia
 			get { return GraphicsDevice.Viewport.AspectRatio; }
 		}
 
+		public bool IsFullscreen
+		{
+			get { return graphics.IsFullScreen; }
+		}
+
+		public void ToggleFullscreen()
+		{
+			graphics.ToggleFullScreen();
+		}
+
 		public int BackBufferWidth
 		{
 			get { return GraphicsDevice.PresentationParameters.BackBufferWidth; }
