@@ -8,9 +8,8 @@ using Velrovia.UI;
 namespace Velrovia
 {
 	/// <summary>
-	/// A screen of MenuItems (Items, in the order of its layout). While it has the input (it
-	/// handles input and every screen above it passes input on) the keys, pads and mouse drive
-	/// it: the current item gets each menu input first; up, down, left and right it doesn't use
+	/// A screen of MenuItems (Items, in the order of its layout). While it HasInput the keys,
+	/// pads and mouse drive it: the current item gets each menu input first; up, down, left and right it doesn't use
 	/// select the nearest selectable item that way; Back navigates back when CanNavigateBack.
 	/// Moving the mouse over an item selects it and pressing the left button on it executes it;
 	/// the left button also clicks ImageButtons and drags Sliders. Activation selects DefaultItem
@@ -125,7 +124,7 @@ namespace Velrovia
 		{
 			base.Update(dt);
 
-			if (!IsActivated || !HasInput())
+			if (!IsActivated || !HasInput)
 			{
 				draggedSlider = null;
 				return;
@@ -144,27 +143,6 @@ namespace Velrovia
 					}
 				}
 			}
-		}
-
-		/// <summary>
-		/// True when the screen takes input: every screen listed above it passes input on.
-		/// </summary>
-		bool HasInput()
-		{
-			List<GameScreen> screens = parentGame.ActiveScreens;
-			int index = screens.IndexOf(this);
-			if (!HandleInput || index < 0)
-			{
-				return false;
-			}
-			for (int i = index + 1; i < screens.Count; i++)
-			{
-				if (!screens[i].PassInput)
-				{
-					return false;
-				}
-			}
-			return true;
 		}
 
 		void HandleMenuInput(MenuInputs input)

@@ -18,7 +18,8 @@ namespace Velrovia
 	/// while every screen above passes input; they are drawn from the lowest screen that every screen
 	/// above passes draw to, up to the top. Activation, deactivation and BringToFront take effect at
 	/// ProcessAddRemoveInserts, at the start and end of each update. The top active screen that can
-	/// take focus (handles input, doesn't pass focus) gets OnFocus when it becomes so.
+	/// take focus (handles input, doesn't pass focus) gets OnFocus when it becomes so. Input and
+	/// Audio are updated once a frame, before the screens.
 	/// </summary>
 	public class VelroviaGame : Game
 	{
@@ -79,15 +80,6 @@ namespace Velrovia
 
 			Content = new ContentTracker(Services, UseSourceAssets);
 			Content.RootDirectory = "Content";
-
-			Audio = new AudioManager(name => Content.Load<SoundEffect>(name), name => Content.Load<Song>(name));
-		}
-
-		protected override void Initialize()
-		{
-			Input.Initialize(Window);
-
-			base.Initialize();
 		}
 
 		public int ScreenWidth
@@ -125,11 +117,19 @@ namespace Velrovia
 			get { return GraphicsDevice.PresentationParameters.BackBufferHeight; }
 		}
 
+		protected override void Initialize()
+		{
+			Input.Initialize(Window);
+
+			base.Initialize();
+		}
+
 		protected override void LoadContent()
 		{
 			base.LoadContent();
 
 			SpriteBatch = new SpriteBatch(GraphicsDevice);
+			Audio = new AudioManager(asset => Content.Load<SoundEffect>(asset), asset => Content.Load<Song>(asset));
 
 			lastScreenWidth = ScreenWidth;
 			lastScreenHeight = ScreenHeight;
@@ -270,27 +270,29 @@ namespace Velrovia
 				}
 			}
 
-			ProcessAddRemoveInserts();
-			UpdateFocus();
-
 			Input.Update(dt);
 			Audio.Update(dt);
+
+			ProcessAddRemoveInserts();
+			UpdateFocus();
 
 			screensToUpdate.Clear();
 			screensToUpdate.AddRange(ActiveScreens);
 
+			bool isUpdateAllowed = true;
+			bool isInputAllowed = true;
 			for (int i = screensToUpdate.Count - 1; i >= 0; i--)
 			{
 				GameScreen screen = screensToUpdate[i];
-				if (screen.IsActivated)
+				screen.HasInput = isUpdateAllowed && isInputAllowed && screen.HandleInput;
+
+				if (isUpdateAllowed && screen.IsActivated)
 				{
 					screen.Update(dt);
 				}
 
-				if (!screen.PassUpdate)
-				{
-					break;
-				}
+				isUpdateAllowed &= screen.PassUpdate;
+				isInputAllowed &= screen.PassInput;
 			}
 
 			ProcessAddRemoveInserts();
