@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Velrovia.Core;
 using Velrovia.Entities;
 using Velrovia.Graphics;
+using Velrovia.Physics;
 
 namespace Velrovia
 {
@@ -119,6 +120,34 @@ namespace Velrovia
 		readonly List<EntityCommand> dueCommands = new List<EntityCommand>();
 
 		readonly List<IDrawable2D> drawables2D = new List<IDrawable2D>();
+
+		/// <summary>
+		/// A screen with a camera draws its IDrawable3D entities through it, before the 2D pass.
+		/// </summary>
+		public Camera3D Camera3D;
+
+		/// <summary>
+		/// A screen with physics steps its world at the start of each update.
+		/// </summary>
+		public PhysicsSystem Physics;
+
+		/// <summary>
+		/// Called with each draw group's number before the group is drawn, to set render states.
+		/// </summary>
+		public Action<int> PreDrawGroup;
+
+		/// <summary>
+		/// Marks the physics bodies over the 3D pass.
+		/// </summary>
+		public bool EnablePhysicsDebug3D;
+
+		/// <summary>
+		/// Where the 3D entities put their geometry, per draw group.
+		/// </summary>
+		public readonly RenderBatch RenderBatch = new RenderBatch();
+
+		readonly List<IDrawable3D> drawables3D = new List<IDrawable3D>();
+		readonly SortedSet<int> drawGroups = new SortedSet<int>();
 
 		float deactivateTimer;
 
@@ -446,6 +475,11 @@ namespace Velrovia
 
 			UpdatePendingCommands(dt);
 
+			if (Physics != null)
+			{
+				Physics.Update(dt);
+			}
+
 			ProcessAddRemoves();
 
 			for (int i = 0; i < ActiveEntities.Count; i++)
@@ -492,6 +526,11 @@ namespace Velrovia
 		/// </summary>
 		public virtual void Draw(SpriteBatch spriteBatch)
 		{
+			if (Camera3D != null)
+			{
+				Draw3D();
+			}
+
 			if (!draw2DEnabled)
 			{
 				return;
@@ -524,6 +563,56 @@ namespace Velrovia
 				drawable.Draw2D(spriteBatch);
 			}
 			spriteBatch.End();
+		}
+
+		/// <summary>
+		/// Draws the visible active IDrawable3D entities group by group, lowest group first: for
+		/// each, PreDrawGroup, the entities' Draw3D in activation order, then the group's batch.
+		/// </summary>
+		void Draw3D()
+		{
+			drawables3D.Clear();
+			drawGroups.Clear();
+			foreach (Entity entity in ActiveEntities)
+			{
+				IDrawable3D drawable = entity as IDrawable3D;
+				if (drawable != null && entity.IsActivated && entity.IsVisible)
+				{
+					drawables3D.Add(drawable);
+					drawGroups.Add(drawable.DrawGroup);
+				}
+			}
+
+			foreach (int group in drawGroups)
+			{
+				if (PreDrawGroup != null)
+				{
+					PreDrawGroup(group);
+				}
+
+				foreach (IDrawable3D drawable in drawables3D)
+				{
+					if (drawable.DrawGroup == group)
+					{
+						drawable.Draw3D();
+					}
+				}
+
+				ApplyRenderBatch(group);
+			}
+
+			if (EnablePhysicsDebug3D && Physics != null)
+			{
+				Physics.DrawDebug();
+			}
+		}
+
+		/// <summary>
+		/// Draws what has been added to the group's render batch, through the camera.
+		/// </summary>
+		public void ApplyRenderBatch(int group)
+		{
+			RenderBatch.Apply(group, parentGame.GraphicsDevice, Camera3D.View, Camera3D.Projection);
 		}
 
 		static int Compare(IDrawable2D a, IDrawable2D b)

@@ -19,7 +19,8 @@ namespace Velrovia.Core
 	/// written with '\' and without extension. With source assets, a texture is read from its .png
 	/// (a blank 1x1 texture stands in for missing art), a sound from its .wav, and any other type
 	/// from its .xml data file; built assets (.xnb, such as the sprite fonts) go through the
-	/// ContentManager. Loaded assets are kept by name; LoadFromData always reads the file afresh.
+	/// ContentManager (a model without meshes stands in for a missing model). Loaded assets are
+	/// kept by name; LoadFromData always reads the file afresh.
 	/// </summary>
 	public class ContentTracker : ContentManager
 	{
@@ -79,6 +80,13 @@ namespace Velrovia.Core
 						Texture2D blank = new Texture2D(GetGraphicsDevice(), 1, 1);
 						blank.SetData(new[] { Color.Transparent });
 						return (T)(object)blank;
+					}
+				}
+				else if (typeof(T) == typeof(Model))
+				{
+					if (!File.Exists(GetSourcePath(assetName, ".xnb")))
+					{
+						return (T)(object)new Model(GetGraphicsDevice(), new List<ModelBone>(), new List<ModelMesh>());
 					}
 				}
 				else if (typeof(T) == typeof(SoundEffect))

@@ -6,6 +6,7 @@ namespace Velrovia.Entities
 	public enum CommandType
 	{
 		Activate,
-		Deactivate
+		Deactivate,
+		DeactivateWhenParticlesExpire
 	}
 }

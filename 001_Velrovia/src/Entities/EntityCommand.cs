@@ -88,6 +88,9 @@ namespace Velrovia.Entities
 						case CommandType.Deactivate:
 							target.Deactivate();
 							break;
+						case CommandType.DeactivateWhenParticlesExpire:
+							((ParticleEmitterEntity)target).DeactivateWhenCurrentParticlesExpire();
+							break;
 					}
 				}
 			}
