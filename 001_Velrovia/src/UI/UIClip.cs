@@ -157,7 +157,7 @@ namespace Velrovia.UI
 
 		public override void OnSettingsTransformed()
 		{
-			this.HandleScreenSizeChange(parentScreen.parentGame.ScreenWidth, parentScreen.parentGame.ScreenHeight);
+			this.HandleScreenSizeChange(parentScreen.ParentGame.ScreenWidth, parentScreen.ParentGame.ScreenHeight);
 		}
 
 		public override void OnMenuItemSelectionChanged(bool isSelected)

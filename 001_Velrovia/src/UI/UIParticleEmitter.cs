@@ -31,10 +31,10 @@ namespace Velrovia.UI
         {
             base.Initialize(parentScreen);
 
-            spriteBatch = new SpriteBatch(parentScreen.parentGame.GraphicsDevice);
+            spriteBatch = new SpriteBatch(parentScreen.ParentGame.GraphicsDevice);
             // Settings is only assigned in ApplySettings, so ApplySettings must run before
             // Initialize.
-            system = new ParticleSystem2D(parentScreen.parentGame.Content.Load<Texture2D>(Settings.TextureName), Settings.MaxParticles);
+            system = new ParticleSystem2D(parentScreen.ParentGame.Content.Load<Texture2D>(Settings.TextureName), Settings.MaxParticles);
 
             // Apply settings
             HandleSettingsChange();
@@ -213,7 +213,7 @@ namespace Velrovia.UI
 
         public override void OnSettingsTransformed()
         {
-            HandleScreenSizeChange(parentScreen.parentGame.ScreenWidth, parentScreen.parentGame.ScreenHeight);
+            HandleScreenSizeChange(parentScreen.ParentGame.ScreenWidth, parentScreen.ParentGame.ScreenHeight);
         }
 
         public override void OnMenuItemSelectionChanged(bool isSelected)
