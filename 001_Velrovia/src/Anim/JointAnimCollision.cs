@@ -8,6 +8,7 @@ namespace Velrovia.Anim
 	/// </summary>
 	public class JointAnimCollision : JointAnim
 	{
+		[XmlType("CollisionFrame")]
 		public class Frame
 		{
 			[XmlAttribute]

@@ -8,6 +8,7 @@ namespace Velrovia.Anim
 	/// </summary>
 	public class JointAnimColour : JointAnim
 	{
+		[XmlType("ColourFrame")]
 		public class Frame
 		{
 			[XmlAttribute]

@@ -8,6 +8,7 @@ namespace Velrovia.Anim
 	/// </summary>
 	public class JointAnimTransform : JointAnim
 	{
+		[XmlType("TransformFrame")]
 		public class Frame
 		{
 			[XmlAttribute]
