@@ -20,6 +20,11 @@ namespace SquareHeroes
         private const int SKIN_ID_ALIEN_KING = 1;
         private const int SKIN_ID_FOES = 2;
 
+        /// <summary>
+        /// Players that can sign in on one machine: one per gamer card on the main menu.
+        /// </summary>
+        public const int MAX_LOCAL_GAMERS = 4;
+
         private ushort hatId;
 
         public int SkinId;
