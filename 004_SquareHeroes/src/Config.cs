@@ -25,7 +25,7 @@ namespace SquareHeroes
 
         public LogCategory LogCategory = LogCategory.Error;
 
-        public Velrovia.Inputs.InputDevice DefaultInputDevice = Velrovia.Inputs.InputDevice.XInput_Controller_1; // Only applies to mobile
+        public Velrovia.Inputs.InputDevice DefaultInputDevice = Velrovia.Inputs.InputDevice.Controller0; // Only applies to mobile
 
         /// <summary>
         /// Each value switch is applied only when present and non-empty; int.Parse and double.Parse

@@ -80,7 +80,7 @@ namespace SquareHeroes.Entities
                                                                                     ButtonGeneric.E, ButtonGeneric.Q, (ButtonGeneric)300,                        //keys other
                                                                                     ButtonGeneric.T, //keys deathmatch
                                                                                     ButtonGeneric.D1, ButtonGeneric.D2, ButtonGeneric.D3, ButtonGeneric.D4, ButtonGeneric.D5, //keys deathmatch weapon select
-                                                                                    ButtonGeneric.Tab, ButtonGeneric.Tildie //keys deathmatch ui toggle
+                                                                                    ButtonGeneric.Tab, ButtonGeneric.OemTilde //keys deathmatch ui toggle
                                                                                   };
 
         /// <summary>

@@ -116,7 +116,7 @@ namespace SquareHeroes.Menu
 					}
 					catch (ArgumentException e)
 					{
-						Logger.Log(LogCategory.RuntimeError, "ArgumentException", "CharacterClip.Draw2D: set_ScissorRectangle - " + e.Message);
+						Logger.Log(LogCategory.Error, "ArgumentException", "CharacterClip.Draw2D: set_ScissorRectangle - " + e.Message);
 					}
 				}
 			}

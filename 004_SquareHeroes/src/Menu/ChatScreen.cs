@@ -173,7 +173,7 @@ namespace SquareHeroes.Menu
 
 			if (SteamManager.IsInitalized)
 			{
-				if (Input.LastNormalisedInputDevice != InputDevice.Steam && chatInput.HasFocus)
+				if (Input.LastNormalisedInputDevice != InputDevice.Keyboard1 && chatInput.HasFocus)
 				{
 					// The dialog opens on release of Accept, not on press. The flag requires a
 					// press seen on this screen first, so the release of the press that opened the

@@ -831,7 +831,7 @@ namespace SquareHeroes.Menu
 			{
 				// The gamepad password dialog is used only when Steam is initialised and the last
 				// input was not the Steam device.
-				bool usingGamepad = Velrovia.Inputs.Input.LastNormalisedInputDevice != Velrovia.Inputs.InputDevice.Steam;
+				bool usingGamepad = Velrovia.Inputs.Input.LastNormalisedInputDevice != Velrovia.Inputs.InputDevice.Keyboard1;
 
 				if (!usingGamepad) 
 				{

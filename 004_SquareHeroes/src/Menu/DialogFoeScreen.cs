@@ -58,7 +58,7 @@ namespace SquareHeroes.Menu
 
 		bool IsUsingMouseKeyboard {
 			get {
-				return playerInst != null && playerInst.InputDevice == InputDevice.KeyboardAndMouse;
+				return playerInst != null && playerInst.InputDevice == InputDevice.Keyboard1;
 			}
 		}
 
@@ -122,7 +122,7 @@ namespace SquareHeroes.Menu
 			nextText.ClearBuilder();
 			nextText.Append(IsUsingMouseKeyboard ? Strings.Dialog_Mouse_Next : Strings.Dialog_Controller_Next);
 			nextText.Append(" ");
-			nextText.Append(IsUsingMouseKeyboard ? ControlsScreen.GetInputKeyDisplayName(ButtonGeneric.Esc) : ControlsScreen.GetGamepadButtonDisplayName(GamePadButton.Start));
+			nextText.Append(IsUsingMouseKeyboard ? ControlsScreen.GetInputKeyDisplayName(ButtonGeneric.Escape) : ControlsScreen.GetGamepadButtonDisplayName(GamePadButton.Start));
 
 			dialogId = 0;
 			AnimateIn();
@@ -158,7 +158,7 @@ namespace SquareHeroes.Menu
 					UpdateChatAudio();
 				}
 
-				if (Input.ButtonJustDownMapped(1) || Input.ButtonJustDownGeneric(ButtonGeneric.Esc)) {
+				if (Input.ButtonJustDownMapped(1) || Input.ButtonJustDownGeneric(ButtonGeneric.Escape)) {
 					AnimateOut();
 				}
 			}

@@ -143,7 +143,7 @@ namespace SquareHeroes.Menu
             {
                 this.isFindingLANGames = false;
                 this.isFindingInternetGames = false;
-                SquareHeroesGame.Log(LogCategory.CRITICAL, "InvalidOperationException in RefreshGames()", ex.Message);
+                SquareHeroesGame.Log(LogCategory.Error, "InvalidOperationException in RefreshGames()", ex.Message);
             }
 
             this.UpdateButtonsIsEnabled();

@@ -290,7 +290,7 @@ namespace SquareHeroes.Menu
                 return;
             }
             // Net players share the mouse icon.
-            if(dvc == InputDevice.Net || dvc == InputDevice.Mouse)
+            if(dvc == InputDevice.Net || dvc == InputDevice.Keyboard1)
             {
                 imgInputMouse.IsVisible = true;
                 imgInputController.IsVisible = false;

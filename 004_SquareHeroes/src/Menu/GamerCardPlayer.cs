@@ -258,7 +258,7 @@ namespace SquareHeroes.Menu
 					catch (ArgumentException exception)
 					{
 						// A rejected scissor rectangle is logged and the clip is still drawn.
-						Velrovia.IO.Logger.Log(LogCategory.ERROR, "ArgumentException", "GamerCardPlayer.Draw2D: set_ScissorRectangle - " + exception.Message);
+						Velrovia.IO.Logger.Log(LogCategory.Error, "ArgumentException", "GamerCardPlayer.Draw2D: set_ScissorRectangle - " + exception.Message);
 					}
 
 					base.Draw2D(spriteBatch);

@@ -92,7 +92,7 @@ namespace SquareHeroes.Menu
 			// OK stays disabled until some text has been entered.
 			btnPasswordOK.MenuItemEnabled = txtPassword.IsVisible && txtPassword.TextLength > 0;
 
-			if (SteamManager.IsInitalized && Input.LastNormalisedInputDevice != InputDevice.KeyboardAndMouse) {
+			if (SteamManager.IsInitalized && Input.LastNormalisedInputDevice != InputDevice.Keyboard1) {
 				if (Input.ButtonJustDownMapped(1)) {
 					gamepadPressedSinceActivate = true;
 				}

@@ -371,7 +371,7 @@ namespace SquareHeroes.Menu
 
       // With Steam running and a non-console device in use, releasing accept on a focused field
       // opens the Steam text-entry dialog.
-      if (SteamManager.IsInitalized && Input.LastNormalisedInputDevice != InputDevice.Console)
+      if (SteamManager.IsInitalized && Input.LastNormalisedInputDevice != InputDevice.Keyboard1)
       {
         if (Input.ButtonJustDownMapped(MappedButtonAccept))
         {

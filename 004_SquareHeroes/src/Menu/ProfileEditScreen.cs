@@ -340,7 +340,7 @@ namespace SquareHeroes.Menu
       this.Deactivate(0.1f);
     }
 
-    public override void SetSelectedItem(int itemId, MenuInputs fromDirection = MenuInputs.None,
+    public override void SetSelectedItem(int itemId, MenuInputs fromDirection = MenuInputs.NONE,
                                          bool silently = false)
     {
       base.SetSelectedItem(itemId, fromDirection, silently);

@@ -224,7 +224,7 @@ namespace SquareHeroes.Menu
 
             // Steam's on-screen text dialog is used only when the last input did not come from the
             // keyboard.
-            if (SteamManager.IsInitalized && Velrovia.Inputs.Input.LastNormalisedInputDevice != Velrovia.Inputs.InputDevice.Keyboard)
+            if (SteamManager.IsInitalized && Velrovia.Inputs.Input.LastNormalisedInputDevice != Velrovia.Inputs.InputDevice.Keyboard1)
             {
                 if (Input.ButtonJustDownMapped((int)MenuInputs.Menu_Select))
                 {

@@ -131,7 +131,7 @@ namespace SquareHeroes.Menu
 
         private bool IsUsingMouseKeyboard
         {
-            get { return player.PlayerInstanceSettings.InputDevice == Inputs.InputDevice.MouseKeyboard; }
+            get { return player.PlayerInstanceSettings.InputDevice == Velrovia.Inputs.InputDevice.Keyboard1; }
         }
 
         protected override void OnActivate()
