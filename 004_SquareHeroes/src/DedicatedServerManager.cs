@@ -56,7 +56,7 @@ namespace SquareHeroes
                 Log("Signing in: {0}", hostGamer.Gamertag);
                 // Sign-in completes through the callback below; the session is only created after
                 // a successful result.
-                Guide.SignInGamer(hostGamer, PlatformUserType.Local, "test",
+                Guide.SignInGamer(hostGamer, PlatformUserType.None, "test",
                     "en", (result, msg) =>
                     {
                         if (result != SignInResult.Success)
@@ -75,8 +75,8 @@ namespace SquareHeroes
 
                             // Mode and level go into the session properties so that clients
                             // searching for matches can filter on them.
-                            prop[NetPropCategory.Mode]=(int)s.Mode;
-                            prop[NetPropCategory.MapOrMapType] = s.LevelId;
+                            prop[(int)NetworkGameProperty.GameMode]=(int)s.Mode;
+                            prop[(int)NetworkGameProperty.Level] = s.LevelId;
 
                             // Factions are assigned before bots are rebuilt, so the new bot
                             // instances see the current player factions.

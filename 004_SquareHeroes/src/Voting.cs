@@ -85,7 +85,7 @@ namespace SquareHeroes
             {
                 //Tell host player want to start vote
                 PacketWriter packetWriter = Network.PacketWriter;
-                packetWriter.WriteByte((byte)NetworkDataType.VoteStartRequest);
+                packetWriter.WriteByte((byte)NetworkPacketType.VoteStartRequest);
                 packetWriter.WriteByte((byte)VoteType.KickPlayer);
                 packetWriter.WriteUInt16(kickPlayer.NetworkId);
                 Network.SendDataTo(packetWriter, SendDataOptions.ReliableInOrder, Network.FirstLocalGamer, Network.Host);
@@ -102,7 +102,7 @@ namespace SquareHeroes
 
                 //Notify other machines
                 PacketWriter packetWriter = Network.PacketWriter;
-                packetWriter.WriteByte((byte)NetworkDataType.VoteStarted);
+                packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
                 packetWriter.WriteByte((byte)VoteType.KickPlayer);
                 packetWriter.WriteUInt16(startingPlayer.NetworkId);
                 packetWriter.WriteUInt16(kickPlayer.NetworkId);
@@ -153,7 +153,7 @@ namespace SquareHeroes
             {
                 //Tell host player want to start vote
                 PacketWriter packetWriter = Network.PacketWriter;
-                packetWriter.WriteByte((byte)NetworkDataType.VoteStartRequest);
+                packetWriter.WriteByte((byte)NetworkPacketType.VoteStartRequest);
                 packetWriter.WriteByte((byte)VoteType.AddBots);
                 Network.SendDataTo(packetWriter, SendDataOptions.ReliableInOrder, Network.FirstLocalGamer, Network.Host);
             }
@@ -165,7 +165,7 @@ namespace SquareHeroes
             {
                 //Notify other machines
                 PacketWriter packetWriter = Network.PacketWriter;
-                packetWriter.WriteByte((byte)NetworkDataType.VoteStarted);
+                packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
                 packetWriter.WriteByte((byte)VoteType.AddBots);
                 packetWriter.WriteUInt16(startingPlayer.NetworkId);
                 Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder);
@@ -198,7 +198,7 @@ namespace SquareHeroes
             {
                 //Tell host player want to start vote
                 PacketWriter packetWriter = Network.PacketWriter;
-                packetWriter.WriteByte((byte)NetworkDataType.VoteStartRequest);
+                packetWriter.WriteByte((byte)NetworkPacketType.VoteStartRequest);
                 packetWriter.WriteByte((byte)VoteType.RemoveBots);
                 Network.SendDataTo(packetWriter, SendDataOptions.ReliableInOrder, Network.FirstLocalGamer, Network.Host);
             }
@@ -210,7 +210,7 @@ namespace SquareHeroes
             {
                 //Notify other machines
                 PacketWriter packetWriter = Network.PacketWriter;
-                packetWriter.WriteByte((byte)NetworkDataType.VoteStarted);
+                packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
                 packetWriter.WriteByte((byte)VoteType.RemoveBots);
                 packetWriter.WriteUInt16(startingPlayer.NetworkId);
                 Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder);
@@ -243,7 +243,7 @@ namespace SquareHeroes
             {
                 //Tell host player want to start vote
                 PacketWriter packetWriter = Network.PacketWriter;
-                packetWriter.WriteByte((byte)NetworkDataType.VoteStartRequest);
+                packetWriter.WriteByte((byte)NetworkPacketType.VoteStartRequest);
                 packetWriter.WriteByte((byte)VoteType.ChangeScenario);
                 scenario.WriteToPacket(packetWriter);
                 Network.SendDataTo(packetWriter, SendDataOptions.ReliableInOrder, Network.FirstLocalGamer, Network.Host);
@@ -258,7 +258,7 @@ namespace SquareHeroes
 
                 //Notify other machines
                 PacketWriter packetWriter = Network.PacketWriter;
-                packetWriter.WriteByte((byte)NetworkDataType.VoteStarted);
+                packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
                 packetWriter.WriteByte((byte)VoteType.ChangeScenario);
                 packetWriter.WriteUInt16(startingPlayer.NetworkId);
                 scenario.WriteToPacket(packetWriter);
@@ -492,7 +492,7 @@ namespace SquareHeroes
             if (sendVote)
             {
                 PacketWriter packetWriter = Network.PacketWriter;
-                packetWriter.WriteByte((byte)NetworkDataType.Vote);
+                packetWriter.WriteByte((byte)NetworkPacketType.Vote);
                 packetWriter.WriteBool(voteYes);
                 // Sent to everyone, host included. Only the host can end the vote early on a
                 // majority.
@@ -541,7 +541,7 @@ namespace SquareHeroes
         private static void SendVoteEnded(bool voteSucceeded)
         {
             PacketWriter packetWriter = Network.PacketWriter;
-            packetWriter.WriteByte((byte)NetworkDataType.VoteEnded);
+            packetWriter.WriteByte((byte)NetworkPacketType.VoteEnded);
             packetWriter.WriteBool(voteSucceeded);
             Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder);
         }

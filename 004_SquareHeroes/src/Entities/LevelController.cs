@@ -942,7 +942,7 @@ namespace SquareHeroes.Entities {
                     }
 
                     PacketWriter pw = Network.PacketWriter;
-                    pw.WriteByte((Byte)NetworkPacket.TransitionToCountingDown);
+                    pw.WriteByte((Byte)NetworkPacketType.StartLevel);
                     // The count is written as one byte, so the packet holds at most 255 players.
                     pw.WriteByte((Byte)levelScreen.AllPlayers.Count);
                     KeyValuePair<UInt16, PlayerState>[] playerStates = GetPlayerStates();
@@ -1396,7 +1396,7 @@ namespace SquareHeroes.Entities {
                 // must read them in the same order.
                 if (IsStartMatchAuthority) {
                     PacketWriter gamePacket = Network.PacketWriter;
-                    gamePacket.WriteByte((Byte)NetworkPacket.TransitionToPostGame);
+                    gamePacket.WriteByte((Byte)NetworkPacketType.NotifyMatchEnded);
                     gamePacket.WriteByte((Byte)levelScreen.AllPlayers.Count);
                     foreach (Player player in levelScreen.AllPlayers) {
                         gamePacket.WriteUInt16(player.NetworkId);

@@ -92,7 +92,7 @@ namespace SquareHeroes.Weapons
                         if (GameStatus.Instance.IsNetworkGame)
                         {
                             PacketWriter packetWriter = Network.PacketWriter;
-                            packetWriter.WriteByte((byte)NetworkDataType.FireProjectileWeapon);
+                            packetWriter.WriteByte((byte)NetworkPacketType.BagWeaponFired);
                             packetWriter.WriteUInt16(Holder.NetworkId);
                             this.lastFireDetail.WriteToPacket(packetWriter);
                             Network.SendDataToAll(packetWriter, SendDataOptions.Reliable);

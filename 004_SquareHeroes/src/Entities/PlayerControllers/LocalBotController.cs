@@ -452,7 +452,7 @@ namespace SquareHeroes.Entities.PlayerControllers
 
             if (player.ActiveWeaponSlot != lastWeaponSlotSent)
             {
-                details.WriteByte((byte)SquareHeroes.MessageType.PlayerWeapon);
+                details.WriteByte((byte)SquareHeroes.NetworkPacketType.BotWeaponType);
                 details.WriteUInt16(player.NetworkId);
                 details.WriteByte((byte)player.ActiveWeaponSlot);
                 lastWeaponSlotSent = player.ActiveWeaponSlot;
@@ -462,7 +462,7 @@ namespace SquareHeroes.Entities.PlayerControllers
 
             if (player.IsBagEquipped != lastBagEquippedSent)
             {
-                details.WriteByte((byte)SquareHeroes.MessageType.PlayerBag);
+                details.WriteByte((byte)SquareHeroes.NetworkPacketType.BotBagEquipped);
                 details.WriteUInt16(player.NetworkId);
                 details.WriteBool(player.IsBagEquipped);
                 lastBagEquippedSent = player.IsBagEquipped;
@@ -473,7 +473,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             // Aiming - send target swaps
             if (lastTarget != currentTarget || lastTargetType != currentTargetType)
             {
-                details.WriteByte((byte)SquareHeroes.MessageType.BotTarget);
+                details.WriteByte((byte)SquareHeroes.NetworkPacketType.BotTargetChange);
                 details.WriteUInt16(player.NetworkId);
 
                 details.WriteByte((byte)currentTargetType);
@@ -492,7 +492,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             {
                 player.didFire = false;
 
-                details.WriteByte((byte)SquareHeroes.MessageType.PlayerFire);
+                details.WriteByte((byte)SquareHeroes.NetworkPacketType.BotFiredWeapon);
                 details.WriteUInt16(player.NetworkId);
 
                 Weapon gun = player.ActiveWeapon;
@@ -570,7 +570,7 @@ namespace SquareHeroes.Entities.PlayerControllers
                 // Only send an update if somethings changed (network input sync ignored)
                 if(changedValues != PlayerStates.None)
                 {
-                    details.WriteByte((byte)SquareHeroes.MessageType.PlayerUpdate);
+                    details.WriteByte((byte)SquareHeroes.NetworkPacketType.BotState);
                     details.WriteUInt16(player.NetworkId);
                     details.WriteByte((byte)changedValues);
 
@@ -893,7 +893,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             }
             // Always loot in coop modes, to try and get to AK faster (or loot a lot by being aggressive)
             else if ((GameStatus.Instance.IsAnyCoopMode && !player.IsAlienKing) ||
-                      player.CurrentUnlock < WeaponSlot.Medium ||
+                      player.CurrentUnlock < WeaponSlot.Heavy ||
                      (player.CurrentUnlock < WeaponSlot.Explosive && Rand.NextFloat() < 0.5f + 0.5f * player.CurrentLootLevel))
             {
                 currentState = BotState.SearchForJewels;
