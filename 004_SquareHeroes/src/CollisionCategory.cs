@@ -23,6 +23,7 @@ namespace SquareHeroes
 		PlayerMelee =			16384,
 		Skull =					32768,
 		Mine =					65536,
+		Sheep =					131072,
 
 		/// <summary>
 		/// Every bit set, so terrain collides with every category.

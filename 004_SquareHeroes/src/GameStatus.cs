@@ -50,7 +50,7 @@ namespace SquareHeroes
         {
             get
             {
-                return this.Scenario != null && this.Scenario.SessionType != SessionType.Offline;
+                return this.Scenario != null && this.Scenario.SessionType != GameSessionType.Offline;
             }
         }
 
@@ -108,7 +108,7 @@ namespace SquareHeroes
         {
             get
             {
-                return this.Scenario.Mode == GameMode.Coop || this.Scenario.Mode == GameMode.Kingslayer;
+                return this.Scenario.Mode == GameMode.Survival || this.Scenario.Mode == GameMode.Kingslayer;
             }
         }
 

@@ -154,7 +154,7 @@ namespace SquareHeroes {
 							}
 						}
 
-					}, value, PlatformUserType.Any);
+					}, value, PlatformUserType.None);
 				}
 			}
 		}

@@ -411,7 +411,7 @@ namespace SquareHeroes.Entities
             {
                 // Each of weapon, ammo and health has a 1 in 3 chance.
                 int randomGen = Rand.Next( 3 );
-                if ( randomGen == 0 ) return (int)PickupType.Weapon;
+                if ( randomGen == 0 ) return (int)PickupType.JewelRandom;
                 if ( randomGen == 1 ) return (int)PickupType.Ammo;
                 return (int)PickupType.Health;
             }

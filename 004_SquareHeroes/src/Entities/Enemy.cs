@@ -66,7 +66,7 @@ namespace SquareHeroes.Entities
                 {
                     base.Faction = value;
                     CollisionCategories = CollisionCategory.Enemy | value.CollisionCategories();
-                    CollidesWith = CollisionCategory.Static | CollisionCategory.Dynamic | value.CollidesWith();
+                    CollidesWith = CollisionCategory.EnemyCollidesWith | value.CollidesWith();
                 }
             }
         }

@@ -225,7 +225,7 @@ namespace SquareHeroes.Entities
             // Nothing happens before the level reaches FadeIn; the enum is compared as int, so its
             // order matters.
             if (SquareHeroesGame.Instance.CurrentLevel == null ||
-                (int)SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState < (int)LevelState.FadeIn)
+                (int)SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState < (int)LevelState.CountingDownToStartGame)
                 return;
 
 			// Don't spawn enemies in network games until we're host

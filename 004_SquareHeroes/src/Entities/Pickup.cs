@@ -31,7 +31,7 @@ namespace SquareHeroes.Entities
             CollisionCategories = CollisionCategory.Pickup;
             // Replaces the base Default categories, so a pickup only touches bodies tagged Enemy
             // or Ghost.
-            CollidesWith = CollisionCategory.Enemy | CollisionCategory.Ghost;
+            CollidesWith = CollisionCategory.Enemy | CollisionCategory.PickupCollidesWith;
         }
     }
 

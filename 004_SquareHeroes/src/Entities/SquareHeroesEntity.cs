@@ -493,14 +493,14 @@ namespace SquareHeroes.Entities
                 body.Position = Settings.Position;
                 body.Rotation = MathHelper.ToRadians(Settings.Rotation);
 
-                if (Settings.CollisionCategories != CollisionCategory.None)
+                if (Settings.CollisionCategories != CollisionCategory.Default)
                 {
                     CollisionCategories = Settings.CollisionCategories;
                 }
 
                 // Both filters are gated on CollisionCategories, so CollidesWith is skipped
                 // whenever CollisionCategories is None.
-                if (Settings.CollisionCategories != CollisionCategory.None)
+                if (Settings.CollisionCategories != CollisionCategory.Default)
                 {
                     CollidesWith = Settings.CollidesWith;
                 }

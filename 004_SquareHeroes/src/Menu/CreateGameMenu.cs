@@ -390,7 +390,7 @@ namespace SquareHeroes.Menu
 			SquareHeroesGame.Instance.ClearConsole ();
 
 			// Handle local games
-			if(scenario.SessionType == GameSessionType.Local)
+			if(scenario.SessionType == GameSessionType.Offline)
 			{
 				game.LoadScenario(scenario);
 				return;

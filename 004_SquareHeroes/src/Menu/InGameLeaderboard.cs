@@ -489,7 +489,7 @@ namespace SquareHeroes.Menu
 
             // The level behind keeps updating unless a user pause happens offline. A network game
             // is never frozen by one player's pause.
-            PassUpdate = PauseMode != PauseMode.UserPaused || GameStatus.Instance.IsNetworkGame;
+            PassUpdate = PauseMode != PauseMode.Paused || GameStatus.Instance.IsNetworkGame;
 
             redTeamScoreText.IsVisible
                 = blueTeamScoreText.IsVisible
@@ -505,7 +505,7 @@ namespace SquareHeroes.Menu
 
             // Action buttons show on a user pause. At the end of a level they show only outside
             // tournaments, and only after pause has been pressed again post-game.
-            bool exitButtonsVisible = PauseMode == PauseMode.UserPaused
+            bool exitButtonsVisible = PauseMode == PauseMode.Paused
                                       || (PauseMode == PauseMode.EndLevel
                                           && !GameStatus.Instance.IsTournament
                                           && showExitButtonsAtEndLevel);
@@ -518,10 +518,10 @@ namespace SquareHeroes.Menu
             grdPlayersRed.CanSelectRows = exitButtonsVisible;
             grdPlayersBlue.CanSelectRows = exitButtonsVisible;
 
-            mnuKick.MenuItemVisible = PauseMode == PauseMode.UserPaused && !GameStatus.Instance.IsTournament;
-            mnuAddBot.MenuItemVisible = PauseMode == PauseMode.UserPaused && !GameStatus.Instance.IsTournament
+            mnuKick.MenuItemVisible = PauseMode == PauseMode.Paused && !GameStatus.Instance.IsTournament;
+            mnuAddBot.MenuItemVisible = PauseMode == PauseMode.Paused && !GameStatus.Instance.IsTournament
                                         && !GameStatus.Instance.IsAnyStayAliveMode;
-            mnuSwitchTeams.MenuItemVisible = PauseMode == PauseMode.UserPaused && GameStatus.Instance.IsAnyTeamMode
+            mnuSwitchTeams.MenuItemVisible = PauseMode == PauseMode.Paused && GameStatus.Instance.IsAnyTeamMode
                                              && !GameStatus.Instance.IsTournament;
             mnuInviteFriends.MenuItemVisible = exitButtonsVisible && SteamManager.CanInviteFriends;
             mnuInviteFriends.MenuItemEnabled = mnuInviteFriends.MenuItemVisible;
@@ -543,7 +543,7 @@ namespace SquareHeroes.Menu
                 txtActiveVote.TextValue = Voting.ActiveVoteText;
             }
 
-            mnuContinue.MenuItemVisible = PauseMode == PauseMode.UserPaused && !isVoteActive;
+            mnuContinue.MenuItemVisible = PauseMode == PauseMode.Paused && !isVoteActive;
             mnuContinue.MenuItemEnabled = mnuContinue.MenuItemVisible;
 
             mnuSettings.MenuItemVisible = exitButtonsVisible && !isVoteActive;
@@ -721,7 +721,7 @@ namespace SquareHeroes.Menu
             {
                 DefaultItem = mnuVoteYes;
             }
-            else if (PauseMode == PauseMode.UserPaused)
+            else if (PauseMode == PauseMode.Paused)
             {
                 DefaultItem = mnuContinue;
             }
@@ -863,7 +863,7 @@ namespace SquareHeroes.Menu
                                                  && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState == LevelState.InGame;
 
                 mnuAddBot.MenuItemEnabled = mnuAddBot.MenuItemVisible && !Voting.IsVoteInProgress
-                                            && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState < LevelState.GameOver;
+                                            && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState < LevelState.PostGame;
             }
             else
             {

@@ -82,7 +82,7 @@ namespace SquareHeroes.Menu
       // weapon SlotId values.
       foreach (var w in PlayerProfile.Weapons)
       {
-        if (w.WeaponSlot == WeaponSlots.Slot1 && w.IsAvailable)
+        if (w.WeaponSlot == WeaponSlot.Melee && w.IsAvailable)
         {
           melees.Add((MeleeWeaponSettings)w);
         }

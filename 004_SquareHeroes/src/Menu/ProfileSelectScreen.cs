@@ -368,7 +368,7 @@ namespace SquareHeroes.Menu
 					if(validProfile || isGuest)
 					{
 						// A zero platform id signs in as Guest, anything else as Steam.
-						this.SignIn(gamer, item.PlatformId == 0UL ? Microsoft.Xna.Framework.Net.PlatformUserType.Guest : Microsoft.Xna.Framework.Net.PlatformUserType.Steam);
+						this.SignIn(gamer, item.PlatformId == 0UL ? Microsoft.Xna.Framework.Net.PlatformUserType.None : Microsoft.Xna.Framework.Net.PlatformUserType.Steam);
 					}
 				}
 				

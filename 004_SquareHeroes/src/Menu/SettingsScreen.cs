@@ -34,7 +34,7 @@ namespace SquareHeroes.Menu
         {
             // Counts as in game only once the level controller has reached Running; a level still
             // loading uses the menu music volume.
-            get { return SquareHeroesGame.Instance.CurrentLevel != null && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState >= SquareHeroes.Physics.LevelState.Running; }
+            get { return SquareHeroesGame.Instance.CurrentLevel != null && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState >= LevelState.InGame; }
         }
 
         public override void Initialize(VelroviaGame game)

@@ -26,7 +26,7 @@ namespace SquareHeroes.Menu
         /// </summary>
         private TutorialState currentState = TutorialState.NotStarted;
 
-        private Util.SimpleTimer transitionTimer = new Util.SimpleTimer(TRANSITION_TIME_INTRO);
+        private Velrovia.Util.SimpleTimer transitionTimer = new Velrovia.Util.SimpleTimer(TRANSITION_TIME_INTRO);
 
         private Image background;
         private Image head;
@@ -252,7 +252,7 @@ namespace SquareHeroes.Menu
                 {
                     // Leaving melee, by any change of the current unlock, counts as completing
                     // this step.
-                    if (player.CurrentUnlock != Unlocks.Melee)
+                    if (player.CurrentUnlock != Weapons.WeaponSlot.Melee)
                     {
                         TransitionTo(currentState + 1);
                     }
@@ -260,7 +260,7 @@ namespace SquareHeroes.Menu
                 }
                 case TutorialState.WeaponToggle:
                 {
-                    if (player.ActiveWeaponSlot == WeaponSlot.OffHand)
+                    if (player.ActiveWeaponSlot == Weapons.WeaponSlot.Light)
                     {
                         TransitionTo(currentState + 1);
                     }
@@ -268,7 +268,7 @@ namespace SquareHeroes.Menu
                 }
                 case TutorialState.Aiming:
                 {
-                    if (player.CurrentUnlock == Unlocks.Betty)
+                    if (player.CurrentUnlock == Weapons.WeaponSlot.Heavy)
                     {
                         TransitionTo(currentState + 1);
                     }

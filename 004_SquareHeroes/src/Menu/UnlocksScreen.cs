@@ -251,7 +251,7 @@ namespace SquareHeroes.Menu
                 var ws = currentPlayerUnlocks.NewWeapons.Dequeue();
                 message.TextValue = parentGame.Resources.GetString(ws.WeaponName);
 
-                if (ws.WeaponSlot == WeaponSlot.MELEE)
+                if (ws.WeaponSlot == WeaponSlot.Melee)
                 {
                     // Melee graphics are tilted by 25 degrees; every other item is drawn upright.
                     UpdateNewItemGraphic(PlayerSheet.GetGraphicRect(ws.WeaponGraphicName), PlayerSheet.GetScreenSizeMelee(ws.WeaponGraphicName, newItemDefaultSize), 25.0f);
@@ -444,7 +444,7 @@ namespace SquareHeroes.Menu
 
                         if (newWeapon != null)
                         {
-                            if (newWeapon.WeaponSlot == WeaponSlot.MELEE)
+                            if (newWeapon.WeaponSlot == WeaponSlot.Melee)
                             {
                                 gamerCard.SetMelee(newWeapon);
                             }

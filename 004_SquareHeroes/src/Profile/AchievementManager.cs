@@ -395,7 +395,7 @@ namespace SquareHeroes.Profile
                             // Otherwise it is compared by player.
                             if (GameStatus.Instance.IsAnyTeamMode)
                             {
-                                if (gnome.PreviousFactionCapturing != Faction.Neutral &&
+                                if (gnome.PreviousFactionCapturing != Faction.None &&
                                     gnome.PreviousFactionCapturing != p.Faction)
                                     return true;
                             }

@@ -91,10 +91,10 @@ namespace SquareHeroes.Weapons
                     this.faction = value;
                     Category collisionCategories = (Category)value.Next().CollisionCategories();
                     attackBody.CollisionCategories = collisionCategories;
-                    CollisionCategory collidesWith = GameStatus.Instance.IsMobaMode ? (CollisionCategory.Static | CollisionCategory.Enemy | CollisionCategory.Character | CollisionCategory.Breakable) : (CollisionCategory.All);
+                    CollisionCategory collidesWith = GameStatus.Instance.IsMobaMode ? (CollisionCategory.Terrain | CollisionCategory.Enemy | CollisionCategory.Player | CollisionCategory.Crate) : (CollisionCategory.TerrainCollidesWith);
                     // Projectiles are always excluded, so a swing never collides with shots; the
                     // faction category is added back so the filters include it.
-                    this.attackBody.CollidesWith = (Category)(collidesWith & (~CollisionCategory.Projectile)) | collisionCategories;
+                    this.attackBody.CollidesWith = (Category)(collidesWith & (~CollisionCategory.PlayerBullet)) | collisionCategories;
                 }
             }
         }

@@ -187,11 +187,11 @@ namespace SquareHeroes.Weapons
 			set
 			{
 				faction = value;
-				if (faction != Faction.Neutral)
+				if (faction != Faction.None)
 				{
 					this.CollisionCategories = faction.Next().CollidesWith();
 					// In MOBA mode shots pass through sheep.
-					var sheepDisabled = GameStatus.Instance.IsMobaMode ? (CollisionCategory)~(int)CollisionCategory.Sheep : CollisionCategory.All;
+					var sheepDisabled = GameStatus.Instance.IsMobaMode ? (CollisionCategory)~(int)CollisionCategory.Sheep : CollisionCategory.TerrainCollidesWith;
 					this.CollidesWith = (CollisionCategory.PlayerBulletCollidesWith & sheepDisabled) | faction.Next().CollisionCategories();
 				}
 			}
@@ -255,7 +255,7 @@ namespace SquareHeroes.Weapons
 					}
 				}
 			}
-            bool isPlayer = !isTerrain && ((fixtureB.CollisionCategories & (Category)CollisionCategory.Players) != 0);
+            bool isPlayer = !isTerrain && ((fixtureB.CollisionCategories & (Category)CollisionCategory.Player) != 0);
 			if (isPlayer)
 			{
 				if(!string.IsNullOrEmpty(parentWeapon.Settings.HitSound))
@@ -591,7 +591,7 @@ namespace SquareHeroes.Weapons
 				// The prediction clone belongs to no category, so nothing else collides with it;
 				// it only detects what it runs into.
 				predictionBody.CollisionCategories = (Category)0;
-				predictionBody.CollidesWith = this.IsBomb ? (Category)CollisionCategory.PredictionBombCollidesWith : (Category)CollisionCategory.Terrain;
+				predictionBody.CollidesWith = this.IsBomb ? (Category)CollisionCategory.PlayerBulletCollidesWith : (Category)CollisionCategory.Terrain;
 				predictionBody.OnCollision += new OnCollisionEventHandler(predictionBody_OnCollision);
 				predictionBody.Enabled = false;
 			}

@@ -30,7 +30,7 @@ namespace SquareHeroes.Entities.PlayerControllers
 
             float dist = Vector2.Distance(currentTargetEntity.Position, player.Position);
 
-            if (player.ActiveWeaponSlot == Weapon.WeaponSlot.Melee)
+            if (player.ActiveWeaponSlot == WeaponSlot.Melee)
             {
                 // Use melee weapon? Requires target to be within range and visible
                 if (dist > 0.001f && dist < USE_MELEE_DISTANCE && isVisible)
