@@ -342,7 +342,7 @@ namespace SquareHeroes.Entities
             set
             {
                 collisionCategories = value;
-                body.CollisionCategories = value;
+                body.CollisionCategories = (Category)value;
             }
         }
 
@@ -356,7 +356,7 @@ namespace SquareHeroes.Entities
             set
             {
                 collidesWith = value;
-                body.CollidesWith = value;
+                body.CollidesWith = (Category)value;
             }
         }
 

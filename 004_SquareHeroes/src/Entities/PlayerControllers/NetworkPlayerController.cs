@@ -160,7 +160,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             base.ToggleDeathmatchCollisions();
             // The prediction body follows the player's deathmatch categories, so its collisions
             // stay consistent after a toggle.
-            predictionBody.CollisionCategories = player.CollisionCategories;
+            predictionBody.CollisionCategories = (Category)player.CollisionCategories;
         }
 
         public override void Update(float dt)
