@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Graphics;
-using Velrovia.Xna.ScreenManager.Screens;
 using SquareHeroes;
 
 namespace SquareHeroes

@@ -19,17 +19,12 @@ using Velrovia.IO;
 using Velrovia.Inputs;
 using Velrovia.Physics;
 using Velrovia.Util;
-using Velrovia.World;
 
-using SquareHeroes.Core;
 using SquareHeroes.Entities;
 using SquareHeroes.Hud;
-using SquareHeroes.Hud.Screens;
-using SquareHeroes.Hud.InGame;
 using SquareHeroes.Menu;
 using SquareHeroes.PostProcess;
 using SquareHeroes.Profile;
-using SquareHeroes.Spine;
 using SquareHeroes.Utils;
 
 namespace SquareHeroes

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Entities;
-using SquareHeroes.Level;
 using SquareHeroes.Menu;
 using SquareHeroes.Weapons;
 using Velrovia;

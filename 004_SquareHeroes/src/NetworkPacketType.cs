@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework;
-using Velrovia.Entities.Blocks;
 
 namespace SquareHeroes
 {

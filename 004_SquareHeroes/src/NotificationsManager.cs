@@ -2,11 +2,8 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using Velrovia.Xna.ScreenManager.Screens;
-using Velrovia.Xna.ScreenManager;
 using Velrovia.Util;
 using Velrovia;
-using Velrovia.Xna.ScreenManager.UI;
 using SquareHeroes.Menu;
 
 

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Entities;
 using Velrovia.Util;
-using Velrovia.Net;
 
 namespace SquareHeroes
 {

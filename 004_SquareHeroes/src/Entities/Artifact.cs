@@ -4,7 +4,6 @@ using Velrovia.Entities;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using SquareHeroes.Extensions;
 using SquareHeroes.PostProcess;
 using Velrovia.Graphics;
 using Velrovia.IO;

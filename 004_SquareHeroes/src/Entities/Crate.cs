@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Velrovia;
 using Velrovia.Entities;
-using Velrovia.Scripting;
 using Microsoft.Xna.Framework;
 using Velrovia.Util;
 using Microsoft.Xna.Framework.Net;

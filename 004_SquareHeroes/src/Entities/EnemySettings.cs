@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Velrovia;
 using Velrovia.Anim;
 using Velrovia.Entities;
-using Velrovia.Content;
 using Velrovia.Diagnostics;
 using Velrovia.Inputs;
 using Velrovia.Util;
@@ -22,7 +21,6 @@ using FarseerPhysics.Collision;
 using FarseerPhysics.Factories;
 using FarseerPhysics.Common;
 
-using Track;
 using FarseerPhysics.Collision.Shapes;
 
 

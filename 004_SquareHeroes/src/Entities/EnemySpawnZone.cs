@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Velrovia;
-using Velrovia.Content;
 using Velrovia.Entities;
 using Velrovia.Util;
 using Microsoft.Xna.Framework;

@@ -10,7 +10,6 @@ using Velrovia.Inputs;
 using Velrovia.Anim;
 using Velrovia.Physics;
 using Velrovia.UI;
-using SquareHeroes.Entities.AI;
 using SquareHeroes.Entities.PlayerControllers;
 using SquareHeroes.Menu;
 using SquareHeroes.PostProcess;

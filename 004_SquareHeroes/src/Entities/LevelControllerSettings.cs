@@ -3,14 +3,9 @@ using Microsoft.Xna.Framework.Content;
 using Velrovia;
 using Velrovia.Entities;
 using System.Xml.Serialization;
-using Velrovia.Drawing.Text;
 using Velrovia.Graphics;
 using Velrovia.IO;
 using Velrovia.Util;
-using Velrovia.Drawing;
-using Velrovia.Animation;
-using Velrovia.Graphics.Materials;
-using Velrovia.Util.Elements;
 
 namespace SquareHeroes.Entities
 {

@@ -1,4 +1,3 @@
-using Velrovia.Xna.Framework.Graphics;
 
 namespace SquareHeroes.Entities
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Velrovia.Util;
-using Velrovia.MathOps;
 using Velrovia.IO;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Profile;

@@ -2,7 +2,6 @@ using System.Xml.Serialization;
 using System.Collections.Generic;
 using Velrovia;
 using Velrovia.Entities;
-using Velrovia.Render;
 using Velrovia.Util;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using Velrovia;
 using Velrovia.Anim;
-using Velrovia.MathOps;
 using Velrovia.Util;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Net;

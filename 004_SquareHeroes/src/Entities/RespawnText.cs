@@ -6,7 +6,6 @@ namespace SquareHeroes.Entities
     using Velrovia.UI;
     using Microsoft.Xna.Framework;
     using Velrovia.Entities;
-    using Velrovia.Graphics.Renderers;
     using Velrovia.Util;
 
     /// <summary>

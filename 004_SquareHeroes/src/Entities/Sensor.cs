@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using Velrovia;
 using Velrovia.Anim;
-using Velrovia.Content;
 using Velrovia.Diagnostics;
 using Velrovia.Entities;
 using Velrovia.Inputs;

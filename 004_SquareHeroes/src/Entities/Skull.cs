@@ -2,7 +2,6 @@ namespace SquareHeroes.Entities
 {
     using System.Diagnostics.Contracts;
     using Velrovia.Entities;
-    using Velrovia.Network;
     using System.Security.Cryptography.X509Certificates;
     using Velrovia;
     using FarseerPhysics.Dynamics;

@@ -8,7 +8,6 @@ namespace SquareHeroes.Entities
     using Microsoft.Xna.Framework.Graphics;
     using FarseerPhysics.Common;
     using FarseerPhysics.Factories;
-    using FarseerPhysics.Common.PolygonManipulation;
     using FarseerPhysics.Dynamics;
     using FarseerPhysics.Dynamics.Contacts;
     using FarseerPhysics.Collision.Shapes;
@@ -21,7 +20,6 @@ namespace SquareHeroes.Entities
     using Velrovia.Entities;
     using Velrovia.IO;
     using Velrovia.Physics;
-    using Velrovia.Scripts;
     using Velrovia.Util;
 
     using SquareHeroes.Hud;

@@ -4,7 +4,6 @@ namespace SquareHeroes.Entities
     using Velrovia;
     using Velrovia.Diagnostics;
     using Velrovia.Entities;
-    using Velrovia.Graphics.Renderers;
     using Velrovia.Util;
     using SquareHeroes.PostProcess;
     using Microsoft.Xna.Framework.Content;

@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework.Graphics;
 using SquareHeroes.Entities;
 using SquareHeroes.Profile;
 using SquareHeroes.Resources;
-using SquareHeroes.UI;
 using SquareHeroes.Weapons;
 using System.IO;
 

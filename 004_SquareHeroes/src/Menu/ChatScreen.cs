@@ -9,9 +9,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
-using SquareHeroes.Non_Persistent;
-using SquareHeroes.Systems;
-using SquareHeroes.Util;
 
 namespace SquareHeroes.Menu
 {

@@ -4,7 +4,6 @@ using Velrovia;
 using Velrovia.UI;
 using Microsoft.Xna.Framework;
 using SquareHeroes.Entities;
-using SquareHeroes.Physics;
 using SquareHeroes.Resources;
 using Velrovia.Util;
 using Velrovia.Util.Extensions;

@@ -2,8 +2,6 @@ using Velrovia;
 using Velrovia.Inputs;
 using Velrovia.UI;
 using SquareHeroes.Entities;
-using SquareHeroes.Systems;
-using SquareHeroes.Utility;
 
 namespace SquareHeroes.Menu
 {

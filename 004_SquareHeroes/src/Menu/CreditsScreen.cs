@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Entities;
 using SquareHeroes.Resources;
-using SquareHeroes.Util;
 using SquareHeroes.Weapons;
 using System.Collections.Generic;
 

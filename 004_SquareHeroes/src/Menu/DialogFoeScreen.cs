@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Entities;
 using SquareHeroes.Resources;
-using SquareHeroes.UI;
 using SquareHeroes.Weapons;
 
 namespace SquareHeroes.Menu

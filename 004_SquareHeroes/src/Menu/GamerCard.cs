@@ -5,7 +5,6 @@ using Velrovia.UI;
 using Velrovia.Util;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using SquareHeroes.Constants;
 using SquareHeroes.Entities;
 using SquareHeroes.Profile;
 using SquareHeroes.Weapons;

@@ -8,7 +8,7 @@ using Velrovia.UI;
 using Microsoft.Xna.Framework;
 using SquareHeroes.Entities;
 using SquareHeroes.Resources;
-using SteamManager = SquareHeroes.Sessions.SteamManager;
+using SteamManager = SquareHeroes.SteamManager;
 
 namespace SquareHeroes.Menu
 {

@@ -9,7 +9,6 @@ using Velrovia.Inputs;
 using Velrovia.UI;
 using SquareHeroes.Profile;
 using SquareHeroes.Resources;
-using SquareHeroes.Levels;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Weapons;
 

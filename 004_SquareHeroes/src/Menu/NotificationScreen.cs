@@ -2,7 +2,6 @@ using Velrovia;
 using Velrovia.Core;
 using Microsoft.Xna.Framework;
 using Velrovia.UI;
-using SquareHeroes.UI;
 using SquareHeroes.Resources;
 using SquareHeroes.Profile;
 

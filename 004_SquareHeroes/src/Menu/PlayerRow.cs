@@ -1,7 +1,5 @@
 using Microsoft.Xna.Framework;
 using SquareHeroes.Entities;
-using SquareHeroes.Scenes;
-using SquareHeroes.Voting;
 
 namespace SquareHeroes.Menu
 {

@@ -5,7 +5,7 @@ using Velrovia.UI;
 using Velrovia.Inputs;
 using Velrovia.Util;
 using Velrovia.Core;
-using Velrovia.Graphics.Components;
+using Velrovia;
 
 namespace SquareHeroes.Menu
 {

@@ -1,9 +1,5 @@
-using Velrovia.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Velrovia.Xna.Framework.Collisions;
-using Velrovia.Xna.Framework.Collisions.Shapes;
-using Velrovia.Xna.Framework.Collisions.CollisionLookups;
 
 namespace SquareHeroes.Menu
 {

@@ -3,7 +3,6 @@ using System ;
 using System.Text ;
 using SquareHeroes ;
 using SquareHeroes.Entities ;
-using SquareHeroes.Pickups ;
 
 namespace SquareHeroes.Profile
 {

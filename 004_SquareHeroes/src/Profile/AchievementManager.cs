@@ -3,7 +3,6 @@ using SquareHeroes.Entities;
 using SquareHeroes.Menu;
 using Velrovia;
 using SquareHeroes.Weapons;
-using SquareHeroes.UI;
 using Steamworks;
 using System;
 using Microsoft.Xna.Framework.Net;

@@ -1,12 +1,10 @@
 using System;
 using Velrovia;
 using Velrovia.Entities;
-using Velrovia.Net;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using SquareHeroes.Sounds;
 using SquareHeroes.Entities;
 using SquareHeroes.Entities.PlayerControllers;
 using SquareHeroes.Resources;

@@ -10,7 +10,6 @@ using System.ComponentModel;
 using SquareHeroes.Entities;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework.Content;
-using SquareHeroes.Enemies;
 using FarseerPhysics.Collision;
 using SquareHeroes.Resources;
 

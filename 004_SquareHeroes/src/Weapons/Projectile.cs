@@ -9,12 +9,7 @@ using Velrovia.Audio;
 using Velrovia.Entities;
 using Velrovia.Util;
 using Microsoft.Xna.Framework;
-using SquareHeroes.Assets;
-using SquareHeroes.Data;
 using SquareHeroes.Entities;
-using SquareHeroes.Entities.Pickups;
-using SquareHeroes.Screens;
-using SquareHeroes.UI;
 using SquareHeroes.Weapons;
 
 namespace SquareHeroes.Weapons

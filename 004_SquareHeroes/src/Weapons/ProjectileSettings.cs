@@ -8,7 +8,6 @@ using Velrovia.Util;
 using SquareHeroes.Entities;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework.Content;
-using SquareHeroes.Enemies;
 using FarseerPhysics.Collision;
 
 namespace SquareHeroes.Weapons

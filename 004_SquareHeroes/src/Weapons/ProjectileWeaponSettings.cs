@@ -1,18 +1,15 @@
 using System;
 using Velrovia;
 using Velrovia.Entities;
-using Velrovia.Net;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
-using SquareHeroes.Sounds;
 using SquareHeroes.Entities.PlayerControllers;
 using SquareHeroes.Resources;
 using SquareHeroes.Entities;
 using Velrovia.Util;
-using SquareHeroes.Entities.DeathHandlers;
 
 namespace SquareHeroes.Weapons
 {

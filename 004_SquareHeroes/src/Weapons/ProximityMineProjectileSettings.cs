@@ -5,8 +5,6 @@ using Velrovia.Util;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using SquareHeroes.Entities;
-using SquareHeroes.Entities.Pickups;
-using SquareHeroes.Screens;
 using Velrovia.Particles;
 
 namespace SquareHeroes.Weapons

@@ -8,7 +8,6 @@ using Velrovia.Entities;
 using SquareHeroes.Entities;
 using Velrovia.IO;
 using SquareHeroes.Profile;
-using SquareHeroes.Storage;
 using SquareHeroes.Resources;
 
 namespace SquareHeroes.Weapons

@@ -3,7 +3,6 @@ namespace SquareHeroes.AI.Path
     using FarseerPhysics.Dynamics;
     using Velrovia.Diagnostics;
     using Velrovia.Entities;
-    using Velrovia.Extensions;
     using Velrovia.IO;
     using Velrovia.Util;
     using Microsoft.Xna.Framework;

@@ -4,10 +4,8 @@ using Velrovia.Util;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.AI.Path;
-using SquareHeroes.Scripts.Level;
 using SquareHeroes.Weapons;
 using Velrovia.Inputs;
-using SquareHeroes.Sound;
 
 namespace SquareHeroes.Entities.PlayerControllers
 {

@@ -8,25 +8,9 @@ using Velrovia.Inputs;
 using Velrovia.Util;
 
 using SquareHeroes.Weapons;
-using SquareHeroes.Lasers;
 using SquareHeroes.Hud;
-using SquareHeroes.Scripts;
-using SquareHeroes.Scripts.Level;
-using SquareHeroes.Enemies;
-using SquareHeroes.Enemies.Movement;
-using SquareHeroes.Enemies.Alien;
-using SquareHeroes.Enemies.Alien.States;
-using SquareHeroes.Enemies.Controller;
-using SquareHeroes.Enemies.DevGen;
-using SquareHeroes.Enemies.Generators;
-using SquareHeroes.Pickups;
-using SquareHeroes.Bombs.Controller;
-using SquareHeroes.Interactions;
 using SquareHeroes.Menu;
 using SquareHeroes.AI.Path;
-using SquareHeroes.Explosions;
-using SquareHeroes.Sound.VO;
-using SquareHeroes.Sound.VO.Interface;
 
 using Microsoft.Xna.Framework.Net;
 
