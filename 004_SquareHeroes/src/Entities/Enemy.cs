@@ -6,11 +6,9 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using XnaGame.Graphics;
 using Velrovia;
 using Velrovia.UI;
 using Velrovia.Entities;
-using Velrovia.IO.Serializer;
 using Velrovia.Graphics;
 using Velrovia.Util;
 using SquareHeroes.AI.Path;
@@ -66,7 +64,7 @@ namespace SquareHeroes.Entities
                 {
                     base.Faction = value;
                     CollisionCategories = CollisionCategory.Enemy | value.CollisionCategories();
-                    CollidesWith = CollisionCategory.Static | CollisionCategory.Dynamic | value.CollidesWith();
+                    CollidesWith = CollisionCategory.EnemyCollidesWith | value.CollidesWith();
                 }
             }
         }

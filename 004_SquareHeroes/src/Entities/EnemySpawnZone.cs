@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Velrovia;
-using Velrovia.Content;
 using Velrovia.Entities;
 using Velrovia.Util;
 using Microsoft.Xna.Framework;
@@ -225,7 +224,7 @@ namespace SquareHeroes.Entities
             // Nothing happens before the level reaches FadeIn; the enum is compared as int, so its
             // order matters.
             if (SquareHeroesGame.Instance.CurrentLevel == null ||
-                (int)SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState < (int)LevelState.FadeIn)
+                (int)SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState < (int)LevelState.CountingDownToStartGame)
                 return;
 
 			// Don't spawn enemies in network games until we're host

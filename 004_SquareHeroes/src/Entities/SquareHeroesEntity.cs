@@ -8,7 +8,6 @@ namespace SquareHeroes.Entities
     using Microsoft.Xna.Framework.Graphics;
     using FarseerPhysics.Common;
     using FarseerPhysics.Factories;
-    using FarseerPhysics.Common.PolygonManipulation;
     using FarseerPhysics.Dynamics;
     using FarseerPhysics.Dynamics.Contacts;
     using FarseerPhysics.Collision.Shapes;
@@ -21,7 +20,6 @@ namespace SquareHeroes.Entities
     using Velrovia.Entities;
     using Velrovia.IO;
     using Velrovia.Physics;
-    using Velrovia.Scripts;
     using Velrovia.Util;
 
     using SquareHeroes.Hud;
@@ -342,7 +340,7 @@ namespace SquareHeroes.Entities
             set
             {
                 collisionCategories = value;
-                body.CollisionCategories = value;
+                body.CollisionCategories = (Category)value;
             }
         }
 
@@ -356,7 +354,7 @@ namespace SquareHeroes.Entities
             set
             {
                 collidesWith = value;
-                body.CollidesWith = value;
+                body.CollidesWith = (Category)value;
             }
         }
 
@@ -493,14 +491,14 @@ namespace SquareHeroes.Entities
                 body.Position = Settings.Position;
                 body.Rotation = MathHelper.ToRadians(Settings.Rotation);
 
-                if (Settings.CollisionCategories != CollisionCategory.None)
+                if (Settings.CollisionCategories != CollisionCategory.Default)
                 {
                     CollisionCategories = Settings.CollisionCategories;
                 }
 
                 // Both filters are gated on CollisionCategories, so CollidesWith is skipped
                 // whenever CollisionCategories is None.
-                if (Settings.CollisionCategories != CollisionCategory.None)
+                if (Settings.CollisionCategories != CollisionCategory.Default)
                 {
                     CollidesWith = Settings.CollidesWith;
                 }

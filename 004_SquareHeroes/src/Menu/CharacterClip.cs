@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework.Graphics;
 using SquareHeroes.Entities;
 using SquareHeroes.Profile;
 using SquareHeroes.Resources;
-using SquareHeroes.UI;
 using SquareHeroes.Weapons;
 using System.IO;
 
@@ -116,7 +115,7 @@ namespace SquareHeroes.Menu
 					}
 					catch (ArgumentException e)
 					{
-						Logger.Log(LogCategory.RuntimeError, "ArgumentException", "CharacterClip.Draw2D: set_ScissorRectangle - " + e.Message);
+						Logger.Log(LogCategory.Error, "ArgumentException", "CharacterClip.Draw2D: set_ScissorRectangle - " + e.Message);
 					}
 				}
 			}

@@ -3,7 +3,6 @@ using SquareHeroes.Entities;
 using SquareHeroes.Menu;
 using Velrovia;
 using SquareHeroes.Weapons;
-using SquareHeroes.UI;
 using Steamworks;
 using System;
 using Microsoft.Xna.Framework.Net;
@@ -395,7 +394,7 @@ namespace SquareHeroes.Profile
                             // Otherwise it is compared by player.
                             if (GameStatus.Instance.IsAnyTeamMode)
                             {
-                                if (gnome.PreviousFactionCapturing != Faction.Neutral &&
+                                if (gnome.PreviousFactionCapturing != Faction.None &&
                                     gnome.PreviousFactionCapturing != p.Faction)
                                     return true;
                             }

@@ -893,7 +893,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             }
             // Always loot in coop modes, to try and get to AK faster (or loot a lot by being aggressive)
             else if ((GameStatus.Instance.IsAnyCoopMode && !player.IsAlienKing) ||
-                      player.CurrentUnlock < WeaponSlot.Medium ||
+                      player.CurrentUnlock < WeaponSlot.Heavy ||
                      (player.CurrentUnlock < WeaponSlot.Explosive && Rand.NextFloat() < 0.5f + 0.5f * player.CurrentLootLevel))
             {
                 currentState = BotState.SearchForJewels;
