@@ -63,6 +63,8 @@ namespace FalconUDP
         public event Action<IPEndPoint, TimeSpan> PongReceivedFromUnknownPeer;
 
         public int Port { get { return port; } }
+        /// <summary>The address TryStart() listens on: all addresses unless set (the game-server stand-in sets 127.0.0.1).</summary>
+        public IPAddress BindAddress { get; set; } = IPAddress.Any;
         public bool IsStarted { get; private set; }
         public Statistics Statistics { get; private set; }
 
@@ -100,7 +102,7 @@ namespace FalconUDP
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socket.EnableBroadcast = true;
                 socket.Blocking = false;
-                socket.Bind(new IPEndPoint(IPAddress.Any, port));
+                socket.Bind(new IPEndPoint(BindAddress, port));
             }
             catch (SocketException ex)
             {
