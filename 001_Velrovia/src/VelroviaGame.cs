@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Resources;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
@@ -32,6 +33,11 @@ namespace Velrovia
 		/// Sound effects and songs, read through Content.
 		/// </summary>
 		public AudioManager Audio { get; private set; }
+
+		/// <summary>
+		/// The game's string table, where texts find their TranslationTag.
+		/// </summary>
+		public ResourceManager Resources;
 
 		/// <summary>
 		/// Content is read from the source files (png, wav, xml) beside the program rather than
