@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Velrovia.Audio;
 using Velrovia.Core;
+using Velrovia.Diagnostics;
 using Velrovia.Inputs;
 using Velrovia.IO;
 
@@ -129,6 +130,7 @@ namespace Velrovia
 			base.LoadContent();
 
 			SpriteBatch = new SpriteBatch(GraphicsDevice);
+			VectorRenderer.Initialize(GraphicsDevice);
 			Audio = new AudioManager(asset => Content.Load<SoundEffect>(asset), asset => Content.Load<Song>(asset));
 
 			lastScreenWidth = ScreenWidth;
