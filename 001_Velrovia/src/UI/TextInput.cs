@@ -7,7 +7,7 @@ using Velrovia.Inputs;
 namespace Velrovia.UI
 {
 	/// <summary>
-	/// A Text typed into while it has the focus: characters from Input.TypedCharacters, Backspace
+	/// A Text typed into while it has the focus and its screen has the input: characters from Input.TypedCharacters, Backspace
 	/// deletes, Enter raises OnTextEntered, Tab gives the focus up and raises OnTabMoveFocus
 	/// (forward unless Shift is down). It takes at most Settings.MaxLength characters and, with a
 	/// width, no more than fit in it less ExtraWidthForDynamicMaxLength pixels. A caret blinks
@@ -72,7 +72,7 @@ namespace Velrovia.UI
 		{
 			base.Update(dt);
 
-			if (!hasFocus)
+			if (!hasFocus || !parentScreen.HasInput)
 			{
 				return;
 			}
