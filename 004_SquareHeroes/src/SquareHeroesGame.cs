@@ -26,6 +26,7 @@ namespace SquareHeroes
         {
             Instance = this;
             IsMouseVisible = true;
+            Resources = SquareHeroes.Resources.Strings.ResourceManager;
         }
 
         public static void Log(LogCategory category, string type, string msg)
