@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Resources;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Velrovia.Audio;
 using Velrovia.Core;
+using Velrovia.Diagnostics;
 using Velrovia.Inputs;
 using Velrovia.IO;
 
@@ -32,6 +34,11 @@ namespace Velrovia
 		/// Sound effects and songs, read through Content.
 		/// </summary>
 		public AudioManager Audio { get; private set; }
+
+		/// <summary>
+		/// The game's string table, where texts find their TranslationTag.
+		/// </summary>
+		public ResourceManager Resources;
 
 		/// <summary>
 		/// Content is read from the source files (png, wav, xml) beside the program rather than
@@ -91,6 +98,16 @@ namespace Velrovia
 			get { return GraphicsDevice.Viewport.AspectRatio; }
 		}
 
+		public bool IsFullscreen
+		{
+			get { return graphics.IsFullScreen; }
+		}
+
+		public void ToggleFullscreen()
+		{
+			graphics.ToggleFullScreen();
+		}
+
 		public int BackBufferWidth
 		{
 			get { return GraphicsDevice.PresentationParameters.BackBufferWidth; }
@@ -113,6 +130,7 @@ namespace Velrovia
 			base.LoadContent();
 
 			SpriteBatch = new SpriteBatch(GraphicsDevice);
+			VectorRenderer.Initialize(GraphicsDevice);
 			Audio = new AudioManager(asset => Content.Load<SoundEffect>(asset), asset => Content.Load<Song>(asset));
 
 			lastScreenWidth = ScreenWidth;
