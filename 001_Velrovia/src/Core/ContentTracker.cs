@@ -17,7 +17,7 @@ namespace Velrovia.Core
 	/// <summary>
 	/// The content manager of the game and of each screen that needs its own root. Asset names are
 	/// written with '\' and without extension. With source assets, a texture is read from its .png
-	/// (a blank 1x1 texture stands in for missing art), a sound from its .wav, and any other type
+	/// (a blank white 1x1 texture, drawn in its tint, stands in for missing art), a sound from its .wav, and any other type
 	/// from its .xml data file; built assets (.xnb, such as the sprite fonts) go through the
 	/// ContentManager (a model without meshes stands in for a missing model). Loaded assets are
 	/// kept by name; LoadFromData always reads the file afresh.
@@ -78,7 +78,7 @@ namespace Velrovia.Core
 					if (!File.Exists(GetSourcePath(assetName, ".xnb")))
 					{
 						Texture2D blank = new Texture2D(GetGraphicsDevice(), 1, 1);
-						blank.SetData(new[] { Color.Transparent });
+						blank.SetData(new[] { Color.White });
 						return (T)(object)blank;
 					}
 				}
