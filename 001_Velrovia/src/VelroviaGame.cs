@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Velrovia.Audio;
 using Velrovia.Core;
+using Velrovia.Diagnostics;
 using Velrovia.Inputs;
 using Velrovia.IO;
 
@@ -302,6 +303,8 @@ namespace Velrovia
 					ActiveScreens[i].Draw(SpriteBatch);
 				}
 			}
+
+			VectorRenderer.Flush(GraphicsDevice);
 
 			base.Draw(gameTime);
 		}
