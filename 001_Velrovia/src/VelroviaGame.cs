@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Resources;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
@@ -33,6 +34,11 @@ namespace Velrovia
 		/// Sound effects and songs, read through Content.
 		/// </summary>
 		public AudioManager Audio { get; private set; }
+
+		/// <summary>
+		/// The game's string table, where texts find their TranslationTag.
+		/// </summary>
+		public ResourceManager Resources;
 
 		/// <summary>
 		/// Content is read from the source files (png, wav, xml) beside the program rather than
@@ -90,6 +96,16 @@ namespace Velrovia
 		public float ScreenAspectRatio
 		{
 			get { return GraphicsDevice.Viewport.AspectRatio; }
+		}
+
+		public bool IsFullscreen
+		{
+			get { return graphics.IsFullScreen; }
+		}
+
+		public void ToggleFullscreen()
+		{
+			graphics.ToggleFullScreen();
 		}
 
 		public int BackBufferWidth
