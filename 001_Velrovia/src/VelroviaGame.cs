@@ -130,7 +130,6 @@ namespace Velrovia
 			base.LoadContent();
 
 			SpriteBatch = new SpriteBatch(GraphicsDevice);
-			VectorRenderer.Initialize(GraphicsDevice);
 			Audio = new AudioManager(asset => Content.Load<SoundEffect>(asset), asset => Content.Load<Song>(asset));
 
 			lastScreenWidth = ScreenWidth;
@@ -320,6 +319,8 @@ namespace Velrovia
 					ActiveScreens[i].Draw(SpriteBatch);
 				}
 			}
+
+			VectorRenderer.Flush(GraphicsDevice);
 
 			base.Draw(gameTime);
 		}

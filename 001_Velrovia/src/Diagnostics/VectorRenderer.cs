@@ -1,71 +1,108 @@
+using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 namespace Velrovia.Diagnostics
 {
 	/// <summary>
-	/// Draws diagnostic lines at once on the graphics device given to Initialize: world lines
-	/// through the view-projection matrix last set, screen-space lines from (0, 0) at the top left
-	/// of the screen to (1, 1) at its bottom right.
+	/// Diagnostic lines: world lines seen through the view-projection last given to
+	/// SetViewProjMatrix, and screen lines in pixels. They are gathered as they are asked for and
+	/// drawn over everything at the end of the screen's draw.
 	/// </summary>
 	public static class VectorRenderer
 	{
-		static GraphicsDevice device;
-		static BasicEffect effect;
 		static Matrix viewProj = Matrix.Identity;
-		static readonly VertexPositionColor[] line = new VertexPositionColor[2];
-
-		public static void Initialize(GraphicsDevice graphicsDevice)
-		{
-			device = graphicsDevice;
-			effect = new BasicEffect(graphicsDevice);
-			effect.VertexColorEnabled = true;
-		}
-
-		public static void SetViewProjMatrix(Matrix viewProjection)
-		{
-			viewProj = viewProjection;
-		}
 
 		/// <summary>
-		/// Draws count lines, each between two of the vertices in turn.
+		/// World lines as clip-space points, screen lines in pixels; two points a line.
 		/// </summary>
-		public static void DrawLineSegments(VertexPositionColor[] vertices, int count)
+		static readonly List<VertexPositionColor> clipLines = new List<VertexPositionColor>();
+		static readonly List<VertexPositionColor> screenLines = new List<VertexPositionColor>();
+
+		static BasicEffect effect;
+
+		public static void SetViewProjMatrix(Matrix matrix)
 		{
-			Apply(viewProj);
-			device.DrawUserPrimitives(PrimitiveType.LineList, vertices, 0, count);
+			viewProj = matrix;
 		}
 
-		/// <summary>
-		/// Draws lines joining the first count vertices, and the last back to the first when
-		/// isClosed.
-		/// </summary>
-		public static void DrawLinePath(VertexPositionColor[] vertices, int count, bool isClosed)
+		static void AddWorldLine(VertexPositionColor a, VertexPositionColor b)
 		{
-			Apply(viewProj);
-			device.DrawUserPrimitives(PrimitiveType.LineStrip, vertices, 0, count - 1);
-			if (isClosed)
+			foreach (VertexPositionColor v in new[] { a, b })
 			{
-				line[0] = vertices[count - 1];
-				line[1] = vertices[0];
-				device.DrawUserPrimitives(PrimitiveType.LineList, line, 0, 1);
+				Vector4 p = Vector4.Transform(new Vector4(v.Position, 1), viewProj);
+				clipLines.Add(new VertexPositionColor(new Vector3(p.X, p.Y, p.Z) / p.W, v.Color));
+			}
+		}
+
+		/// <summary>
+		/// Lines between vertices 0 and 1, 2 and 3, and so on.
+		/// </summary>
+		public static void DrawLineSegments(VertexPositionColor[] vertices, int segmentCount)
+		{
+			for (int i = 0; i < segmentCount; i++)
+			{
+				AddWorldLine(vertices[2 * i], vertices[2 * i + 1]);
+			}
+		}
+
+		/// <summary>
+		/// Lines joining the first count vertices in turn, back to the first when closed.
+		/// </summary>
+		public static void DrawLinePath(VertexPositionColor[] vertices, int count, bool closed)
+		{
+			for (int i = 0; i + 1 < count; i++)
+			{
+				AddWorldLine(vertices[i], vertices[i + 1]);
+			}
+			if (closed && count > 2)
+			{
+				AddWorldLine(vertices[count - 1], vertices[0]);
 			}
 		}
 
 		public static void DrawLineScreenSpace(float x1, float y1, float x2, float y2, Color colour)
 		{
-			line[0] = new VertexPositionColor(new Vector3(x1 * 2 - 1, 1 - y1 * 2, 0), colour);
-			line[1] = new VertexPositionColor(new Vector3(x2 * 2 - 1, 1 - y2 * 2, 0), colour);
-			Apply(Matrix.Identity);
-			device.DrawUserPrimitives(PrimitiveType.LineList, line, 0, 1);
+			screenLines.Add(new VertexPositionColor(new Vector3(x1, y1, 0), colour));
+			screenLines.Add(new VertexPositionColor(new Vector3(x2, y2, 0), colour));
 		}
 
-		static void Apply(Matrix projection)
+		/// <summary>
+		/// Draws and forgets the lines gathered.
+		/// </summary>
+		internal static void Flush(GraphicsDevice device)
 		{
-			effect.World = Matrix.Identity;
-			effect.View = Matrix.Identity;
+			if (clipLines.Count == 0 && screenLines.Count == 0)
+			{
+				return;
+			}
+
+			if (effect == null)
+			{
+				effect = new BasicEffect(device);
+				effect.VertexColorEnabled = true;
+			}
+
+			device.DepthStencilState = DepthStencilState.None;
+			device.BlendState = BlendState.AlphaBlend;
+
+			Draw(device, clipLines, Matrix.Identity);
+
+			Viewport viewport = device.Viewport;
+			Draw(device, screenLines, Matrix.CreateOrthographicOffCenter(0, viewport.Width, viewport.Height, 0, 0, 1));
+		}
+
+		static void Draw(GraphicsDevice device, List<VertexPositionColor> lines, Matrix projection)
+		{
+			if (lines.Count == 0)
+			{
+				return;
+			}
+
 			effect.Projection = projection;
 			effect.CurrentTechnique.Passes[0].Apply();
+			device.DrawUserPrimitives(PrimitiveType.LineList, lines.ToArray(), 0, lines.Count / 2);
+			lines.Clear();
 		}
 	}
 }
