@@ -207,7 +207,7 @@ namespace SquareHeroes.Entities
                 // returns 0 every time, so this loop would not end.
                 do
                 {
-                    index = Util.Rand.Next(gnomeLevelMarkers.Count);
+                    index = Rand.Next(gnomeLevelMarkers.Count);
                 }
                 while (index == currentSpawnLevelMarkerIndex);
 

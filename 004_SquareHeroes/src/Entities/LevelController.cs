@@ -1455,7 +1455,7 @@ namespace SquareHeroes.Entities {
             SquareHeroesGame.Instance.ReturnToMenu(NetworkSessionEndReason.ClientSignedOut);
         }
 
-        internal Vector2 GetAveragePlayerSpawnPosition(Faction faction) {
+        internal Vector2 GetAveragePlayerSpawnPosition(Faction faction = Faction.None) {
             FactionSpawns spawns = null;
             if (factionSpawns.TryGetValue((int)faction, out spawns)) {
                 return spawns.GetAverageSpawnPos();
@@ -2260,7 +2260,7 @@ namespace SquareHeroes.Entities {
                 Boolean isKingslayer = false;
                 foreach (Player player in levelScreen.AllPlayers) {
                     if (player.IsAlive && !player.PlayerInstanceSettings.JoinedAsSpectator) {
-                        if (player.IsBot && player.PlayerInstanceSettings.BotInstance.Character == BotCharacter.AlienKing) {
+                        if (player.IsBot && player.PlayerInstanceSettings.BotInstance.Character == TournamentCharacter.AlienKing) {
                             isKingslayer = true;
                         } else {
                             count++;

@@ -92,7 +92,7 @@ namespace SquareHeroes.Entities
 
         internal static MatchStartingText CreateInstance (Velrovia.GameScreen parentScreen, string fontName)
         {
-            MatchStartingText text = (MatchStartingText)parentScreen.AddText (fontName, STARTING_IN_5, Color.White, new Vector2(.05f), new Vector2(-.45f, -.48f), new Vector2(.9f, .2f), HorizontalAlignment.Centre, true, false, typeof(SquareHeroes.Entities.MatchStartingText).FullName + ", SquareHeroesTypes"); 
+            MatchStartingText text = (MatchStartingText)parentScreen.AddText (fontName, STARTING_IN_5, Color.White, new Vector2(.05f), new Vector2(-.45f, -.48f), new Vector2(.9f, .2f), HorizontalAlignment.Center, true, false, typeof(SquareHeroes.Entities.MatchStartingText).FullName + ", SquareHeroesTypes"); 
 
             return text;
         }
@@ -100,7 +100,7 @@ namespace SquareHeroes.Entities
         /// <summary>
         /// If secondsAlreadyEllapsed is 5 or more, the first UpdateText goes straight to 0 or -1.
         /// </summary>
-        public void Show(Action onTimeUp, float secondsAlreadyEllapsed)
+        public void Show(Action onTimeUp, float secondsAlreadyEllapsed = 0f)
         {
             onTimeUpCallback = onTimeUp;
             timeRemaining = DURATION - secondsAlreadyEllapsed;

@@ -3115,7 +3115,7 @@ namespace SquareHeroes.Entities
 			}
 		}
 
-		internal void SwitchTeamsTo(Faction newFaction, bool sendSwitchTeams)
+		internal void SwitchTeamsTo(Faction newFaction, bool sendSwitchTeams = true)
 		{
 			if (!GameStatus.Instance.IsAnyTeamMode)
 				return;

@@ -861,7 +861,7 @@ namespace SquareHeroes.Entities
             get { return ClipInstance.CurrentAnim.PlayingState == AnimPlayingState.Ended; }
         }
 
-        public void PlayNamedAnim(string name, bool looping)
+        public void PlayNamedAnim(string name, bool looping = false)
         {
             ClipInstance.Play(name, looping, 1.0f);
         }

@@ -27,7 +27,7 @@ namespace SquareHeroes.Profile {
             return profile.Level >= UnlockAtLevel;
         }
 
-        public string GetUnlockText(bool addDescription)
+        public string GetUnlockText(bool addDescription = false)
         {
             if (UnlockAtAchievement != AchievementKey.None) {
                 var achievement = AchievementManager.GetByKey(UnlockAtAchievement);

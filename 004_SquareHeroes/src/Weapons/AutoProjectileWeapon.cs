@@ -121,7 +121,7 @@ namespace SquareHeroes.Weapons
                     // In co-op, any enemy counts as a target if it has no faction, belongs to
                     // another faction, or the holder has no bot character.
                     if (enemy.Faction == Faction.None || enemy.Faction != this.Holder.Faction
-                         || this.Holder.PlayerInstanceSettings.BotInstance.Character == BotCharacter.None)
+                         || this.Holder.PlayerInstanceSettings.BotInstance.Character == TournamentCharacter.None)
                     {
                         Vector2 delta = this.Holder.Position - enemy.Position;
                         float distSq = delta.LengthSquared();

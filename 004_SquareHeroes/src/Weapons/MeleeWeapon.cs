@@ -34,7 +34,7 @@ namespace SquareHeroes.Weapons
 
         public override string GetStatsText()
         {
-            if(GameStatus.Instance.Options.CurrentLanguage == OptionsData.Language.English){
+            if(GameStatus.Instance.Options.CurrentLanguage == GameOptions.Languages.English){
                 // Only the English text shows the slowdown stat; other languages reuse the
                 // projectile stats format with two arguments.
                 return String.Format(Strings.StatsText_Melee, this.AttackDamage.ToString("f0"), (1f / this.FireDelay).ToString("f2"), (this.SlowDownPlayerTime * 10f).ToString("f2"));

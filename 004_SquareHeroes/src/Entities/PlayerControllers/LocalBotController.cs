@@ -1133,7 +1133,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             {
                 Enemy loopEnemy = player.screen.Enemies[i];
 
-                if (loopEnemy.Faction == EntityFaction.None || loopEnemy.Faction != player.Faction || player.IsAlienKing)
+                if (loopEnemy.Faction == Faction.None || loopEnemy.Faction != player.Faction || player.IsAlienKing)
                 {
                     Vector2 diff = player.Position - loopEnemy.Position;
 
@@ -1315,7 +1315,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             {
                 if (loopPlayer != player && loopPlayer.IsAlive)
                 {
-                    if (player.Faction == EntityFaction.None || player.Faction != loopPlayer.Faction)
+                    if (player.Faction == Faction.None || player.Faction != loopPlayer.Faction)
                     {
                         if (winningPlayer == null || winningPlayer.PlayerKills < loopPlayer.PlayerKills)
                             winningPlayer = loopPlayer;
