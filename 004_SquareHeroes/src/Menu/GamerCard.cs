@@ -163,10 +163,10 @@ namespace SquareHeroes.Menu
             imgSignedOut    = GetChildByName<Image>("imgSignedOut", true);
 
             texForeground = imgForeground.Texture;
-            texForegroundSel = this.ParentScreen.GameContent.Load<Texture2D>("UI\\MenuMain\\ProfileCard_FrontSelect");
+            texForegroundSel = this.ParentScreen.Content.Load<Texture2D>("UI\\MenuMain\\ProfileCard_FrontSelect");
 
             texSignedOut = imgSignedOut.Texture;
-            texSignedOutSel = this.ParentScreen.GameContent.Load<Texture2D>("UI\\MenuMain\\ProfileCard_BackSelect");
+            texSignedOutSel = this.ParentScreen.Content.Load<Texture2D>("UI\\MenuMain\\ProfileCard_BackSelect");
 
             imgPlatformIcon = GetChildByName<Image>("imgSteamIcon", true);
 
