@@ -58,7 +58,7 @@ namespace SquareHeroes
                 Guide.SignInGamer(hostGamer, PlatformUserType.None, "test",
                     "en", (result, msg) =>
                     {
-                        if (result != SignInResult.Success)
+                        if (result != SignInResult.SignedInOnline)
                         {
                             Log("Failed to Sign-in {0} - {1}: {2}", hostGamer.Gamertag, result.ToString(), msg);
                             game.ExitGame();
