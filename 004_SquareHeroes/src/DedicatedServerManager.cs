@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Graphics;
-using Velrovia.Xna.ScreenManager.Screens;
 using SquareHeroes;
 
 namespace SquareHeroes
@@ -75,8 +74,8 @@ namespace SquareHeroes
 
                             // Mode and level go into the session properties so that clients
                             // searching for matches can filter on them.
-                            prop[NetPropCategory.Mode]=(int)s.Mode;
-                            prop[NetPropCategory.MapOrMapType] = s.LevelId;
+                            prop[(int)NetworkGameProperty.GameMode]=(int)s.Mode;
+                            prop[(int)NetworkGameProperty.Level] = s.LevelId;
 
                             // Factions are assigned before bots are rebuilt, so the new bot
                             // instances see the current player factions.

@@ -6,14 +6,8 @@ using Microsoft.Xna.Framework.Net;
 using System;
 using System.Xml.Serialization;
 using Velrovia.Anim;
-using Velrovia.AnimRender;
-using Velrovia.Fx;
 using Velrovia.IO;
-using Velrovia.MathOps;
-using Velrovia.Render;
 using Velrovia.Util;
-using Velrovia.Xna.Framework.Graphics;
-using Velrovia.XNAGame;
 using Velrovia.UI;
 using Microsoft.Xna.Framework.Graphics;
 using SquareHeroes.Resources;
@@ -213,7 +207,7 @@ namespace SquareHeroes.Entities
                 // returns 0 every time, so this loop would not end.
                 do
                 {
-                    index = Util.Rand.Next(gnomeLevelMarkers.Count);
+                    index = Rand.Next(gnomeLevelMarkers.Count);
                 }
                 while (index == currentSpawnLevelMarkerIndex);
 

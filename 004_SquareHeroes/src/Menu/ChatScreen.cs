@@ -9,9 +9,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
-using SquareHeroes.Non_Persistent;
-using SquareHeroes.Systems;
-using SquareHeroes.Util;
 
 namespace SquareHeroes.Menu
 {
@@ -173,7 +170,7 @@ namespace SquareHeroes.Menu
 
 			if (SteamManager.IsInitalized)
 			{
-				if (Input.LastNormalisedInputDevice != InputDevice.Steam && chatInput.HasFocus)
+				if (Input.LastNormalisedInputDevice != InputDevice.Keyboard1 && chatInput.HasFocus)
 				{
 					// The dialog opens on release of Accept, not on press. The flag requires a
 					// press seen on this screen first, so the release of the press that opened the

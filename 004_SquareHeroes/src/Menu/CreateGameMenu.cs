@@ -390,7 +390,7 @@ namespace SquareHeroes.Menu
 			SquareHeroesGame.Instance.ClearConsole ();
 
 			// Handle local games
-			if(scenario.SessionType == GameSessionType.Local)
+			if(scenario.SessionType == GameSessionType.Offline)
 			{
 				game.LoadScenario(scenario);
 				return;
@@ -831,7 +831,7 @@ namespace SquareHeroes.Menu
 			{
 				// The gamepad password dialog is used only when Steam is initialised and the last
 				// input was not the Steam device.
-				bool usingGamepad = Velrovia.Inputs.Input.LastNormalisedInputDevice != Velrovia.Inputs.InputDevice.Steam;
+				bool usingGamepad = Velrovia.Inputs.Input.LastNormalisedInputDevice != Velrovia.Inputs.InputDevice.Keyboard1;
 
 				if (!usingGamepad) 
 				{

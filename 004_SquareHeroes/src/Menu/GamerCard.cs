@@ -5,7 +5,6 @@ using Velrovia.UI;
 using Velrovia.Util;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using SquareHeroes.Constants;
 using SquareHeroes.Entities;
 using SquareHeroes.Profile;
 using SquareHeroes.Weapons;
@@ -164,10 +163,10 @@ namespace SquareHeroes.Menu
             imgSignedOut    = GetChildByName<Image>("imgSignedOut", true);
 
             texForeground = imgForeground.Texture;
-            texForegroundSel = this.ParentScreen.GameContent.Load<Texture2D>("UI\\MenuMain\\ProfileCard_FrontSelect");
+            texForegroundSel = this.ParentScreen.Content.Load<Texture2D>("UI\\MenuMain\\ProfileCard_FrontSelect");
 
             texSignedOut = imgSignedOut.Texture;
-            texSignedOutSel = this.ParentScreen.GameContent.Load<Texture2D>("UI\\MenuMain\\ProfileCard_BackSelect");
+            texSignedOutSel = this.ParentScreen.Content.Load<Texture2D>("UI\\MenuMain\\ProfileCard_BackSelect");
 
             imgPlatformIcon = GetChildByName<Image>("imgSteamIcon", true);
 
@@ -290,7 +289,7 @@ namespace SquareHeroes.Menu
                 return;
             }
             // Net players share the mouse icon.
-            if(dvc == InputDevice.Net || dvc == InputDevice.Mouse)
+            if(dvc == InputDevice.Net || dvc == InputDevice.Keyboard1)
             {
                 imgInputMouse.IsVisible = true;
                 imgInputController.IsVisible = false;

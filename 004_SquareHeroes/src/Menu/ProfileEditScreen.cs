@@ -82,7 +82,7 @@ namespace SquareHeroes.Menu
       // weapon SlotId values.
       foreach (var w in PlayerProfile.Weapons)
       {
-        if (w.WeaponSlot == WeaponSlots.Slot1 && w.IsAvailable)
+        if (w.WeaponSlot == WeaponSlot.Melee && w.IsAvailable)
         {
           melees.Add((MeleeWeaponSettings)w);
         }
@@ -340,7 +340,7 @@ namespace SquareHeroes.Menu
       this.Deactivate(0.1f);
     }
 
-    public override void SetSelectedItem(int itemId, MenuInputs fromDirection = MenuInputs.None,
+    public override void SetSelectedItem(int itemId, MenuInputs fromDirection = MenuInputs.NONE,
                                          bool silently = false)
     {
       base.SetSelectedItem(itemId, fromDirection, silently);

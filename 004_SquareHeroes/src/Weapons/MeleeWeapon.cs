@@ -10,7 +10,6 @@ using System.ComponentModel;
 using SquareHeroes.Entities;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework.Content;
-using SquareHeroes.Enemies;
 using FarseerPhysics.Collision;
 using SquareHeroes.Resources;
 
@@ -35,7 +34,7 @@ namespace SquareHeroes.Weapons
 
         public override string GetStatsText()
         {
-            if(GameStatus.Instance.Options.CurrentLanguage == OptionsData.Language.English){
+            if(GameStatus.Instance.Options.CurrentLanguage == GameOptions.Languages.English){
                 // Only the English text shows the slowdown stat; other languages reuse the
                 // projectile stats format with two arguments.
                 return String.Format(Strings.StatsText_Melee, this.AttackDamage.ToString("f0"), (1f / this.FireDelay).ToString("f2"), (this.SlowDownPlayerTime * 10f).ToString("f2"));
@@ -91,10 +90,10 @@ namespace SquareHeroes.Weapons
                     this.faction = value;
                     Category collisionCategories = (Category)value.Next().CollisionCategories();
                     attackBody.CollisionCategories = collisionCategories;
-                    CollisionCategory collidesWith = GameStatus.Instance.IsMobaMode ? (CollisionCategory.Static | CollisionCategory.Enemy | CollisionCategory.Character | CollisionCategory.Breakable) : (CollisionCategory.All);
+                    CollisionCategory collidesWith = GameStatus.Instance.IsMobaMode ? (CollisionCategory.Terrain | CollisionCategory.Enemy | CollisionCategory.Player | CollisionCategory.Crate) : (CollisionCategory.TerrainCollidesWith);
                     // Projectiles are always excluded, so a swing never collides with shots; the
                     // faction category is added back so the filters include it.
-                    this.attackBody.CollidesWith = (Category)(collidesWith & (~CollisionCategory.Projectile)) | collisionCategories;
+                    this.attackBody.CollidesWith = (Category)(collidesWith & (~CollisionCategory.PlayerBullet)) | collisionCategories;
                 }
             }
         }
