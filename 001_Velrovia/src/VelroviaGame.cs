@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Media;
 using Velrovia.Audio;
 using Velrovia.Core;
+using Velrovia.Diagnostics;
 using Velrovia.Inputs;
 using Velrovia.IO;
 
@@ -95,6 +96,16 @@ namespace Velrovia
 		public float ScreenAspectRatio
 		{
 			get { return GraphicsDevice.Viewport.AspectRatio; }
+		}
+
+		public bool IsFullscreen
+		{
+			get { return graphics.IsFullScreen; }
+		}
+
+		public void ToggleFullscreen()
+		{
+			graphics.ToggleFullScreen();
 		}
 
 		public int BackBufferWidth
@@ -308,6 +319,8 @@ namespace Velrovia
 					ActiveScreens[i].Draw(SpriteBatch);
 				}
 			}
+
+			VectorRenderer.Flush(GraphicsDevice);
 
 			base.Draw(gameTime);
 		}
