@@ -147,6 +147,15 @@ namespace Velrovia
 		}
 
 		/// <summary>
+		/// Unregisters the screen, which the caller has deactivated.
+		/// </summary>
+		public void RemoveScreen(GameScreen screen)
+		{
+			screensByName.Remove(screen.Name);
+			screens.Remove(screen);
+		}
+
+		/// <summary>
 		/// The first screen added of exactly that type, or null.
 		/// </summary>
 		public T GetScreen<T>() where T : GameScreen
@@ -169,6 +178,21 @@ namespace Velrovia
 			GameScreen screen;
 			screensByName.TryGetValue(name, out screen);
 			return screen as T;
+		}
+
+		/// <summary>
+		/// The first screen added of exactly that type that is not activated, or null.
+		/// </summary>
+		public T GetInactiveScreen<T>() where T : GameScreen
+		{
+			foreach (GameScreen screen in screens)
+			{
+				if (screen.GetType() == typeof(T) && !screen.IsActivated)
+				{
+					return (T)screen;
+				}
+			}
+			return null;
 		}
 
 		/// <summary>
