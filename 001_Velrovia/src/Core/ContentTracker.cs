@@ -113,14 +113,43 @@ namespace Velrovia.Core
 
 		/// <summary>
 		/// Reads the XML data file assetName.xml under RootDirectory. Where the data declares an
-		/// EntitySettings, any settings class derived from it may be named with xsi:type.
+		/// EntitySettings, any settings class derived from it may be named with xsi:type. A
+		/// Dictionary is read from a Dictionary element of Item elements, each a Key and a Value.
 		/// </summary>
 		public T LoadFromData<T>(string assetName)
 		{
 			using (FileStream stream = File.OpenRead(GetSourcePath(assetName, ".xml")))
 			{
+				if (typeof(T).IsGenericType && typeof(T).GetGenericTypeDefinition() == typeof(Dictionary<,>))
+				{
+					return (T)ReadDictionary(typeof(T), stream);
+				}
 				return (T)GetSerializer(typeof(T)).Deserialize(stream);
 			}
+		}
+
+		/// <summary>
+		/// One entry of a Dictionary data file.
+		/// </summary>
+		[XmlType("Item")]
+		public class DictionaryItem<TKey, TValue>
+		{
+			public TKey Key;
+			public TValue Value;
+		}
+
+		static System.Collections.IDictionary ReadDictionary(Type dictionaryType, Stream stream)
+		{
+			Type itemType = typeof(DictionaryItem<,>).MakeGenericType(dictionaryType.GetGenericArguments());
+			Type listType = typeof(List<>).MakeGenericType(itemType);
+			System.Collections.IList items = (System.Collections.IList)new XmlSerializer(listType, new XmlRootAttribute("Dictionary")).Deserialize(stream);
+
+			System.Collections.IDictionary dictionary = (System.Collections.IDictionary)Activator.CreateInstance(dictionaryType);
+			foreach (object item in items)
+			{
+				dictionary.Add(itemType.GetField("Key").GetValue(item), itemType.GetField("Value").GetValue(item));
+			}
+			return dictionary;
 		}
 
 		/// <summary>
