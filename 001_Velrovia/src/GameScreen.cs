@@ -203,7 +203,11 @@ namespace Velrovia
 
 			foreach (Entity entity in AllEntities.ToArray())
 			{
-				entity.Deinitialize();
+				// Children have gone with their parents.
+				if (entity.IsInitialized)
+				{
+					entity.Deinitialize();
+				}
 			}
 
 			ProcessAddRemoves();
@@ -547,7 +551,7 @@ namespace Velrovia
 
 			for (int i = 0; i < ActiveEntities.Count; i++)
 			{
-				if (ActiveEntities[i].IsActivated)
+				if (ActiveEntities[i].IsActivated && ActiveEntities[i].IsEnabled)
 				{
 					ActiveEntities[i].Update(dt);
 				}

@@ -36,6 +36,12 @@ namespace Velrovia
 
 		public bool CanNavigateBack;
 
+		/// <summary>
+		/// The device the menu takes its input from (see Input.ButtonJustDownMapped); a pad's
+		/// menu ignores the mouse. Auto takes every device.
+		/// </summary>
+		public InputDevice RestrictInput = InputDevice.Auto;
+
 		public int SelectedId { get; private set; } = -1;
 
 		Slider draggedSlider;
@@ -130,11 +136,14 @@ namespace Velrovia
 				return;
 			}
 
-			HandleMouse();
+			if (RestrictInput > InputDevice.Controller3)
+			{
+				HandleMouse();
+			}
 
 			foreach (MenuInputs input in menuInputs)
 			{
-				if (Input.ButtonJustDownMapped(input))
+				if (Input.ButtonJustDownMapped(input, RestrictInput))
 				{
 					HandleMenuInput(input);
 					if (!IsActivated)

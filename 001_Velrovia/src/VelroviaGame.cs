@@ -47,6 +47,18 @@ namespace Velrovia
 		public bool UseSourceAssets = true;
 
 		/// <summary>
+		/// Set when the game runs without showing its frames; the level's post-processing is then
+		/// left out.
+		/// </summary>
+		public static bool IsNoAvi;
+
+		/// <summary>
+		/// Frames left before the garbage is collected; when it counts down to 0 the game
+		/// collects.
+		/// </summary>
+		public int GarbageCollectCounter;
+
+		/// <summary>
 		/// Raised with the new width and height when the screen size changes.
 		/// </summary>
 		public event Action<int, int> OnScreenSizeChanged;
@@ -322,6 +334,11 @@ namespace Velrovia
 
 			ProcessAddRemoveInserts();
 			UpdateFocus();
+
+			if (GarbageCollectCounter > 0 && --GarbageCollectCounter == 0)
+			{
+				GC.Collect();
+			}
 
 			base.Update(gameTime);
 		}

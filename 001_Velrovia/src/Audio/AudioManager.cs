@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Media;
+using Velrovia.Entities;
 
 namespace Velrovia.Audio
 {
@@ -88,6 +89,25 @@ namespace Velrovia.Audio
         public Cue Play(string id, bool returnCue = false)
         {
             return Play(id, returnCue, 0f);
+        }
+
+        /// <summary>
+        /// Plays the effect panned to where the source is on the screen.
+        /// </summary>
+        public Cue PlayPseudo3D(string id, ClipEntity3D source)
+        {
+            return PlayPseudo3D(id, false, source);
+        }
+
+        /// <summary>
+        /// Plays the effect panned from the left edge of the screen (-1) to the right (1) as the
+        /// source stands seen through its screen's camera. The cue is returned only when asked for.
+        /// </summary>
+        public Cue PlayPseudo3D(string id, bool returnCue, ClipEntity3D source)
+        {
+            GameScreen screen = source.ParentScreen;
+            float screenX = screen.Camera3D.Project(source.Position).X;
+            return Play(id, returnCue, screenX / screen.ParentGame.ScreenWidth * 2f - 1f);
         }
 
         /// <summary>

@@ -7,6 +7,16 @@ namespace Velrovia.Entities
 	{
 		Activate,
 		Deactivate,
-		DeactivateWhenParticlesExpire
+		DeactivateWhenParticlesExpire,
+
+		/// <summary>
+		/// Activates the entity and its children, and theirs.
+		/// </summary>
+		AddGroup,
+
+		/// <summary>
+		/// Deactivates the entity and its children, and theirs.
+		/// </summary>
+		RemoveGroup
 	}
 }

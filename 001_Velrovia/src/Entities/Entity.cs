@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
+using Velrovia.Util;
 
 namespace Velrovia.Entities
 {
 	/// <summary>
 	/// Something living on a GameScreen. It is made from its settings (ApplySettings), then
 	/// Initialize registers it with the screen; while activated the screen updates it, and draws
-	/// it when it is a Graphics.IDrawable2D.
+	/// it when it is a Graphics.IDrawable2D. The entities of its settings' Children are made and
+	/// initialized with it on its screen; it activates and deactivates them itself.
 	/// </summary>
 	public class Entity
 	{
@@ -32,6 +35,26 @@ namespace Velrovia.Entities
 
 		public bool IsInitialized { get; private set; }
 
+		/// <summary>
+		/// A disabled entity stays on its screen, but the screen doesn't update it.
+		/// </summary>
+		public bool IsEnabled = true;
+
+		/// <summary>
+		/// The entity this one is a child of, or null.
+		/// </summary>
+		public Entity Parent { get; private set; }
+
+		public List<Entity> Children = new List<Entity>();
+
+		/// <summary>
+		/// Counts the entity's uses (a weapon's swings, a projectile's launches), so a hit by one
+		/// use can be told from a hit by the next.
+		/// </summary>
+		public int LastUsageSequence;
+
+		List<EntitySettings> childSettings;
+
 		bool isVisible = true;
 
 		public virtual bool IsVisible
@@ -50,6 +73,7 @@ namespace Velrovia.Entities
 		public virtual void ApplySettings(EntitySettings settings)
 		{
 			Name = settings.Name;
+			childSettings = settings.Children;
 		}
 
 		/// <summary>
@@ -73,6 +97,24 @@ namespace Velrovia.Entities
 			parentScreen.AddEntity(this);
 			IsInitialized = true;
 
+			if (childSettings != null && Children.Count == 0)
+			{
+				foreach (EntitySettings settings in childSettings)
+				{
+					Entity child = settings.CreateEntity();
+					child.Parent = this;
+					Children.Add(child);
+				}
+			}
+
+			foreach (Entity child in Children)
+			{
+				if (!child.IsInitialized)
+				{
+					child.Initialize(parentScreen);
+				}
+			}
+
 			OnInitialize();
 		}
 
@@ -85,10 +127,22 @@ namespace Velrovia.Entities
 		/// </summary>
 		public virtual void OnPostInitialise()
 		{
+			foreach (Entity child in Children)
+			{
+				child.OnPostInitialise();
+			}
 		}
 
 		public virtual void Deinitialize()
 		{
+			foreach (Entity child in Children)
+			{
+				if (child.IsInitialized)
+				{
+					child.Deinitialize();
+				}
+			}
+
 			Deactivate();
 			parentScreen.RemoveEntity(this);
 			IsInitialized = false;
@@ -145,6 +199,67 @@ namespace Velrovia.Entities
 
 			deactivateTimer = delay;
 			isDeactivateTimerRunning = true;
+		}
+
+		/// <summary>
+		/// The first child of that name and type, looking into the children's children too when
+		/// recursive; null when there is none.
+		/// </summary>
+		public T GetChildByName<T>(string name, bool recursive) where T : Entity
+		{
+			foreach (Entity child in Children)
+			{
+				T typed = child as T;
+				if (typed != null && child.Name == name)
+				{
+					return typed;
+				}
+
+				if (recursive)
+				{
+					typed = child.GetChildByName<T>(name, true);
+					if (typed != null)
+					{
+						return typed;
+					}
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// The first child of that type, looking into the children's children too when recursive;
+		/// null when there is none.
+		/// </summary>
+		public T GetChildByType<T>(bool recursive) where T : Entity
+		{
+			foreach (Entity child in Children)
+			{
+				T typed = child as T;
+				if (typed != null)
+				{
+					return typed;
+				}
+
+				if (recursive)
+				{
+					typed = child.GetChildByType<T>(true);
+					if (typed != null)
+					{
+						return typed;
+					}
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// From 0 up to, but not including, 1, from the seed and the screen's time: calls with the
+		/// same seed in one frame get the same value.
+		/// </summary>
+		public float GetCurrentPseudoRandom(double seed)
+		{
+			return FastHash.GetHashFloat((uint)(parentScreen.TotalTime * 1000.0 * seed));
 		}
 
 		protected virtual void OnActivate()

@@ -68,6 +68,14 @@ namespace Velrovia.Entities
 			return command;
 		}
 
+		/// <summary>
+		/// Ties a command read from data to the screen it runs on.
+		/// </summary>
+		public void Initialize(GameScreen screen)
+		{
+			Screen = screen;
+		}
+
 		internal void Execute(GameScreen screen)
 		{
 			if (Action != null)
@@ -91,11 +99,34 @@ namespace Velrovia.Entities
 						case CommandType.DeactivateWhenParticlesExpire:
 							((ParticleEmitterEntity)target).DeactivateWhenCurrentParticlesExpire();
 							break;
+						case CommandType.AddGroup:
+							SetGroupActive(target, true);
+							break;
+						case CommandType.RemoveGroup:
+							SetGroupActive(target, false);
+							break;
 					}
 				}
 			}
 
 			Release();
+		}
+
+		static void SetGroupActive(Entity entity, bool isActive)
+		{
+			if (isActive)
+			{
+				entity.Activate();
+			}
+			else
+			{
+				entity.Deactivate();
+			}
+
+			foreach (Entity child in entity.Children)
+			{
+				SetGroupActive(child, isActive);
+			}
 		}
 
 		/// <summary>

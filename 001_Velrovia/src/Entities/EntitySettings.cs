@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework.Content;
 
@@ -17,6 +18,12 @@ namespace Velrovia.Entities
 
 		[ContentSerializer(Optional = true)]
 		public bool ActivateByDefault;
+
+		/// <summary>
+		/// The entities made and initialized with this one, as its Children.
+		/// </summary>
+		[ContentSerializer(Optional = true)]
+		public List<EntitySettings> Children = new List<EntitySettings>();
 
 		/// <summary>
 		/// The entity last made from these settings.

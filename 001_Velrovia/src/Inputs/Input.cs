@@ -301,6 +301,27 @@ namespace Velrovia.Inputs
             return ButtonJustDownMapped((int)command);
         }
 
+        /// <summary>
+        /// As ButtonJustDownMapped, from that device alone: pad N's buttons for ControllerN, the
+        /// keys for the other local devices; non-local devices (such as Auto) read them all.
+        /// </summary>
+        public static bool ButtonJustDownMapped(MenuInputs command, InputDevice device)
+        {
+            if (device >= InputDevice.Last)
+                return ButtonJustDownMapped(command);
+            if (device > InputDevice.Controller3)
+            {
+                foreach (ButtonGeneric k in mappedKeys[(int)command])
+                    if (ButtonJustDownGeneric(k))
+                        return true;
+                return false;
+            }
+            foreach (GamePadButton b in mappedButtons[(int)command])
+                if (PadJustDown((int)device, b))
+                    return true;
+            return false;
+        }
+
         public static bool ButtonJustUpMapped(int command)
         {
             foreach (ButtonGeneric k in mappedKeys[command])

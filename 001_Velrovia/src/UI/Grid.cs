@@ -23,8 +23,6 @@ namespace Velrovia.UI
 
 		public bool CanSelectCells;
 
-		public bool IsEnabled = true;
-
 		public Action<Grid, int> OnFocusedRowChanged;
 
 		public Action<Grid, int> OnSelectedRowChanged;

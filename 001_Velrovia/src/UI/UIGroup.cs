@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Velrovia.Entities;
 
@@ -14,8 +12,6 @@ namespace Velrovia.UI
 	{
 		public UIGroupSettings Settings;
 
-		public List<Entity> Children = new List<Entity>();
-
 		public override void ApplySettings(EntitySettings settings)
 		{
 			base.ApplySettings(settings);
@@ -24,45 +20,25 @@ namespace Velrovia.UI
 		}
 
 		/// <summary>
-		/// Makes the children, their settings moved by the group's Position, on the screen.
+		/// The children's settings are moved by the group's Position before Entity makes them.
 		/// </summary>
 		public override void Initialize(GameScreen parentScreen)
 		{
+			if (Children.Count == 0)
+			{
+				foreach (EntitySettings childSettings in Settings.Children)
+				{
+					UIEntitySettings uiSettings = childSettings as UIEntitySettings;
+					if (uiSettings != null)
+					{
+						uiSettings.Transform(uiSettings, Vector2.One, Settings.Position);
+					}
+				}
+			}
+
 			base.Initialize(parentScreen);
 
-			foreach (EntitySettings childSettings in Settings.Children)
-			{
-				UIEntitySettings uiSettings = childSettings as UIEntitySettings;
-				if (uiSettings != null)
-				{
-					uiSettings.Transform(uiSettings, Vector2.One, Settings.Position);
-				}
-
-				Entity child = childSettings.CreateEntity();
-				child.Initialize(parentScreen);
-				Children.Add(child);
-			}
-
 			LayoutFromSettings();
-		}
-
-		public override void OnPostInitialise()
-		{
-			base.OnPostInitialise();
-
-			foreach (Entity child in Children)
-			{
-				child.OnPostInitialise();
-			}
-		}
-
-		public override void Deinitialize()
-		{
-			foreach (Entity child in Children)
-			{
-				child.Deinitialize();
-			}
-			base.Deinitialize();
 		}
 
 		protected override void OnActivate()
@@ -83,27 +59,6 @@ namespace Velrovia.UI
 			{
 				child.Deactivate();
 			}
-		}
-
-		/// <summary>
-		/// The child of that name and type; with isRequired a missing one is an error, else null.
-		/// </summary>
-		public T GetChildByName<T>(string name, bool isRequired) where T : Entity
-		{
-			foreach (Entity child in Children)
-			{
-				T typed = child as T;
-				if (typed != null && child.Name == name)
-				{
-					return typed;
-				}
-			}
-
-			if (isRequired)
-			{
-				throw new InvalidOperationException(Name + " has no " + typeof(T).Name + " named " + name);
-			}
-			return null;
 		}
 
 		/// <summary>

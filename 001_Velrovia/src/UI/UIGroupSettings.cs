@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Velrovia.Entities;
 
 namespace Velrovia.UI
@@ -8,8 +7,6 @@ namespace Velrovia.UI
 	/// </summary>
 	public class UIGroupSettings : UIEntitySettings
 	{
-		public List<EntitySettings> Children = new List<EntitySettings>();
-
 		public UIGroupSettings()
 		{
 			EntityClass = typeof(UIGroup).AssemblyQualifiedName;

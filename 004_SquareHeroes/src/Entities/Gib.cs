@@ -137,7 +137,7 @@ namespace SquareHeroes.Entities
                     if ( gib.IsAvailable )
                     {
                         float angle = randomAngle - ( angleStep * i );
-                        gib.Activate( parentScreen );
+                        gib.Activate();
                         gib.SetPosition( Position );
                         gib.SetVelocity( new Vector2(
                                 (float) Math.Cos( angle ), (float) Math.Sin( angle ) ) * Settings.GibSpeed );
