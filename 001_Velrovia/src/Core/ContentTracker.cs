@@ -19,7 +19,8 @@ namespace Velrovia.Core
 	/// written with '\' and without extension. With source assets, a texture is read from its .png
 	/// (a blank white 1x1 texture, drawn in its tint, stands in for missing art), a sound from its .wav, and any other type
 	/// from its .xml data file; built assets (.xnb, such as the sprite fonts) go through the
-	/// ContentManager (a model without meshes stands in for a missing model). Loaded assets are
+	/// ContentManager (a model without meshes stands in for a missing model, and a missing effect
+	/// loads as null: the FX shaders can't be built on every machine). Loaded assets are
 	/// kept by name; LoadFromData always reads the file afresh.
 	/// </summary>
 	public class ContentTracker : ContentManager
@@ -87,6 +88,13 @@ namespace Velrovia.Core
 					if (!File.Exists(GetSourcePath(assetName, ".xnb")))
 					{
 						return (T)(object)new Model(GetGraphicsDevice(), new List<ModelBone>(), new List<ModelMesh>());
+					}
+				}
+				else if (typeof(T) == typeof(Effect))
+				{
+					if (!File.Exists(GetSourcePath(assetName, ".xnb")))
+					{
+						return default(T);
 					}
 				}
 				else if (typeof(T) == typeof(SoundEffect))

@@ -43,6 +43,10 @@ namespace SquareHeroes.PostProcess
             bloomExtractEffect  = contentMan.Load<Effect>( "FX/BloomExtract" ) ;
             bloomCombineEffect  = contentMan.Load<Effect>( "FX/BloomCombine" ) ;
             gaussianBlurEffect  = contentMan.Load<Effect>( "FX/GaussianBlur" ) ;
+            // Stand-in for the FX shaders where they can't be built (null): a pass without its
+            // effects is left out, so the level is drawn to the screen unchanged.
+            distortionEnabled  &= distortEffect != null ;
+            bloomEnabled       &= bloomExtractEffect != null && bloomCombineEffect != null && gaussianBlurEffect != null ;
 
             ComputeSpriteMatrix() ;
 
