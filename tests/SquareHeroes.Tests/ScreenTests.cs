@@ -68,5 +68,51 @@ namespace SquareHeroes.Tests
                 Assert.Equal(1, hidden.Value);
             }
         }
+
+        [Fact]
+        public void ChildrenAreMadeWithTheirParentAndAGroupCommandActivatesThemAll()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "SquareHeroesTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            string entityClass = typeof(Counter).AssemblyQualifiedName;
+            Func<string, string, string> counter = (name, children) =>
+                "<EntitySettings xsi:type=\"CounterSettings\"><Name>" + name + "</Name><EntityClass>" + entityClass + "</EntityClass><Children>" + children + "</Children></EntitySettings>";
+            File.WriteAllText(Path.Combine(root, "layout.xml"),
+                "<ArrayOfEntitySettings xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">" +
+                counter("aliens", counter("ship", counter("pilot", ""))) +
+                "</ArrayOfEntitySettings>");
+
+            using (VelroviaGame game = new VelroviaGame(new string[0]))
+            {
+                game.Content.RootDirectory = root;
+                GameScreen screen = new GameScreen { ObjectSettingsFile = "layout" };
+                screen.Initialize(game);
+                screen.Activate();
+
+                Counter group = screen.GetEntity<Counter>("aliens");
+                Counter pilot = group.GetChildByName<Counter>("pilot", true);
+                Assert.Null(group.GetChildByName<Counter>("pilot", false));
+                Assert.Same(screen.GetEntity<Counter>("pilot"), pilot);
+                Assert.Same(group.GetChildByType<Counter>(false), pilot.Parent);
+
+                group.Activate();
+                Assert.False(pilot.IsActivated);
+
+                screen.AddPendingCommand(EntityCommand.CreateFromCache(screen, "aliens", CommandType.AddGroup, 0));
+                pilot.IsEnabled = false;
+                screen.Update(0.1f);
+                screen.Update(0.1f);
+                Assert.True(pilot.IsActivated);
+                Assert.Equal(0, pilot.Value);
+                Assert.Equal(2, group.Value);
+
+                screen.AddPendingCommand(EntityCommand.CreateFromCache(screen, "aliens", CommandType.RemoveGroup, 0));
+                screen.Update(0.1f);
+                Assert.Empty(screen.ActiveEntities);
+
+                screen.Deinitialize();
+                Assert.Empty(screen.AllEntities);
+            }
+        }
     }
 }
