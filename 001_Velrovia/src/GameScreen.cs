@@ -108,6 +108,7 @@ namespace Velrovia
 		protected Dictionary<Type, Action<Entity>> EntityRemovedCallbacks = new Dictionary<Type, Action<Entity>>();
 
 		readonly List<Entity> entitiesToAdd = new List<Entity>();
+		readonly List<Entity> entitiesToPostInitialise = new List<Entity>();
 		readonly List<Entity> entitiesToRemove = new List<Entity>();
 		readonly List<Entity> entitiesActiveChanged = new List<Entity>();
 
@@ -170,16 +171,12 @@ namespace Velrovia
 
 			LoadObjectSettings();
 
-			List<Entity> created = new List<Entity>(ObjectSettings.Count);
 			foreach (EntitySettings settings in ObjectSettings)
 			{
-				created.Add(CreateAndInitialiseEntity(settings));
+				CreateAndInitialiseEntity(settings);
 			}
 
-			foreach (Entity entity in created)
-			{
-				entity.OnPostInitialise();
-			}
+			PostInitialiseEntities();
 
 			ProcessAddRemoves();
 
@@ -243,14 +240,14 @@ namespace Velrovia
 		/// </summary>
 		public Text AddText(string fontName, string text, Color tint, Vector2 fontScreenHeight, Vector2 position, bool isActive)
 		{
-			return AddText(fontName, text, tint, fontScreenHeight, position, Vector2.Zero, HorizontalAlignment.Left, isActive, true);
+			return AddText(fontName, text, tint, fontScreenHeight, position, Vector2.Zero, HorizontalAlignment.Left, true, isActive);
 		}
 
 		/// <summary>
 		/// Makes a Text aligned within the box of that size at position (screen units), of the
-		/// Text class entityClass names when given.
+		/// Text class entityClass names when given; visible when isVisible, activated when isActive.
 		/// </summary>
-		public Text AddText(string fontName, string text, Color tint, Vector2 fontScreenHeight, Vector2 position, Vector2 size, HorizontalAlignment alignment, bool isActive, bool isVisible, string entityClass = null)
+		public Text AddText(string fontName, string text, Color tint, Vector2 fontScreenHeight, Vector2 position, Vector2 size, HorizontalAlignment alignment, bool isVisible, bool isActive, string entityClass = null)
 		{
 			TextSettings settings = new TextSettings
 			{
@@ -298,6 +295,28 @@ namespace Velrovia
 		{
 			entity.Id = nextEntityId++;
 			entitiesToAdd.Add(entity);
+			if (entity.Parent == null)
+			{
+				entitiesToPostInitialise.Add(entity);
+			}
+		}
+
+		/// <summary>
+		/// Each entity made on this screen (its children with it) gets OnPostInitialise once: those
+		/// of the settings file and those they make when every one of them exists, those made
+		/// later at the next ProcessAddRemoves.
+		/// </summary>
+		void PostInitialiseEntities()
+		{
+			while (entitiesToPostInitialise.Count > 0)
+			{
+				Entity[] entities = entitiesToPostInitialise.ToArray();
+				entitiesToPostInitialise.Clear();
+				foreach (Entity entity in entities)
+				{
+					entity.OnPostInitialise();
+				}
+			}
 		}
 
 		internal void RemoveEntity(Entity entity)
@@ -316,6 +335,11 @@ namespace Velrovia
 		/// </summary>
 		public void ProcessAddRemoves()
 		{
+			if (IsInitialized)
+			{
+				PostInitialiseEntities();
+			}
+
 			for (int i = 0; i < entitiesToAdd.Count; i++)
 			{
 				if (!AllEntities.Contains(entitiesToAdd[i]))
@@ -381,6 +405,10 @@ namespace Velrovia
 			return Find<T>(ActiveEntities, name);
 		}
 
+		/// <summary>
+		/// Every entity of that type on this screen, those made since the last ProcessAddRemoves
+		/// too (as GetEntity finds them).
+		/// </summary>
 		public List<T> GetAllEntities<T>() where T : Entity
 		{
 			List<T> found = new List<T>();
@@ -388,6 +416,14 @@ namespace Velrovia
 			{
 				T typed = entity as T;
 				if (typed != null)
+				{
+					found.Add(typed);
+				}
+			}
+			foreach (Entity entity in entitiesToAdd)
+			{
+				T typed = entity as T;
+				if (typed != null && !found.Contains(typed))
 				{
 					found.Add(typed);
 				}

@@ -214,6 +214,7 @@ namespace SquareHeroes
 
             PlayerProfile.Weapons = Content.Load<List<WeaponSettings>>("Weapons\\Weapons");
             PlayerProfile.Hats = Content.Load<List<HatDef>>("Players\\Hats");
+            PlayerSheet.Init(Content);
 
             Settings = Content.Load<GameSettings>("GameSettings");
 
@@ -243,6 +244,8 @@ namespace SquareHeroes
             }
             else
             {
+                // The main menu waits below the splash and takes focus when the splash is gone.
+                GetScreen<MainMenu>().Activate();
                 GetScreen<SplashScreen>().Activate();
             }
         }

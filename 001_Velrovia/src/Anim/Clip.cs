@@ -41,6 +41,12 @@ namespace Velrovia.Anim
 
 		public void Init(ContentManager content, string directory)
 		{
+			// XmlSerializer gives an empty list where the data has no Physics: the clip has none.
+			if (Physics != null && Physics.Count == 0)
+			{
+				Physics = null;
+			}
+
 			foreach (ClipJoint joint in Joints)
 			{
 				joint.ParentId = string.IsNullOrEmpty(joint.Parent) ? -1 : FindJointId(joint.Parent);

@@ -42,12 +42,29 @@ namespace Velrovia.Core
 		}
 
 		/// <summary>
-		/// Full path of an asset file under RootDirectory, beside the program.
+		/// Full path of an asset file under RootDirectory, beside the program; an asset that isn't
+		/// there is looked for under the folders above it (a level's content root is a folder of
+		/// the game's content, whose fonts, images and data the level uses too).
 		/// </summary>
 		string GetSourcePath(string assetName, string extension)
 		{
 			string root = FileUtils.GetCurrentPlatformPath(RootDirectory);
-			return Path.Combine(AppContext.BaseDirectory, root, FileUtils.GetCurrentPlatformPath(assetName) + extension);
+			string asset = FileUtils.GetCurrentPlatformPath(assetName) + extension;
+			for (string parent = root; !string.IsNullOrEmpty(parent); parent = Path.GetDirectoryName(parent))
+			{
+				string path = Path.Combine(AppContext.BaseDirectory, parent, asset);
+				if (File.Exists(path))
+				{
+					return path;
+				}
+			}
+			return Path.Combine(AppContext.BaseDirectory, root, asset);
+		}
+
+		protected override Stream OpenStream(string assetName)
+		{
+			string xnb = GetSourcePath(assetName, ".xnb");
+			return File.Exists(xnb) ? File.OpenRead(xnb) : base.OpenStream(assetName);
 		}
 
 		public override T Load<T>(string assetName)
