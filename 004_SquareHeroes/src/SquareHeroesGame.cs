@@ -243,6 +243,8 @@ namespace SquareHeroes
             }
             else
             {
+                // The main menu waits below the splash and takes focus when the splash is gone.
+                GetScreen<MainMenu>().Activate();
                 GetScreen<SplashScreen>().Activate();
             }
         }
@@ -253,6 +255,14 @@ namespace SquareHeroes
 
             SteamManager.Update();
             Network.Update(dt);
+
+            // A notification stays over the screens opened after it (the fade, which fronts
+            // itself as it updates, still goes over it).
+            NotificationScreen notification = GetScreen<NotificationScreen>();
+            if (notification.IsActivated)
+            {
+                notification.BringToFront();
+            }
 
             base.Update(gameTime);
 

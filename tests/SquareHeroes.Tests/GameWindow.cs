@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Velrovia.IO;
+using SquareHeroes.Menu;
+using Xunit;
+
+namespace SquareHeroes.Tests
+{
+    /// <summary>
+    /// The tests that open a game window (run under xvfb-run where there is no display). The game
+    /// is one per process, so they share one, started as Program.Main starts it, with its files
+    /// under a temporary ApplicationData.Root.
+    /// </summary>
+    [CollectionDefinition("Game window")]
+    public class GameWindowCollection : ICollectionFixture<GameWindow>
+    {
+    }
+
+    public sealed class GameWindow : IDisposable
+    {
+        /// <summary>
+        /// The command line the game is started with.
+        /// </summary>
+        public static readonly string[] Args = { "/serveraddr", "127.0.0.1", "/log", "Info" };
+
+        public readonly SquareHeroesGame Game;
+
+        /// <summary>
+        /// What happened at the start, frame by frame, until both had gone: each change
+        /// of the splash's and the fade's activation, with the splash's time and the top screen.
+        /// </summary>
+        public readonly List<string> Start = new List<string>();
+
+        public GameWindow()
+        {
+            ApplicationData.Root = Path.Combine(Path.GetTempPath(), "SquareHeroesTests", Guid.NewGuid().ToString("N"));
+
+            // As Program.Main starts it; RunOneFrame opens the window, initializes and runs a frame.
+            Game = new SquareHeroesGame(Args);
+            Game.RunOneFrame();
+
+            SplashScreen splash = Game.GetScreen<SplashScreen>();
+            FadeScreen fade = Game.GetScreen<FadeScreen>();
+            string last = null;
+            RunUntil(() =>
+            {
+                string state = "splash " + splash.IsActivated + ", fade " + fade.IsActivated;
+                if (state != last)
+                {
+                    last = state;
+                    Start.Add(state + ", top " + Game.GetTopScreen().Name + ", splash time " + Math.Floor(splash.TotalTime));
+                }
+                return !splash.IsActivated && !fade.IsActivated;
+            }, 8);
+        }
+
+        /// <summary>
+        /// Runs frames until the condition holds.
+        /// </summary>
+        public void RunUntil(Func<bool> condition, double maxSeconds = 3)
+        {
+            DateTime end = DateTime.Now.AddSeconds(maxSeconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < end, "timed out");
+                Game.RunOneFrame();
+            }
+        }
+
+        public void Dispose()
+        {
+            Game.Dispose();
+        }
+    }
+}
