@@ -33,14 +33,20 @@ namespace SquareHeroes.Tests
             }
 
             // The splash alone, then after three seconds the fade over it; the splash goes once
-            // dark, and the fade once clear again, leaving the main menu.
+            // dark, and the fade once clear again, leaving the main menu (which may already have
+            // opened the sign-in on its first focus).
             Assert.Equal(new[]
             {
                 "splash True, fade False, top splashScreen, splash time 0",
                 "splash True, fade True, top fadeScreen, splash time 3",
-                "splash False, fade True, top fadeScreen, splash time 3",
-                "splash False, fade False, top mainMenu, splash time 3"
-            }, window.Start);
+                "splash False, fade True, top fadeScreen, splash time 3"
+            }, window.Start.GetRange(0, 3));
+            Assert.Contains(window.Start[3], new[]
+            {
+                "splash False, fade False, top mainMenu, splash time 3",
+                "splash False, fade False, top profileSelectScreen, splash time 3"
+            });
+            Assert.Equal(4, window.Start.Count);
         }
 
         [Fact]
