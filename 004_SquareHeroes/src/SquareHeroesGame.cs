@@ -42,7 +42,7 @@ namespace SquareHeroes
         /// <summary>
         /// The level file of the tournament hub, the level of scenarios with LevelId -1.
         /// </summary>
-        const string TOURNAMENT_HUB_LEVEL = "Levels/Hub";
+        const string TOURNAMENT_HUB_LEVEL = "Hub";
 
         /// <summary>
         /// The tournament's levels as scenarios (a List of LevelScenario), indexed by tournament
