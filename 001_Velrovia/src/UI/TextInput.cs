@@ -51,8 +51,18 @@ namespace Velrovia.UI
 			get { return hasFocus; }
 		}
 
+		/// <summary>
+		/// Takes the focus from the screen's other text inputs: one is typed into at a time.
+		/// </summary>
 		public void SetFocus()
 		{
+			foreach (TextInput other in parentScreen.GetAllEntities<TextInput>())
+			{
+				if (other != this && other.hasFocus)
+				{
+					other.RemoveFocus();
+				}
+			}
 			hasFocus = true;
 			caretTime = 0;
 		}

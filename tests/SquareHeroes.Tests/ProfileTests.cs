@@ -1,0 +1,89 @@
+using System;
+using Microsoft.Xna.Framework.Net;
+using SquareHeroes.Profile;
+using Xunit;
+
+namespace SquareHeroes.Tests
+{
+    /// <summary>
+    /// A hero's profile as it is kept in the gamer cache and sent to the server: PlayerProfile's
+    /// own bytes.
+    /// </summary>
+    public class ProfileTests
+    {
+        static PlayerProfile PlayedProfile()
+        {
+            PlayerProfile profile = PlayerProfile.CreateDefault("Aster");
+            profile.PlatformUserType = PlatformUserType.Steam;
+            profile.PlatformUserId = 76561190000000042UL;
+            profile.GamerId = 1234;
+            profile.XP = 5400;
+            profile.XPMonthly = 300;
+            profile.XPMonthlyLastId = 7;
+            profile.Level = 12;
+            profile.ColourAsInt = 0x336699;
+            profile.Hat = 3;
+            profile.Loadout = new Loadout(2, 1, 4, 3, 5);
+            profile.Stats.KillsPlayer = 40;
+            profile.Stats.KillsAlien = 70000;
+            profile.Stats.DeathsBot = 9;
+            profile.Stats.GamesWonInternet = 6;
+            profile.Stats.GamesWonTournament = 2;
+            profile.Stats.KillStreakMax = 8;
+            profile.Achievements.SetIsComplete(AchievementKey.FirstKill);
+            profile.Achievements.SetIsComplete(AchievementKey.HiTech);
+            profile.HatsUnlockedStatus.SetIsComplete(AchievementKey.Sapper);
+            profile.Tournament.SetIsComplete(0);
+            profile.Tournament.SetIsComplete(17);
+            profile.IsTutorialComplete = true;
+            profile.LastUpdatedUTC = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            return profile;
+        }
+
+        [Fact]
+        public void PlayedProfileSurvivesItsBytes()
+        {
+            PlayerProfile before = PlayedProfile();
+
+            PlayerProfile after;
+            Assert.Equal(ParseProfileResult.Success, PlayerProfile.TryReadFromBytes(before.ToBytes(), out after));
+
+            Assert.Equal(before.ToString(), after.ToString());
+            Assert.Equal(PlatformUserType.Steam, after.PlatformUserType);
+            Assert.Equal(76561190000000042UL, after.PlatformUserId);
+            Assert.Equal(1234, after.GamerId);
+            Assert.Equal("Aster", after.GamerTag);
+            Assert.Equal(12, after.Level);
+            Assert.Equal(new byte[] { 2, 1, 4, 3, 5 }, new[] { after.Loadout.Slot1, after.Loadout.Slot2, after.Loadout.Slot3, after.Loadout.Slot4, after.Loadout.Slot5 });
+            Assert.Equal(70000u, after.Stats.KillsAlien);
+            Assert.Equal(8, after.Stats.GamesWonTotal);
+            Assert.Equal(before.Achievements.StatusBits, after.Achievements.StatusBits);
+            Assert.Equal(before.HatsUnlockedStatus.StatusBits, after.HatsUnlockedStatus.StatusBits);
+            Assert.True(after.Tournament.GetIsComplete(17));
+            Assert.False(after.Tournament.GetIsComplete(1));
+            Assert.True(after.IsTutorialComplete);
+            Assert.Equal(before.LastUpdatedUTC, after.LastUpdatedUTC);
+        }
+
+        [Fact]
+        public void CutShortBytesAreCorrupted()
+        {
+            byte[] bytes = PlayedProfile().ToBytes();
+
+            PlayerProfile profile;
+            Assert.Equal(ParseProfileResult.FailedCorrupted, PlayerProfile.TryReadFromBytes(bytes.AsSpan(0, bytes.Length - 3).ToArray(), out profile));
+            Assert.Null(profile);
+        }
+
+        [Fact]
+        public void ProfileOfANewerVersionIsRefused()
+        {
+            byte[] bytes = PlayedProfile().ToBytes();
+            BitConverter.TryWriteBytes(bytes.AsSpan(0, 2), (ushort)(BitConverter.ToUInt16(bytes, 0) + 1));
+
+            PlayerProfile profile;
+            Assert.Equal(ParseProfileResult.FailedProfileForNewerVersion, PlayerProfile.TryReadFromBytes(bytes, out profile));
+            Assert.Null(profile);
+        }
+    }
+}
