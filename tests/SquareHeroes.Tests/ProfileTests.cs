@@ -1,6 +1,9 @@
 using System;
 using Microsoft.Xna.Framework.Net;
+using Velrovia.UI;
+using SquareHeroes.Menu;
 using SquareHeroes.Profile;
+using SquareHeroes.Resources;
 using Xunit;
 
 namespace SquareHeroes.Tests
@@ -84,6 +87,50 @@ namespace SquareHeroes.Tests
             PlayerProfile profile;
             Assert.Equal(ParseProfileResult.FailedProfileForNewerVersion, PlayerProfile.TryReadFromBytes(bytes, out profile));
             Assert.Null(profile);
+        }
+    }
+
+    /// <summary>
+    /// The hero screens in the shared game window.
+    /// </summary>
+    [Collection("Game window")]
+    public class ProfileScreenTests
+    {
+        readonly GameWindow window;
+
+        public ProfileScreenTests(GameWindow window)
+        {
+            this.window = window;
+        }
+
+        [Fact]
+        public void NewHeroWithAnEmptyOrBadNameIsRefusedWithItsMessage()
+        {
+            SquareHeroesGame game = window.Game;
+            ProfileCreateScreen create = game.GetScreen<ProfileCreateScreen>();
+            create.IsEditMode = false;
+            create.Activate();
+            try
+            {
+                foreach (string name in new[] { "  ", "Zed!" })
+                {
+                    create.GetEntity<TextInput>("txtNameInput").TextValue = name;
+                    MenuItem ok = create.GetEntity<MenuItem>("mnuOK");
+                    ok.OnItemExecuted(ok);
+
+                    window.RunUntil(() => game.GetTopScreen() is MessageBoxScreen);
+                    MessageBoxScreen box = (MessageBoxScreen)game.GetTopScreen();
+                    Assert.Equal(Strings.MessageBox_InvalidName_Title, box.txtTitle.TextValue);
+                    Assert.Equal(Strings.MessageBox_InvalidName_Text, box.txtMessage.TextValue);
+                    Assert.False(SquareHeroesGame.IsBusy);
+                    box.Deactivate();
+                    window.RunUntil(() => game.GetTopScreen() == create);
+                }
+            }
+            finally
+            {
+                create.Deactivate();
+            }
         }
     }
 }
