@@ -538,6 +538,8 @@ namespace SquareHeroes
                     profile = PlayerProfile.CreateDefault(gamer.Gamertag);
                 }
                 profile.GamerId = gamer.Id;
+                // The Steam user's hero takes the achievements Steam holds (revoked ones are revoked).
+                AchievementManager.SyncSteamAchievements(profile);
 
                 InputDevice device;
                 if (NewProfileInputDevice.HasValue)

@@ -245,6 +245,7 @@ namespace SquareHeroes.Menu
 									SquareHeroesGame.Instance.signingInPlatformUserId = null;
 									SquareHeroesGame.Instance.signingInPlatformUserType = null;
 									break;
+								case Microsoft.Xna.Framework.Net.LoginPlatformUserResult.UnknownPlatformUser:
 								case Microsoft.Xna.Framework.Net.LoginPlatformUserResult.Success:
 									// Opens the create screen as if New Profile were pressed, then
 									// presets it with the Steam name and id; the profile count

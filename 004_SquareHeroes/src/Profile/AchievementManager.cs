@@ -849,7 +849,7 @@ namespace SquareHeroes.Profile
                         // achievements are marked complete locally, and locked ones are revoked
                         // from the profile. When the query fails, the local state is left as it
                         // was.
-                        if (SteamUserStats.GetAchievement(s_allAchievements[achievementKey].Name, out isComplete))
+                        if (SteamUserStats.GetAchievement(s_allAchievements[achievementKey].SteamKey, out isComplete))
                         {
                             if (isComplete)
                             {
