@@ -214,6 +214,7 @@ namespace SquareHeroes
 
             PlayerProfile.Weapons = Content.Load<List<WeaponSettings>>("Weapons\\Weapons");
             PlayerProfile.Hats = Content.Load<List<HatDef>>("Players\\Hats");
+            PlayerSheet.Init(Content);
 
             Settings = Content.Load<GameSettings>("GameSettings");
 
