@@ -170,20 +170,15 @@ namespace Velrovia
 
 			LoadObjectSettings();
 
-			List<Entity> created = new List<Entity>(ObjectSettings.Count);
 			foreach (EntitySettings settings in ObjectSettings)
 			{
-				created.Add(CreateAndInitialiseEntity(settings));
+				CreateAndInitialiseEntity(settings);
 			}
 
-			foreach (Entity entity in created)
-			{
-				entity.OnPostInitialise();
-			}
-
-			ProcessAddRemoves();
-
+			// Every entity made so far (the layout's, and those they made) is post-initialised now
+			// they all exist; one made later, as it joins the screen.
 			IsInitialized = true;
+			ProcessAddRemoves();
 		}
 
 		/// <summary>
@@ -243,14 +238,15 @@ namespace Velrovia
 		/// </summary>
 		public Text AddText(string fontName, string text, Color tint, Vector2 fontScreenHeight, Vector2 position, bool isActive)
 		{
-			return AddText(fontName, text, tint, fontScreenHeight, position, Vector2.Zero, HorizontalAlignment.Left, isActive, true);
+			return AddText(fontName, text, tint, fontScreenHeight, position, Vector2.Zero, HorizontalAlignment.Left, true, isActive);
 		}
 
 		/// <summary>
 		/// Makes a Text aligned within the box of that size at position (screen units), of the
-		/// Text class entityClass names when given.
+		/// Text class entityClass names when given; visibility first, then activation (a RespawnText
+		/// is made hidden and active, a countdown visible and inactive until shown).
 		/// </summary>
-		public Text AddText(string fontName, string text, Color tint, Vector2 fontScreenHeight, Vector2 position, Vector2 size, HorizontalAlignment alignment, bool isActive, bool isVisible, string entityClass = null)
+		public Text AddText(string fontName, string text, Color tint, Vector2 fontScreenHeight, Vector2 position, Vector2 size, HorizontalAlignment alignment, bool isVisible, bool isActive, string entityClass = null)
 		{
 			TextSettings settings = new TextSettings
 			{
@@ -318,9 +314,15 @@ namespace Velrovia
 		{
 			for (int i = 0; i < entitiesToAdd.Count; i++)
 			{
-				if (!AllEntities.Contains(entitiesToAdd[i]))
+				Entity entity = entitiesToAdd[i];
+				if (!AllEntities.Contains(entity))
 				{
-					AllEntities.Add(entitiesToAdd[i]);
+					AllEntities.Add(entity);
+					// A child is post-initialised by its parent.
+					if (IsInitialized && entity.Parent == null)
+					{
+						entity.OnPostInitialise();
+					}
 				}
 			}
 			entitiesToAdd.Clear();

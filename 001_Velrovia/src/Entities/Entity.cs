@@ -123,7 +123,8 @@ namespace Velrovia.Entities
 		}
 
 		/// <summary>
-		/// Called by the screen once every entity of its settings file is initialized.
+		/// Called by the screen once every entity of its settings file is initialized (for an
+		/// entity made later, when it joins the screen).
 		/// </summary>
 		public virtual void OnPostInitialise()
 		{
