@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Microsoft.Xna.Framework.Input;
+using Velrovia;
+using Velrovia.Inputs;
 using Velrovia.IO;
 using SquareHeroes.Menu;
 using Xunit;
@@ -27,8 +30,9 @@ namespace SquareHeroes.Tests
         public readonly SquareHeroesGame Game;
 
         /// <summary>
-        /// What happened at the start, frame by frame, until both had gone: each change
-        /// of the splash's and the fade's activation, with the splash's time and the top screen.
+        /// What happened at the start, frame by frame: each change of the splash's and the fade's
+        /// activation, with the splash's time and the top screen, until both had gone; then the
+        /// screen that opened over the main menu.
         /// </summary>
         public readonly List<string> Start = new List<string>();
 
@@ -53,6 +57,35 @@ namespace SquareHeroes.Tests
                 }
                 return !splash.IsActivated && !fade.IsActivated;
             }, 8);
+
+            // The main menu's first focus asks who plays; the sign-in is closed as a user would.
+            RunUntil(() => !(Game.GetTopScreen() is MainMenu));
+            Start.Add("then " + Game.GetTopScreen().Name);
+            Press(Keys.Escape);
+        }
+
+        /// <summary>
+        /// The key, and no other, went down since the last frame.
+        /// </summary>
+        public void Feed(Keys key)
+        {
+            Input.LastKeyboardState = new KeyboardState();
+            Input.CurrentKeyboardState = new KeyboardState(key);
+        }
+
+        /// <summary>
+        /// A key press as the top screen that takes input sees it in its update (once it has input,
+        /// a frame after the screens above have gone); then a frame is
+        /// run (the key is up again: the display's keyboard has none down), which applies the
+        /// screens activated and deactivated.
+        /// </summary>
+        public void Press(Keys key)
+        {
+            RunUntil(() => Game.GetTopScreenThatCanFocus().HasInput);
+            GameScreen screen = Game.GetTopScreenThatCanFocus();
+            Feed(key);
+            screen.Update(0);
+            Game.RunOneFrame();
         }
 
         /// <summary>

@@ -12,6 +12,36 @@ namespace SquareHeroes.Tests
     [Collection("Game window")]
     public class ScreenTests
     {
+        readonly GameWindow window;
+
+        public ScreenTests(GameWindow window)
+        {
+            this.window = window;
+        }
+
+        /// <summary>
+        /// Runs the test with the shared game's content read from the folder; the screen it
+        /// returns is taken off the game after.
+        /// </summary>
+        void WithContentIn(string root, Func<VelroviaGame, GameScreen> test)
+        {
+            string contentRoot = window.Game.Content.RootDirectory;
+            window.Game.Content.RootDirectory = root;
+            GameScreen screen = null;
+            try
+            {
+                screen = test(window.Game);
+            }
+            finally
+            {
+                window.Game.Content.RootDirectory = contentRoot;
+                if (screen != null)
+                {
+                    screen.Deactivate();
+                }
+            }
+        }
+
         public class CounterSettings : EntitySettings
         {
             public int Start;
@@ -46,9 +76,8 @@ namespace SquareHeroes.Tests
                 "<EntitySettings xsi:type=\"CounterSettings\"><Name>hidden</Name><EntityClass>" + entityClass + "</EntityClass><Start>1</Start></EntitySettings>" +
                 "</ArrayOfEntitySettings>");
 
-            using (VelroviaGame game = new VelroviaGame(new string[0]))
+            WithContentIn(root, game =>
             {
-                game.Content.RootDirectory = root;
                 GameScreen screen = new GameScreen { ObjectSettingsFile = "layout" };
                 screen.Initialize(game);
 
@@ -66,7 +95,8 @@ namespace SquareHeroes.Tests
                 Assert.Equal(new Entity[] { shown }, screen.ActiveEntities);
                 Assert.Equal(6, shown.Value);
                 Assert.Equal(1, hidden.Value);
-            }
+                return screen;
+            });
         }
 
         [Fact]
@@ -82,9 +112,8 @@ namespace SquareHeroes.Tests
                 counter("aliens", counter("ship", counter("pilot", ""))) +
                 "</ArrayOfEntitySettings>");
 
-            using (VelroviaGame game = new VelroviaGame(new string[0]))
+            WithContentIn(root, game =>
             {
-                game.Content.RootDirectory = root;
                 GameScreen screen = new GameScreen { ObjectSettingsFile = "layout" };
                 screen.Initialize(game);
                 screen.Activate();
@@ -112,7 +141,8 @@ namespace SquareHeroes.Tests
 
                 screen.Deinitialize();
                 Assert.Empty(screen.AllEntities);
-            }
+                return screen;
+            });
         }
     }
 }

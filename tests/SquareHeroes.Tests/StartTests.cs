@@ -33,13 +33,15 @@ namespace SquareHeroes.Tests
             }
 
             // The splash alone, then after three seconds the fade over it; the splash goes once
-            // dark, and the fade once clear again, leaving the main menu.
+            // dark, and the fade once clear again, leaving the main menu, whose first focus opens
+            // the sign-in.
             Assert.Equal(new[]
             {
                 "splash True, fade False, top splashScreen, splash time 0",
                 "splash True, fade True, top fadeScreen, splash time 3",
                 "splash False, fade True, top fadeScreen, splash time 3",
-                "splash False, fade False, top mainMenu, splash time 3"
+                "splash False, fade False, top mainMenu, splash time 3",
+                "then profileSelectScreen"
             }, window.Start);
         }
 
