@@ -42,7 +42,7 @@ namespace SquareHeroes
         /// <summary>
         /// The level file of the tournament hub, the level of scenarios with LevelId -1.
         /// </summary>
-        const string TOURNAMENT_HUB_LEVEL = "Levels/Hub";
+        const string TOURNAMENT_HUB_LEVEL = "Hub";
 
         /// <summary>
         /// The tournament's levels as scenarios (a List of LevelScenario), indexed by tournament
@@ -214,6 +214,7 @@ namespace SquareHeroes
 
             PlayerProfile.Weapons = Content.Load<List<WeaponSettings>>("Weapons\\Weapons");
             PlayerProfile.Hats = Content.Load<List<HatDef>>("Players\\Hats");
+            PlayerSheet.Init(Content);
 
             Settings = Content.Load<GameSettings>("GameSettings");
 
@@ -548,6 +549,8 @@ namespace SquareHeroes
                     profile = PlayerProfile.CreateDefault(gamer.Gamertag);
                 }
                 profile.GamerId = gamer.Id;
+                // The Steam user's hero takes the achievements Steam holds (revoked ones are revoked).
+                AchievementManager.SyncSteamAchievements(profile);
 
                 InputDevice device;
                 if (NewProfileInputDevice.HasValue)
