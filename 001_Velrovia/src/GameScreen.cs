@@ -383,15 +383,22 @@ namespace Velrovia
 			return Find<T>(ActiveEntities, name);
 		}
 
+		/// <summary>
+		/// Every entity of that type on this screen, those made since the last ProcessAddRemoves
+		/// too (as GetEntity finds them: a level's controller gathers the markers made before it).
+		/// </summary>
 		public List<T> GetAllEntities<T>() where T : Entity
 		{
 			List<T> found = new List<T>();
-			foreach (Entity entity in AllEntities)
+			foreach (List<Entity> entities in new[] { AllEntities, entitiesToAdd })
 			{
-				T typed = entity as T;
-				if (typed != null)
+				foreach (Entity entity in entities)
 				{
-					found.Add(typed);
+					T typed = entity as T;
+					if (typed != null)
+					{
+						found.Add(typed);
+					}
 				}
 			}
 			return found;
