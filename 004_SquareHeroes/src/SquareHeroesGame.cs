@@ -214,6 +214,7 @@ namespace SquareHeroes
 
             PlayerProfile.Weapons = Content.Load<List<WeaponSettings>>("Weapons\\Weapons");
             PlayerProfile.Hats = Content.Load<List<HatDef>>("Players\\Hats");
+            PlayerSheet.Init(Content);
 
             Settings = Content.Load<GameSettings>("GameSettings");
 
@@ -548,6 +549,8 @@ namespace SquareHeroes
                     profile = PlayerProfile.CreateDefault(gamer.Gamertag);
                 }
                 profile.GamerId = gamer.Id;
+                // The Steam user's hero takes the achievements Steam holds (revoked ones are revoked).
+                AchievementManager.SyncSteamAchievements(profile);
 
                 InputDevice device;
                 if (NewProfileInputDevice.HasValue)
