@@ -378,9 +378,14 @@ namespace Velrovia
 			return found ?? Find<T>(entitiesToAdd, null);
 		}
 
+		/// <summary>
+		/// The active entity of that name and type, else the one the layout activates with the
+		/// screen (as found before the screen is first activated).
+		/// </summary>
 		public T GetActiveEntity<T>(string name) where T : Entity
 		{
-			return Find<T>(ActiveEntities, name);
+			T found = Find<T>(ActiveEntities, name);
+			return found ?? Find<T>(defaultActiveEntities, name);
 		}
 
 		public List<T> GetAllEntities<T>() where T : Entity
