@@ -130,6 +130,7 @@ namespace SquareHeroes.Tests
             finally
             {
                 create.Deactivate();
+                window.RunUntil(() => game.GetTopScreenThatCanFocus() is MainMenu);
             }
         }
     }

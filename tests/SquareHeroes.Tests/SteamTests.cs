@@ -7,6 +7,7 @@ using SquareHeroes.Entities;
 using SquareHeroes.Menu;
 using SquareHeroes.Profile;
 using Steamworks;
+using Velrovia;
 using Xunit;
 
 namespace SquareHeroes.Tests
@@ -49,6 +50,13 @@ namespace SquareHeroes.Tests
             for (int i = 0; i < variables.Length; i++)
                 Environment.SetEnvironmentVariable(variables[i], values[i]);
             Guide.SimulateOffline = offline;
+
+            // Back on the main menu, as the other window tests expect.
+            foreach (GameScreen screen in new GameScreen[] { window.Game.GetScreen<ProfileCreateScreen>(), window.Game.GetScreen<ProfileSelectScreen>() })
+                if (screen.IsActivated)
+                    screen.Deactivate();
+            Guide.StopSignIn();
+            window.RunUntil(() => window.Game.GetTopScreenThatCanFocus() is MainMenu);
         }
 
         /// <summary>
