@@ -383,6 +383,10 @@ namespace Velrovia
 			return Find<T>(ActiveEntities, name);
 		}
 
+		/// <summary>
+		/// Every entity of that type on this screen, those made but not yet added too (as GetEntity
+		/// finds them), so an entity of a layout finds those listed before it as it initializes.
+		/// </summary>
 		public List<T> GetAllEntities<T>() where T : Entity
 		{
 			List<T> found = new List<T>();
@@ -390,6 +394,14 @@ namespace Velrovia
 			{
 				T typed = entity as T;
 				if (typed != null)
+				{
+					found.Add(typed);
+				}
+			}
+			foreach (Entity entity in entitiesToAdd)
+			{
+				T typed = entity as T;
+				if (typed != null && !found.Contains(typed))
 				{
 					found.Add(typed);
 				}
