@@ -406,6 +406,14 @@ namespace Velrovia
 					}
 				}
 			}
+			foreach (Entity entity in entitiesToAdd)
+			{
+				T typed = entity as T;
+				if (typed != null && !found.Contains(typed))
+				{
+					found.Add(typed);
+				}
+			}
 			return found;
 		}
 
