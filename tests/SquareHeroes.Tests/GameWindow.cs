@@ -89,6 +89,19 @@ namespace SquareHeroes.Tests
         }
 
         /// <summary>
+        /// Closes the screens left over the main menu as a user would: Enter on a message box,
+        /// Back on the others.
+        /// </summary>
+        public void BackToMainMenu()
+        {
+            for (int i = 0; i < 5 && !(Game.GetTopScreenThatCanFocus() is MainMenu); i++)
+            {
+                Press(Game.GetTopScreenThatCanFocus() is MessageBoxScreen ? Keys.Enter : Keys.Escape);
+            }
+            RunUntil(() => Game.GetTopScreenThatCanFocus() is MainMenu);
+        }
+
+        /// <summary>
         /// Runs frames until the condition holds.
         /// </summary>
         public void RunUntil(Func<bool> condition, double maxSeconds = 3)
@@ -96,7 +109,7 @@ namespace SquareHeroes.Tests
             DateTime end = DateTime.Now.AddSeconds(maxSeconds);
             while (!condition())
             {
-                Assert.True(DateTime.Now < end, "timed out");
+                Assert.True(DateTime.Now < end, "timed out; active screens: " + string.Join(", ", Game.ActiveScreens.ConvertAll(s => s.Name)));
                 Game.RunOneFrame();
             }
         }

@@ -15,7 +15,7 @@ namespace SquareHeroes.Tests
 {
     /// <summary>
     /// The main menu and the screens it opens, driven by key presses in the shared game window.
-    /// Each test starts and ends on the main menu, nobody signed in.
+    /// Each test starts on the main menu, nobody signed in, and ends there.
     /// </summary>
     [Collection("Game window")]
     public class MenuTests
@@ -25,7 +25,8 @@ namespace SquareHeroes.Tests
         public MenuTests(GameWindow window)
         {
             this.window = window;
-            Assert.IsType<MainMenu>(window.Game.GetTopScreenThatCanFocus());
+            window.BackToMainMenu();
+            Assert.Empty(GameStatus.Instance.Players);
         }
 
         T Top<T>() where T : GameScreen

@@ -118,13 +118,13 @@ namespace SquareHeroes.Tests
                     MenuItem ok = create.GetEntity<MenuItem>("mnuOK");
                     ok.OnItemExecuted(ok);
 
-                    window.RunUntil(() => game.GetTopScreen() is MessageBoxScreen);
-                    MessageBoxScreen box = (MessageBoxScreen)game.GetTopScreen();
+                    window.RunUntil(() => game.GetTopScreenThatCanFocus() is MessageBoxScreen);
+                    MessageBoxScreen box = (MessageBoxScreen)game.GetTopScreenThatCanFocus();
                     Assert.Equal(Strings.MessageBox_InvalidName_Title, box.txtTitle.TextValue);
                     Assert.Equal(Strings.MessageBox_InvalidName_Text, box.txtMessage.TextValue);
                     Assert.False(SquareHeroesGame.IsBusy);
                     box.Deactivate();
-                    window.RunUntil(() => game.GetTopScreen() == create);
+                    window.RunUntil(() => game.GetTopScreenThatCanFocus() == create);
                 }
             }
             finally
