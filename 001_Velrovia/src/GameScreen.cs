@@ -378,32 +378,32 @@ namespace Velrovia
 			return found ?? Find<T>(entitiesToAdd, null);
 		}
 
+		/// <summary>
+		/// The active entity of that name and type, else the one the layout activates with the
+		/// screen (as found before the screen is first activated).
+		/// </summary>
 		public T GetActiveEntity<T>(string name) where T : Entity
 		{
-			return Find<T>(ActiveEntities, name);
+			T found = Find<T>(ActiveEntities, name);
+			return found ?? Find<T>(defaultActiveEntities, name);
 		}
 
 		/// <summary>
-		/// Every entity of that type on this screen, those made but not yet added too (as GetEntity
-		/// finds them), so an entity of a layout finds those listed before it as it initializes.
+		/// Every entity of that type on this screen, those made since the last ProcessAddRemoves
+		/// too (as GetEntity finds them: a level's controller gathers the markers made before it).
 		/// </summary>
 		public List<T> GetAllEntities<T>() where T : Entity
 		{
 			List<T> found = new List<T>();
-			foreach (Entity entity in AllEntities)
+			foreach (List<Entity> entities in new[] { AllEntities, entitiesToAdd })
 			{
-				T typed = entity as T;
-				if (typed != null)
+				foreach (Entity entity in entities)
 				{
-					found.Add(typed);
-				}
-			}
-			foreach (Entity entity in entitiesToAdd)
-			{
-				T typed = entity as T;
-				if (typed != null && !found.Contains(typed))
-				{
-					found.Add(typed);
+					T typed = entity as T;
+					if (typed != null)
+					{
+						found.Add(typed);
+					}
 				}
 			}
 			return found;
