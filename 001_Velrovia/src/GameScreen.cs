@@ -108,7 +108,6 @@ namespace Velrovia
 		protected Dictionary<Type, Action<Entity>> EntityRemovedCallbacks = new Dictionary<Type, Action<Entity>>();
 
 		readonly List<Entity> entitiesToAdd = new List<Entity>();
-		readonly List<Entity> entitiesToPostInitialise = new List<Entity>();
 		readonly List<Entity> entitiesToRemove = new List<Entity>();
 		readonly List<Entity> entitiesActiveChanged = new List<Entity>();
 
@@ -176,11 +175,10 @@ namespace Velrovia
 				CreateAndInitialiseEntity(settings);
 			}
 
-			PostInitialiseEntities();
-
-			ProcessAddRemoves();
-
+			// Every entity made so far (the layout's, and those they made) is post-initialised now
+			// they all exist; one made later, as it joins the screen.
 			IsInitialized = true;
+			ProcessAddRemoves();
 		}
 
 		/// <summary>
@@ -245,7 +243,8 @@ namespace Velrovia
 
 		/// <summary>
 		/// Makes a Text aligned within the box of that size at position (screen units), of the
-		/// Text class entityClass names when given; visible when isVisible, activated when isActive.
+		/// Text class entityClass names when given; visibility first, then activation (a RespawnText
+		/// is made hidden and active, a countdown visible and inactive until shown).
 		/// </summary>
 		public Text AddText(string fontName, string text, Color tint, Vector2 fontScreenHeight, Vector2 position, Vector2 size, HorizontalAlignment alignment, bool isVisible, bool isActive, string entityClass = null)
 		{
@@ -295,28 +294,6 @@ namespace Velrovia
 		{
 			entity.Id = nextEntityId++;
 			entitiesToAdd.Add(entity);
-			if (entity.Parent == null)
-			{
-				entitiesToPostInitialise.Add(entity);
-			}
-		}
-
-		/// <summary>
-		/// Each entity made on this screen (its children with it) gets OnPostInitialise once: those
-		/// of the settings file and those they make when every one of them exists, those made
-		/// later at the next ProcessAddRemoves.
-		/// </summary>
-		void PostInitialiseEntities()
-		{
-			while (entitiesToPostInitialise.Count > 0)
-			{
-				Entity[] entities = entitiesToPostInitialise.ToArray();
-				entitiesToPostInitialise.Clear();
-				foreach (Entity entity in entities)
-				{
-					entity.OnPostInitialise();
-				}
-			}
 		}
 
 		internal void RemoveEntity(Entity entity)
@@ -335,16 +312,17 @@ namespace Velrovia
 		/// </summary>
 		public void ProcessAddRemoves()
 		{
-			if (IsInitialized)
-			{
-				PostInitialiseEntities();
-			}
-
 			for (int i = 0; i < entitiesToAdd.Count; i++)
 			{
-				if (!AllEntities.Contains(entitiesToAdd[i]))
+				Entity entity = entitiesToAdd[i];
+				if (!AllEntities.Contains(entity))
 				{
-					AllEntities.Add(entitiesToAdd[i]);
+					AllEntities.Add(entity);
+					// A child is post-initialised by its parent.
+					if (IsInitialized && entity.Parent == null)
+					{
+						entity.OnPostInitialise();
+					}
 				}
 			}
 			entitiesToAdd.Clear();
@@ -400,32 +378,32 @@ namespace Velrovia
 			return found ?? Find<T>(entitiesToAdd, null);
 		}
 
+		/// <summary>
+		/// The active entity of that name and type, else the one the layout activates with the
+		/// screen (as found before the screen is first activated).
+		/// </summary>
 		public T GetActiveEntity<T>(string name) where T : Entity
 		{
-			return Find<T>(ActiveEntities, name);
+			T found = Find<T>(ActiveEntities, name);
+			return found ?? Find<T>(defaultActiveEntities, name);
 		}
 
 		/// <summary>
 		/// Every entity of that type on this screen, those made since the last ProcessAddRemoves
-		/// too (as GetEntity finds them).
+		/// too (as GetEntity finds them: a level's controller gathers the markers made before it).
 		/// </summary>
 		public List<T> GetAllEntities<T>() where T : Entity
 		{
 			List<T> found = new List<T>();
-			foreach (Entity entity in AllEntities)
+			foreach (List<Entity> entities in new[] { AllEntities, entitiesToAdd })
 			{
-				T typed = entity as T;
-				if (typed != null)
+				foreach (Entity entity in entities)
 				{
-					found.Add(typed);
-				}
-			}
-			foreach (Entity entity in entitiesToAdd)
-			{
-				T typed = entity as T;
-				if (typed != null && !found.Contains(typed))
-				{
-					found.Add(typed);
+					T typed = entity as T;
+					if (typed != null)
+					{
+						found.Add(typed);
+					}
 				}
 			}
 			return found;

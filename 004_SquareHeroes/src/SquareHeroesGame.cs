@@ -42,7 +42,7 @@ namespace SquareHeroes
         /// <summary>
         /// The level file of the tournament hub, the level of scenarios with LevelId -1.
         /// </summary>
-        const string TOURNAMENT_HUB_LEVEL = "Levels/Hub";
+        const string TOURNAMENT_HUB_LEVEL = "Hub";
 
         /// <summary>
         /// The tournament's levels as scenarios (a List of LevelScenario), indexed by tournament
@@ -256,6 +256,14 @@ namespace SquareHeroes
 
             SteamManager.Update();
             Network.Update(dt);
+
+            // A notification stays over the screens opened after it (the fade, which fronts
+            // itself as it updates, still goes over it).
+            NotificationScreen notification = GetScreen<NotificationScreen>();
+            if (notification.IsActivated)
+            {
+                notification.BringToFront();
+            }
 
             base.Update(gameTime);
 
@@ -541,6 +549,8 @@ namespace SquareHeroes
                     profile = PlayerProfile.CreateDefault(gamer.Gamertag);
                 }
                 profile.GamerId = gamer.Id;
+                // The Steam user's hero takes the achievements Steam holds (revoked ones are revoked).
+                AchievementManager.SyncSteamAchievements(profile);
 
                 InputDevice device;
                 if (NewProfileInputDevice.HasValue)
