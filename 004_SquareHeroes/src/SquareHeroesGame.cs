@@ -651,6 +651,9 @@ namespace SquareHeroes
                 AddScreen("level", level);
                 level.Initialize(this);
                 level.Activate();
+                // The level activates the console as it initializes, before it is active itself:
+                // the console goes back over it.
+                GetScreen<ConsoleScreen>().BringToFront();
                 loadedLevel = level;
 
                 OnTournamentLevelLoaded();
