@@ -244,8 +244,8 @@ namespace SquareHeroes {
 		}
 
 		/// <summary>
-		/// Raised whoever ends the session (host gone, kicked, disconnected); a level in play goes
-		/// back to the menu with the reason.
+		/// Raised whoever ends the session (host gone, kicked, disconnected); a level in play (or
+		/// being loaded) goes back to the menu with the reason.
 		/// </summary>
 		static void OnSessionEnded(object sender, NetworkSessionEndedEventArgs e) {
 			if (sender != Session) {
@@ -254,7 +254,7 @@ namespace SquareHeroes {
 			Session = null;
 			LeaveSteamLobby();
 			stashedPackets.Clear();
-			if (game.CurrentLevel != null) {
+			if (game.IsLevelLoaded) {
 				game.ReturnToMenu(e.EndReason);
 			}
 		}
@@ -1078,9 +1078,9 @@ namespace SquareHeroes {
 				players.Add(pis);
 			}
 			LevelStatus levelStatus = reader.ReadBoolean() ? ReadLevelStatus() : null;
-			game.LoadScenario(scenario);
+			LevelScreen level = game.LoadScenario(scenario);
 			if (levelStatus != null) {
-				game.CurrentLevel.ApplyLevelStatusOnInitialize(levelStatus);
+				level.ApplyLevelStatusOnInitialize(levelStatus);
 			}
 		}
 

@@ -67,13 +67,20 @@ namespace SquareHeroes
         }
 
         /// <summary>
-        /// The level being played (or being loaded behind the fade), null in the menus.
+        /// The level being played; null in the menus and while a level is loaded behind the fade
+        /// (from then on, as it initializes).
         /// </summary>
-        public LevelScreen CurrentLevel { get; private set; }
+        public LevelScreen CurrentLevel
+        {
+            get { return currentLevel != null && currentLevel == loadedLevel ? currentLevel : null; }
+        }
 
+        /// <summary>
+        /// While a level is played or being loaded.
+        /// </summary>
         public bool IsLevelLoaded
         {
-            get { return CurrentLevel != null; }
+            get { return currentLevel != null; }
         }
 
         /// <summary>
@@ -120,6 +127,7 @@ namespace SquareHeroes
             get { return busyCount > 0; }
         }
 
+        LevelScreen currentLevel;
         LevelScreen loadedLevel;
         NotificationsManager notificationsManager;
         DedicatedServerManager dedicatedServer;
@@ -630,9 +638,9 @@ namespace SquareHeroes
         /// <summary>
         /// Plays the scenario: its bots get players (run here when hosting or offline), the level
         /// being played is left, and behind the fade the new level replaces it, on top of the
-        /// menus. CurrentLevel is the new level at once, initialized when the fade is dark.
+        /// menus, initialized when the fade is dark; returned at once.
         /// </summary>
-        public void LoadScenario(LevelScenario scenario)
+        public LevelScreen LoadScenario(LevelScenario scenario)
         {
             GameStatus.Instance.Scenario = scenario;
             AddScenarioBotPlayers(scenario);
@@ -641,7 +649,7 @@ namespace SquareHeroes
 
             string path = scenario.LevelId < 0 ? TOURNAMENT_HUB_LEVEL : Settings.Levels[scenario.LevelId].Path;
             LevelScreen level = new LevelScreen(path, GameStatus.Instance.IsNetworkGame);
-            CurrentLevel = level;
+            currentLevel = level;
             Log(LogCategory.Info, "LoadScenario", path + "\r\n" + scenario.ToString());
 
             GetScreen<FadeScreen>().DoActionWithFade(() =>
@@ -649,12 +657,12 @@ namespace SquareHeroes
                 UnloadLevel();
 
                 AddScreen("level", level);
+                loadedLevel = level;
                 level.Initialize(this);
                 level.Activate();
                 // The level activates the console as it initializes, before it is active itself:
                 // the console goes back over it.
                 GetScreen<ConsoleScreen>().BringToFront();
-                loadedLevel = level;
 
                 OnTournamentLevelLoaded();
 
@@ -663,6 +671,7 @@ namespace SquareHeroes
                     OnLevelLoadComplete(level);
                 }
             });
+            return level;
         }
 
         void AddScenarioBotPlayers(LevelScenario scenario)
@@ -751,7 +760,7 @@ namespace SquareHeroes
         public void ReturnToMenu()
         {
             LeaveLevel();
-            CurrentLevel = null;
+            currentLevel = null;
             GameStatus.Instance.IsFinalLevel = false;
 
             Network.LeaveAnyNetworkSession();
