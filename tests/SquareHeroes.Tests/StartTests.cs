@@ -33,8 +33,8 @@ namespace SquareHeroes.Tests
             }
 
             // The splash alone, then after three seconds the fade over it; the splash goes once
-            // dark, and the fade once clear again, leaving the main menu (which may already have
-            // opened the sign-in on its first focus).
+            // dark, and the fade once clear again, leaving the main menu, whose first focus opens
+            // the sign-in (which may be there already as the fade goes).
             Assert.Equal(new[]
             {
                 "splash True, fade False, top splashScreen, splash time 0",
@@ -46,7 +46,8 @@ namespace SquareHeroes.Tests
                 "splash False, fade False, top mainMenu, splash time 3",
                 "splash False, fade False, top profileSelectScreen, splash time 3"
             });
-            Assert.Equal(4, window.Start.Count);
+            Assert.Equal("then profileSelectScreen", window.Start[4]);
+            Assert.Equal(5, window.Start.Count);
         }
 
         [Fact]
