@@ -67,12 +67,13 @@ namespace SquareHeroes
         }
 
         /// <summary>
-        /// The level being played; null in the menus and while a level is loaded behind the fade
-        /// (from then on, as it initializes).
+        /// The level being played, from its initialization behind the fade; the level left stays
+        /// it, paused, until the fade hides it (its entities still updating in the frame it is
+        /// left read it); null in the menus.
         /// </summary>
         public LevelScreen CurrentLevel
         {
-            get { return currentLevel != null && currentLevel == loadedLevel ? currentLevel : null; }
+            get { return loadedLevel; }
         }
 
         /// <summary>
