@@ -75,8 +75,10 @@ namespace Velrovia.Entities
 				scale = value;
 				if (ClipInstance != null)
 				{
-					// Clip pixels have Y down, the world has Y up.
-					ClipInstance.Scale = new Vector2(value.X, -value.Y) / PIXELS_PER_METER;
+					// Clip pixels have Y down, the world has Y up; a clip faces the other way to
+					// its art unless flipped (a player drawn with its arm along +X aims left
+					// unflipped, and FlipX turns it to aim right).
+					ClipInstance.Scale = new Vector2(-value.X, -value.Y) / PIXELS_PER_METER;
 				}
 			}
 		}
