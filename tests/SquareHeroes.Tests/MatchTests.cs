@@ -224,5 +224,202 @@ namespace SquareHeroes.Tests
             Assert.Equal(1, GameStatus.Instance.Scenario.LevelId);
             Match.Ready(window, window.Game.CurrentLevel);
         }
+
+        /// <summary>
+        /// Both in open air at (0, 5) and 3 along the hero's aim, everyone's input off so they stay.
+        /// </summary>
+        void FaceEachOther(LevelScreen level, Player me, Player target)
+        {
+            level.IsPlayerInputDisabled = true;
+            me.SetPosition(new Vector2(0, 5));
+            me.SetVelocity(Vector2.Zero);
+            target.SetPosition(me.Position + me.AimDirection * 3);
+            target.SetVelocity(Vector2.Zero);
+            // The arm a shot leaves from moves with the drawn figure.
+            Match.Step(window, 12);
+        }
+
+        [Fact]
+        public void ProjectileHittingAPlayerTakesItsWeaponsDamageRaisedByTheShootersHat()
+        {
+            Match.Hero(window);
+            int hat = PlayerProfile.Hats.FindIndex(h => h.Perks.DamageProjectile == 0.1f && h.Perks.GetDefenceModifier(DamageType.Projectile) == 0);
+            GameStatus.Instance.Players[0].Profile.Hat = (ushort)hat;
+            LevelScreen level = Match.Play(window, GameMode.Deathmatch, WinCondition.Minutes, 4, 1);
+            Player me = Match.Me(level);
+            Player bot = level.AllPlayers.Single(p => p.IsBot);
+            Match.RunUntil(window, () => bot.IsAlive && bot.IsActivated, 300);
+
+            me.CurrentLoot = 5;
+            me.UnlockWeapons();
+            me.SelectWeaponSlot(WeaponSlot.Light);
+            FaceEachOther(level, me, bot);
+            float hp = bot.CurrentHP;
+            ProjectileWeapon pistol = Assert.IsType<ProjectileWeapon>(me.ActiveWeapon);
+            pistol.Fire();
+            Match.Step(window, 30);
+
+            Assert.Equal(hp - pistol.Settings.ProjectileSettings.ImpactDamage * 1.1f, bot.CurrentHP, 3);
+        }
+
+        [Fact]
+        public void CrateBrokenOpenGivesItsPickupWhereItStood()
+        {
+            LevelScreen level = Match.Play(window, GameMode.Deathmatch, WinCondition.Minutes, 4, 0);
+            Player me = Match.Me(level);
+            Crate crate = null;
+            Match.RunUntil(window, () => (crate = level.CrateManager.Crates.FirstOrDefault(c => c.IsActivated && ((PickupType)c.PickupId == PickupType.Health || (PickupType)c.PickupId == PickupType.Ammo))) != null, 60 * 60);
+            PickupType type = (PickupType)crate.PickupId;
+            Vector2 at = crate.Position;
+
+            while (crate.IsAlive)
+            {
+                crate.DoHit(50, DamageType.Melee, me.Position, me, me, me.ActiveWeapon);
+                Match.Step(window, 20);
+            }
+
+            Pickup pickup = level.GetAllEntities<Pickup>().Single(p => p.IsActivated && p.PickupType == type);
+            Assert.InRange(Vector2.Distance(pickup.Position, at), 0, 1.5f);
+        }
+
+        [Fact]
+        public void FirstKillAchievementIsAwardedOnceKeptInTheProfileAndShown()
+        {
+            LevelScreen level = Match.Play(window, GameMode.Deathmatch, WinCondition.Kills, 20, 2);
+            Player me = Match.Me(level);
+            Achievement firstKill = AchievementManager.GetByKey(AchievementKey.FirstKill);
+            AchievementScreen toast = window.Game.GetScreen<AchievementScreen>();
+            Text title = toast.GetEntity<Text>("txtAchievement");
+            int shown = 0;
+            bool wasShowing = false;
+            Action<int> run = frames =>
+            {
+                for (int i = 0; i < frames; i++)
+                {
+                    Match.Step(window, 1);
+                    bool showing = toast.IsActivated && title.TextValue == firstKill.Name;
+                    if (showing && !wasShowing)
+                    {
+                        shown++;
+                    }
+                    wasShowing = showing;
+                }
+            };
+
+            foreach (Player bot in level.AllPlayers.Where(p => p.IsBot).ToList())
+            {
+                Match.RunUntil(window, () => bot.IsAlive && bot.IsActivated, 600);
+                KillBy(me, bot);
+                run(60 * 6);
+            }
+
+            Assert.Equal(2, me.PlayerKills);
+            Assert.True(me.Profile.Achievements.GetIsComplete(AchievementKey.FirstKill));
+            Assert.Equal(1, shown);
+        }
+
+        [Fact]
+        public void TeamDeathmatchScoresAnEnemyKillForTheTeamNotATeammatesAndTakesOneForASuicide()
+        {
+            LevelScreen level = Match.Play(window, GameMode.TeamDeathmatch, WinCondition.TeamKills, 20, 3);
+            Player me = Match.Me(level);
+            Player enemy = level.AllPlayers.First(p => p.IsBot && p.Faction != me.Faction);
+            Player mate = level.AllPlayers.First(p => p.IsBot && p.Faction == me.Faction);
+            Match.RunUntil(window, () => enemy.IsAlive && mate.IsAlive && enemy.IsActivated && mate.IsActivated, 600);
+            Faction other = enemy.Faction;
+
+            KillBy(me, enemy);
+            Assert.Equal(1, level.LevelController.GetFactionScore(me.Faction));
+            Assert.Equal(1, me.PlayerKills);
+
+            KillBy(me, mate);
+            Assert.Equal(1, level.LevelController.GetFactionScore(me.Faction));
+            Assert.Equal(0, me.PlayerKills);
+
+            KillBy(me, me);
+            Assert.Equal(0, level.LevelController.GetFactionScore(me.Faction));
+            Assert.Equal(0, level.LevelController.GetFactionScore(other));
+        }
+
+        [Fact]
+        public void KilledBotRespawnsByItselfAfterTheWaitAndTheHeroMayRespawnOnlyOnceItHasPassed()
+        {
+            LevelScreen level = Match.Play(window, GameMode.Deathmatch, WinCondition.Minutes, 4, 1);
+            Player me = Match.Me(level);
+            Player bot = level.AllPlayers.Single(p => p.IsBot);
+            Match.RunUntil(window, () => bot.IsAlive && bot.IsActivated, 600);
+            int wait = (int)(LevelController.PlayerSpawnWait * 60);
+
+            KillBy(me, bot);
+            KillBy(bot, me);
+            int afterWait = (int)((LevelController.PlayerSpawnWait + bot.DeathAnimDuration) * 60);
+            Match.Step(window, wait - 10);
+            Assert.False(bot.IsRespawning || bot.IsAlive);
+            Assert.False(me.CanManualRespawnNow);
+            Match.Step(window, afterWait - wait + 20);
+            Assert.True(bot.IsRespawning || bot.IsAlive);
+            Assert.True(me.CanManualRespawnNow);
+            Assert.False(me.IsActivated);
+
+            // The hero respawns when its player presses the action key.
+            level.LevelController.RespawnPlayer(me);
+            Match.RunUntil(window, () => me.IsAlive && me.IsActivated, 300);
+        }
+
+        [Fact]
+        public void LootBuysTheNextWeaponAtItsCostAndAShotCostsItsAmmoOrFallsBackToMelee()
+        {
+            LevelScreen level = Match.Play(window, GameMode.Deathmatch, WinCondition.Minutes, 4, 0);
+            Player me = Match.Me(level);
+            WeaponSettings pistol = me.Weapons[(int)WeaponSlot.Light].Settings;
+            WeaponSettings heavy = me.Weapons[(int)WeaponSlot.Heavy].Settings;
+
+            me.CurrentLoot = pistol.LootCost + heavy.LootCost - 1;
+            Assert.True(me.UnlockWeapons());
+            Assert.Equal(WeaponSlot.Light, me.CurrentUnlock);
+            Assert.Equal(heavy.LootCost - 1, me.CurrentLoot);
+
+            // Key 2 takes the pistol; a tap of an attack key fires one shot that way.
+            Match.Hold(Keys.D2);
+            Match.Step(window, 2);
+            Match.Release(Keys.D2);
+            Assert.Equal(WeaponSlot.Light, me.ActiveWeaponSlot);
+            float ammo = me.Ammo.Amount;
+            Match.Hold(Keys.Right);
+            Match.Step(window, 12);
+            Match.Release(Keys.Right);
+            Match.Step(window, 30);
+            Assert.Equal(ammo - pistol.AmmoCost, me.Ammo.Amount);
+
+            me.Ammo.Amount = pistol.AmmoCost - 1;
+            Match.Hold(Keys.Right);
+            Match.Step(window, 12);
+            Match.Release(Keys.Right);
+            Match.Step(window, 2);
+            Assert.Equal(WeaponSlot.Melee, me.ActiveWeaponSlot);
+            Assert.Equal(pistol.AmmoCost - 1, me.Ammo.Amount);
+        }
+
+        [Fact]
+        public void BotTargetsTheClosestLivingPlayerOfAnotherTeamWithinReach()
+        {
+            LevelScreen level = Match.Play(window, GameMode.TeamDeathmatch, WinCondition.TeamKills, 20, 3);
+            Player me = Match.Me(level);
+            Match.RunUntil(window, () => level.AllPlayers.All(p => p.IsAlive && p.IsActivated), 600);
+            level.IsPlayerInputDisabled = true;
+            Player seeker = level.AllPlayers.First(p => p.Faction != me.Faction);
+            Player seekersMate = level.AllPlayers.Single(p => p.Faction == seeker.Faction && p != seeker);
+            Player myMate = level.AllPlayers.Single(p => p.Faction == me.Faction && p != me);
+            seeker.SetPosition(new Vector2(0, 5));
+            seekersMate.SetPosition(new Vector2(1, 5));
+            me.SetPosition(new Vector2(4, 5));
+            myMate.SetPosition(new Vector2(-6, 5));
+
+            // Itself and its own team are left out, the nearest of the rest chosen, none past the reach.
+            Assert.Same(me, level.GetClosestTargetPlayer(seeker.Position, seeker.Faction, 20, seeker));
+            Assert.Null(level.GetClosestTargetPlayer(seeker.Position, seeker.Faction, 3, seeker));
+            KillBy(seeker, me);
+            Assert.Same(myMate, level.GetClosestTargetPlayer(seeker.Position, seeker.Faction, 20, seeker));
+        }
     }
 }
