@@ -29,6 +29,8 @@ namespace SquareHeroes.Tests
         static TimeSpan total;
         static int frames;
 
+        const int HeroId = 4321;
+
         /// <summary>
         /// Signs a hero in from the hero list, as a user does after the main menu asks who plays,
         /// and closes the list; the hero has no server, so it signs in locally, with a new profile.
@@ -36,7 +38,7 @@ namespace SquareHeroes.Tests
         public static void Hero(GameWindow window)
         {
             // The hero stored as the create screen leaves it, with no profile data yet.
-            GamersLocalStorage.TryAddOrUpdateStoredGamer(new SignedInGamer { Id = 4321, Gamertag = "Tester", DisplayName = "Tester", Email = "tester@example.com" });
+            GamersLocalStorage.TryAddOrUpdateStoredGamer(new SignedInGamer { Id = HeroId, Gamertag = "Tester", DisplayName = "Tester", Email = "tester@example.com" });
             ProfileSelectScreen select = window.Game.GetScreen<ProfileSelectScreen>();
             Guide.StopSignIn();
             Guide.ShowSignIn(1, true);
@@ -144,7 +146,8 @@ namespace SquareHeroes.Tests
         }
 
         /// <summary>
-        /// Leaves any level for the menus and signs everyone out, as the menu tests expect.
+        /// Leaves any level for the menus, signs everyone out and forgets the hero, as the other
+        /// window tests expect.
         /// </summary>
         public static void Leave(GameWindow window)
         {
@@ -159,6 +162,7 @@ namespace SquareHeroes.Tests
                 Guide.SignOut(gamer);
             }
             window.RunUntil(() => GameStatus.Instance.Players.Count == 0);
+            GamersLocalStorage.TryDeleteStoredGamer(HeroId);
             window.BackToMainMenu();
         }
     }
