@@ -229,6 +229,25 @@ namespace SquareHeroes.Tests
             Match.Ready(window, window.Game.CurrentLevel);
         }
 
+        [Fact]
+        public void GnomeHuntEndsOnceAPlayerHasTheGnomesItsWinConditionAsks()
+        {
+            LevelScreen level = Match.Play(window, GameMode.GnomeHunt, WinCondition.Gnomes, 5, 1);
+            Player me = Match.Me(level);
+
+            // A captured gnome scores one for its captor.
+            for (int gnomes = 0; gnomes < 4; gnomes++)
+            {
+                me.UpdateScore(1);
+            }
+            Match.Step(window, 1);
+            Assert.True(level.LevelController.IsInGame);
+            me.UpdateScore(1);
+
+            Assert.True(level.LevelController.IsPostGame);
+            Assert.Equal(new[] { me }, level.AllPlayers.Where(p => p.IsWinner));
+        }
+
         /// <summary>
         /// Both in open air at (0, 5) and 3 along the hero's aim, everyone's input off so they stay.
         /// </summary>

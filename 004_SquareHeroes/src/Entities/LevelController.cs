@@ -1639,7 +1639,7 @@ namespace SquareHeroes.Entities {
 
         /// <summary>
         /// Only the host or offline game checks score limits, and only InGame. Timed matches,
-        /// GnomeHunt and Kingslayer return early here, so the GnomeHunt case below is not reached.
+        /// Survival and Kingslayer return early here.
         /// </summary>
         internal void DetectEndLevelOnScoreOrKill() {
             if (!IsStartMatchAuthority || LevelState != Entities.LevelState.InGame) {
@@ -1651,7 +1651,7 @@ namespace SquareHeroes.Entities {
             }
             GameMode mode = GameStatus.Instance.Scenario.Mode;
             WinConditionOption option = GameStatus.Instance.Scenario.WinConditionOption;
-            if (option.Condition == WinCondition.Minutes || mode == GameMode.GnomeHunt || mode == GameMode.Kingslayer) {
+            if (option.Condition == WinCondition.Minutes || mode == GameMode.Survival || mode == GameMode.Kingslayer) {
                 return;
             }
 
