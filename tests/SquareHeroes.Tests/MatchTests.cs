@@ -45,6 +45,11 @@ namespace SquareHeroes.Tests
             window.RunUntil(() => select.IsActivated && select.Gamers != null, 10);
             select.SignIn(select.Gamers.Single(g => g.Gamertag == "Tester"), PlatformUserType.None);
             window.RunUntil(() => GameStatus.Instance.Players.Count == 1, 10);
+            // Back closes the list.
+            window.RunUntil(() => select.HasInput, 10);
+            select.SetSelectedItem(select.GetEntity<MenuItem>("mnuClose").MenuItemId);
+            window.Press(Keys.Enter);
+            window.RunUntil(() => !select.IsActivated);
             window.BackToMainMenu();
         }
 
@@ -291,7 +296,7 @@ namespace SquareHeroes.Tests
             LevelScreen level = Match.Play(window, GameMode.Deathmatch, WinCondition.Minutes, 4, 0);
             Player me = Match.Me(level);
             Crate crate = null;
-            Match.RunUntil(window, () => (crate = level.CrateManager.Crates.FirstOrDefault(c => c.IsActivated && ((PickupType)c.PickupId == PickupType.Health || (PickupType)c.PickupId == PickupType.Ammo))) != null, 60 * 60);
+            Match.RunUntil(window, () => (crate = level.CrateManager.Crates.FirstOrDefault(c => c.IsActivated)) != null, 60 * 60);
             PickupType type = (PickupType)crate.PickupId;
             Vector2 at = crate.Position;
 
@@ -301,8 +306,10 @@ namespace SquareHeroes.Tests
                 Match.Step(window, 20);
             }
 
-            Pickup pickup = level.GetAllEntities<Pickup>().Single(p => p.IsActivated && p.PickupType == type);
-            Assert.InRange(Vector2.Distance(pickup.Position, at), 0, 1.5f);
+            // Its pickup, or a spray of coins, from where it stood.
+            List<Pickup> given = level.GetAllEntities<Pickup>().Where(p => p.IsActivated && p.PickupType == type).ToList();
+            Assert.Equal(type == PickupType.Coin ? 12 : 1, given.Count);
+            Assert.All(given, p => Assert.InRange(Vector2.Distance(p.Position, at), 0, 1.5f));
         }
 
         [Fact]
