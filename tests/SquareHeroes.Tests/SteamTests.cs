@@ -22,10 +22,10 @@ namespace SquareHeroes.Tests
         /// <summary>
         /// Any id: the stand-in never asks for a restart through the client.
         /// </summary>
-        const uint AppId = 480;
+        const uint AppId = 0;
 
         readonly GameWindow window;
-        readonly string[] variables = { "STEAM_STANDIN_USER", "STEAM_STANDIN_ID", "STEAM_STANDIN_DIR" };
+        readonly string[] variables = { "STEAM_STANDIN_USER", "STEAM_STANDIN_ID", "STEAM_STANDIN_DIR", "STEAM_STANDIN_GAMEPAD_TEXT" };
         readonly string[] values;
         readonly bool offline = Guide.SimulateOffline;
         readonly string folder = Path.Combine(Path.GetTempPath(), "SquareHeroesTests", Guid.NewGuid().ToString("N"));
@@ -45,6 +45,7 @@ namespace SquareHeroes.Tests
             foreach (SignedInGamer gamer in SignedInGamer.SignedInGamers.Where(g => g.Id >= 900).ToList())
                 Guide.SignOut(gamer);
             SteamManager.Shutdown();
+            // Shutdown leaves IsInitalized set; the next test starts without Steam, as the game did.
             typeof(SteamManager).GetProperty(nameof(SteamManager.IsInitalized)).SetValue(null, false);
             for (int i = 0; i < variables.Length; i++)
                 Environment.SetEnvironmentVariable(variables[i], values[i]);
@@ -123,6 +124,20 @@ namespace SquareHeroes.Tests
 
             Assert.False(hero.Profile.Achievements.GetIsComplete(AchievementKey.FirstKill));
             Assert.True(hero.Profile.Achievements.GetIsComplete(AchievementKey.Survivor));
+        }
+
+        [Fact]
+        public void TextTypedInSteamsGamepadDialogComesBackToTheScreenThatOpenedIt()
+        {
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "Typist");
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_GAMEPAD_TEXT", "gg well played");
+            Assert.Equal(InitializeSteamResult.Success, SteamManager.TryInitialize(AppId));
+
+            string entered = null;
+            TextInputManager.ShowDialog(false, "Chat", 7, "", (ok, text) => entered = ok ? text : "cancelled");
+            window.RunUntil(() => entered != null);
+
+            Assert.Equal("gg well", entered);
         }
 
         [Fact]
