@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Entities;
 using SquareHeroes.Menu;
 using SquareHeroes.Profile;
+using Velrovia;
 using Steamworks;
 using Xunit;
 
@@ -44,6 +45,12 @@ namespace SquareHeroes.Tests
         {
             foreach (SignedInGamer gamer in SignedInGamer.SignedInGamers.Where(g => g.Id >= 900).ToList())
                 Guide.SignOut(gamer);
+            // Back on the main menu, the screens over it closed.
+            for (GameScreen top = window.Game.GetTopScreenThatCanFocus(); !(top is MainMenu); top = window.Game.GetTopScreenThatCanFocus())
+            {
+                top.Deactivate();
+                window.Game.RunOneFrame();
+            }
             SteamManager.Shutdown();
             // Shutdown leaves IsInitalized set; the next test starts without Steam, as the game did.
             typeof(SteamManager).GetProperty(nameof(SteamManager.IsInitalized)).SetValue(null, false);
