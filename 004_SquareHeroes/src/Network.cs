@@ -1078,9 +1078,9 @@ namespace SquareHeroes {
 				players.Add(pis);
 			}
 			LevelStatus levelStatus = reader.ReadBoolean() ? ReadLevelStatus() : null;
-			game.LoadScenario(scenario);
+			LevelScreen level = game.LoadScenario(scenario);
 			if (levelStatus != null) {
-				game.CurrentLevel.ApplyLevelStatusOnInitialize(levelStatus);
+				level.ApplyLevelStatusOnInitialize(levelStatus);
 			}
 		}
 

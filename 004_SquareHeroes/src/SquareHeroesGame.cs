@@ -67,7 +67,7 @@ namespace SquareHeroes
         }
 
         /// <summary>
-        /// The level being played (or being loaded behind the fade), null in the menus.
+        /// The level being played (or being left behind the fade), null in the menus.
         /// </summary>
         public LevelScreen CurrentLevel { get; private set; }
 
@@ -120,7 +120,6 @@ namespace SquareHeroes
             get { return busyCount > 0; }
         }
 
-        LevelScreen loadedLevel;
         NotificationsManager notificationsManager;
         DedicatedServerManager dedicatedServer;
         List<LevelScenario> tournament;
@@ -287,7 +286,7 @@ namespace SquareHeroes
             LocalPlayerController.ButtonShowScores = false;
 
             LevelScreen level = CurrentLevel;
-            if (level == null || level != loadedLevel)
+            if (level == null || level.IsLevelPaused)
             {
                 return;
             }
@@ -386,6 +385,8 @@ namespace SquareHeroes
 
         public void SetDrawEnabledAndHandleInputOnActiveScreensOfType<T>(bool enabled) where T : GameScreen
         {
+            // Those activated in this frame too (a level's loadouts, shown just before its foe dialog).
+            ProcessAddRemoveInserts();
             foreach (GameScreen screen in ActiveScreens)
             {
                 if (screen is T)
@@ -630,9 +631,11 @@ namespace SquareHeroes
         /// <summary>
         /// Plays the scenario: its bots get players (run here when hosting or offline), the level
         /// being played is left, and behind the fade the new level replaces it, on top of the
-        /// menus. CurrentLevel is the new level at once, initialized when the fade is dark.
+        /// menus. The new level, returned, is CurrentLevel once the fade is dark and it is
+        /// initialized; until then the level left is (frozen, though one left from its own update
+        /// finishes that update).
         /// </summary>
-        public void LoadScenario(LevelScenario scenario)
+        public LevelScreen LoadScenario(LevelScenario scenario)
         {
             GameStatus.Instance.Scenario = scenario;
             AddScenarioBotPlayers(scenario);
@@ -641,7 +644,6 @@ namespace SquareHeroes
 
             string path = scenario.LevelId < 0 ? TOURNAMENT_HUB_LEVEL : Settings.Levels[scenario.LevelId].Path;
             LevelScreen level = new LevelScreen(path, GameStatus.Instance.IsNetworkGame);
-            CurrentLevel = level;
             Log(LogCategory.Info, "LoadScenario", path + "\r\n" + scenario.ToString());
 
             GetScreen<FadeScreen>().DoActionWithFade(() =>
@@ -649,9 +651,9 @@ namespace SquareHeroes
                 UnloadLevel();
 
                 AddScreen("level", level);
+                CurrentLevel = level;
                 level.Initialize(this);
                 level.Activate();
-                loadedLevel = level;
 
                 OnTournamentLevelLoaded();
 
@@ -660,6 +662,7 @@ namespace SquareHeroes
                     OnLevelLoadComplete(level);
                 }
             });
+            return level;
         }
 
         void AddScenarioBotPlayers(LevelScenario scenario)
@@ -679,7 +682,7 @@ namespace SquareHeroes
         /// </summary>
         void LeaveLevel()
         {
-            LevelScreen level = loadedLevel;
+            LevelScreen level = CurrentLevel;
             if (level == null)
             {
                 return;
@@ -703,27 +706,27 @@ namespace SquareHeroes
 
         void UnloadLevel()
         {
-            LevelScreen level = loadedLevel;
+            LevelScreen level = CurrentLevel;
             if (level == null)
             {
                 return;
             }
 
-            loadedLevel = null;
             level.Deactivate();
             level.Deinitialize();
             RemoveScreen(level);
             level.Content.Unload();
+            CurrentLevel = null;
         }
 
         /// <summary>
-        /// Back to the menus (or, after a tournament level, to the hub): the level is left and the
-        /// network session with it; a session that ended otherwise than by leaving is told.
+        /// Back to the menus (or, from a tournament level or its final, to the hub): the level is
+        /// left and the network session with it; a session that ended otherwise than by leaving
+        /// is told.
         /// </summary>
         public void ReturnToMenu(NetworkSessionEndReason reason)
         {
-            if (GameStatus.Instance.IsTournament && GameStatus.Instance.TournamentLevelId == -2
-                && (!GameStatus.Instance.IsTournamentHubLevel || GameStatus.Instance.IsFinalLevel))
+            if (GameStatus.Instance.IsTournament && (!GameStatus.Instance.IsTournamentHubLevel || GameStatus.Instance.IsFinalLevel))
             {
                 LoadTournamentHub();
                 return;
@@ -748,7 +751,6 @@ namespace SquareHeroes
         public void ReturnToMenu()
         {
             LeaveLevel();
-            CurrentLevel = null;
             GameStatus.Instance.IsFinalLevel = false;
 
             Network.LeaveAnyNetworkSession();
@@ -976,8 +978,8 @@ namespace SquareHeroes
         }
 
         /// <summary>
-        /// The tournament's levels, read once. Their scenarios' bots, dialogs and tournament
-        /// conditions are read from this data, though options.xml leaves them out.
+        /// The tournament's levels, read once. Their scenarios' bots and dialogs are read from this
+        /// data, though options.xml leaves them out.
         /// </summary>
         List<LevelScenario> Tournament
         {
@@ -986,12 +988,8 @@ namespace SquareHeroes
                 if (tournament == null)
                 {
                     XmlAttributeOverrides overrides = new XmlAttributeOverrides();
-                    foreach (string member in new[] { "Bots", "TournamentExtraWinCondition", "TournamentMinWinGap", "TournamentMaxDeaths", "TournamentDialogs" })
-                    {
-                        overrides.Add(typeof(LevelScenario), member, new XmlAttributes());
-                    }
-                    overrides.Add(typeof(TournamentDialogEntry), "IsScientist", new XmlAttributes());
-                    overrides.Add(typeof(TournamentDialogEntry), "SoundToPlay", new XmlAttributes());
+                    overrides.Add(typeof(LevelScenario), "Bots", new XmlAttributes());
+                    overrides.Add(typeof(LevelScenario), "TournamentDialogs", new XmlAttributes());
 
                     string path = Path.Combine(AppContext.BaseDirectory, Content.RootDirectory, TOURNAMENT_FILE + ".xml");
                     using (FileStream stream = File.OpenRead(path))
