@@ -244,8 +244,8 @@ namespace SquareHeroes {
 		}
 
 		/// <summary>
-		/// Raised whoever ends the session (host gone, kicked, disconnected); a level in play goes
-		/// back to the menu with the reason.
+		/// Raised whoever ends the session (host gone, kicked, disconnected); a level in play (or
+		/// being loaded) goes back to the menu with the reason.
 		/// </summary>
 		static void OnSessionEnded(object sender, NetworkSessionEndedEventArgs e) {
 			if (sender != Session) {
@@ -254,7 +254,7 @@ namespace SquareHeroes {
 			Session = null;
 			LeaveSteamLobby();
 			stashedPackets.Clear();
-			if (game.CurrentLevel != null) {
+			if (game.IsLevelLoaded) {
 				game.ReturnToMenu(e.EndReason);
 			}
 		}

@@ -67,13 +67,20 @@ namespace SquareHeroes
         }
 
         /// <summary>
-        /// The level being played (or being left behind the fade), null in the menus.
+        /// The level being played; null in the menus and while a level is loaded behind the fade
+        /// (from then on, as it initializes).
         /// </summary>
-        public LevelScreen CurrentLevel { get; private set; }
+        public LevelScreen CurrentLevel
+        {
+            get { return currentLevel != null && currentLevel == loadedLevel ? currentLevel : null; }
+        }
 
+        /// <summary>
+        /// While a level is played or being loaded.
+        /// </summary>
         public bool IsLevelLoaded
         {
-            get { return CurrentLevel != null; }
+            get { return currentLevel != null; }
         }
 
         /// <summary>
@@ -120,6 +127,8 @@ namespace SquareHeroes
             get { return busyCount > 0; }
         }
 
+        LevelScreen currentLevel;
+        LevelScreen loadedLevel;
         NotificationsManager notificationsManager;
         DedicatedServerManager dedicatedServer;
         List<LevelScenario> tournament;
@@ -631,9 +640,7 @@ namespace SquareHeroes
         /// <summary>
         /// Plays the scenario: its bots get players (run here when hosting or offline), the level
         /// being played is left, and behind the fade the new level replaces it, on top of the
-        /// menus. The new level, returned, is CurrentLevel once the fade is dark and it is
-        /// initialized; until then the level left is (frozen, though one left from its own update
-        /// finishes that update).
+        /// menus, initialized when the fade is dark; returned at once.
         /// </summary>
         public LevelScreen LoadScenario(LevelScenario scenario)
         {
@@ -644,6 +651,7 @@ namespace SquareHeroes
 
             string path = scenario.LevelId < 0 ? TOURNAMENT_HUB_LEVEL : Settings.Levels[scenario.LevelId].Path;
             LevelScreen level = new LevelScreen(path, GameStatus.Instance.IsNetworkGame);
+            currentLevel = level;
             Log(LogCategory.Info, "LoadScenario", path + "\r\n" + scenario.ToString());
 
             GetScreen<FadeScreen>().DoActionWithFade(() =>
@@ -651,9 +659,12 @@ namespace SquareHeroes
                 UnloadLevel();
 
                 AddScreen("level", level);
-                CurrentLevel = level;
+                loadedLevel = level;
                 level.Initialize(this);
                 level.Activate();
+                // The level activates the console as it initializes, before it is active itself:
+                // the console goes back over it.
+                GetScreen<ConsoleScreen>().BringToFront();
 
                 OnTournamentLevelLoaded();
 
@@ -706,17 +717,17 @@ namespace SquareHeroes
 
         void UnloadLevel()
         {
-            LevelScreen level = CurrentLevel;
+            LevelScreen level = loadedLevel;
             if (level == null)
             {
                 return;
             }
 
+            loadedLevel = null;
             level.Deactivate();
             level.Deinitialize();
             RemoveScreen(level);
             level.Content.Unload();
-            CurrentLevel = null;
         }
 
         /// <summary>
@@ -751,6 +762,7 @@ namespace SquareHeroes
         public void ReturnToMenu()
         {
             LeaveLevel();
+            currentLevel = null;
             GameStatus.Instance.IsFinalLevel = false;
 
             Network.LeaveAnyNetworkSession();
