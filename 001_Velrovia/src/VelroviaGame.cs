@@ -117,7 +117,30 @@ namespace Velrovia
 
 		public void ToggleFullscreen()
 		{
-			graphics.ToggleFullScreen();
+			SetScreenMode(!graphics.IsFullScreen, windowedWidth, windowedHeight);
+		}
+
+		int windowedWidth;
+		int windowedHeight;
+
+		/// <summary>
+		/// Full screen takes the display's size (desktop full screen, no mode switch); windowed, the back buffer is the given size.
+		/// </summary>
+		public void SetScreenMode(bool fullscreen, int windowedWidth, int windowedHeight)
+		{
+			this.windowedWidth = windowedWidth;
+			this.windowedHeight = windowedHeight;
+			DisplayMode display = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
+			graphics.HardwareModeSwitch = false;
+			graphics.PreferredBackBufferWidth = fullscreen ? display.Width : windowedWidth;
+			graphics.PreferredBackBufferHeight = fullscreen ? display.Height : windowedHeight;
+			if (fullscreen && !graphics.IsFullScreen)
+			{
+				// the window takes the display's size first: a desktop full screen leaves the window's size to the window manager
+				graphics.ApplyChanges();
+			}
+			graphics.IsFullScreen = fullscreen;
+			graphics.ApplyChanges();
 		}
 
 		public int BackBufferWidth

@@ -166,11 +166,8 @@ namespace SquareHeroes
 
             GameOptionsStorage.Load();
             GameOptions options = GameStatus.Instance.Options;
-            graphics.PreferredBackBufferWidth = options.WindowedResWidth;
-            graphics.PreferredBackBufferHeight = options.WindowedResHeight;
             graphics.SynchronizeWithVerticalRetrace = options.VSync;
-            graphics.IsFullScreen = options.IsFullscreen;
-            graphics.ApplyChanges();
+            SetScreenMode(options.IsFullscreen, options.WindowedResWidth, options.WindowedResHeight);
 
             InitializeSteamResult steamResult = SteamManager.TryInitialize(STEAM_APP_ID);
             Log(LogCategory.Info, "Steam", steamResult.ToString());
