@@ -1,0 +1,175 @@
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Net;
+using Velrovia.Inputs;
+using Velrovia.UI;
+using SquareHeroes.Entities;
+using SquareHeroes.Menu;
+using SquareHeroes.Profile;
+using SquareHeroes.Weapons;
+using Xunit;
+
+namespace SquareHeroes.Tests
+{
+    /// <summary>
+    /// The tournament, from the main menu's Tournament in the shared game window, played by the
+    /// guest signed in from the sign-in screen (with a hero's profile where it matters). Each test
+    /// ends on the main menu, nobody signed in.
+    /// </summary>
+    [Collection("Game window")]
+    public class TournamentTests
+    {
+        readonly GameWindow window;
+
+        public TournamentTests(GameWindow window)
+        {
+            this.window = window;
+        }
+
+        SquareHeroesGame Game
+        {
+            get { return window.Game; }
+        }
+
+        LevelScreen Level
+        {
+            get { return Game.CurrentLevel; }
+        }
+
+        void RunFor(double seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            window.RunUntil(() => DateTime.Now > end, seconds + 1);
+        }
+
+        /// <summary>
+        /// The guest signs in, on the keyboard and with that profile, and Tournament is pressed:
+        /// the hub, in play.
+        /// </summary>
+        void StartTournament(PlayerProfile profile)
+        {
+            Guide.ShowSignIn(1, false);
+            ProfileSelectScreen select = Game.GetScreen<ProfileSelectScreen>();
+            window.RunUntil(() => select.IsActivated, 10);
+            select.SignIn(select.Gamers.First(g => Guide.GetIsGuestGamertag(g.Gamertag)), PlatformUserType.None);
+            // Signed in once the screen takes input again; then it is closed.
+            window.RunUntil(() => GameStatus.Instance.Players.Count == 1 && select.GetEntity<MenuItem>("mnuNewProfile").MenuItemEnabled && select.HasInput, 10);
+            select.SetSelectedItem(select.GetEntity<MenuItem>("mnuClose").MenuItemId);
+            window.Press(Keys.Enter);
+            window.RunUntil(() => Game.GetTopScreenThatCanFocus() is MainMenu);
+
+            PlayerInstanceSettings hero = GameStatus.Instance.Players[0];
+            profile.GamerId = hero.Profile.GamerId;
+            hero.Profile = profile;
+            Input.LastNormalisedInputDevice = InputDevice.Keyboard1;
+
+            MainMenu menu = Assert.IsType<MainMenu>(Game.GetTopScreenThatCanFocus());
+            menu.SetSelectedItem(menu.GetEntity<MenuItem>("mnuPlay").MenuItemId);
+            window.Press(Keys.Enter);
+            window.RunUntil(() => GameStatus.Instance.IsTournamentHubLevel && Level.LevelController.LevelState == LevelState.InGame, 10);
+        }
+
+        /// <summary>
+        /// Pressed through, one entry after another.
+        /// </summary>
+        void ReadDialog(DialogFoeScreen dialog)
+        {
+            window.RunUntil(() => dialog.IsActivated, 10);
+            while (dialog.IsActivated)
+            {
+                RunFor(0.6);
+                if (dialog.IsActivated)
+                {
+                    window.Press(Keys.Escape);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Through the hub's door (as the door does) to the next level: its foe dialog read, the
+        /// loadout readied, the match under way.
+        /// </summary>
+        void EnterNextLevel()
+        {
+            Game.LoadNextScenario();
+            ReadDialog(Game.GetScreen<DialogFoeScreen>("dialogFoe"));
+
+            LoadoutScreen loadout = Game.GetScreen<LoadoutScreen>("loadout0");
+            window.RunUntil(() => Game.GetTopScreenThatCanFocus() == loadout);
+            loadout.SetSelectedItem(loadout.GetEntity<MenuItem>("mnuReady").MenuItemId);
+            window.Press(Keys.Enter);
+            window.RunUntil(() => Level.LevelController.LevelState == LevelState.InGame, 10);
+        }
+
+        /// <summary>
+        /// The hero's blows fell the foe each time it is back, until the match is over.
+        /// </summary>
+        void BeatFoe()
+        {
+            LevelScreen level = Level;
+            Player hero = level.AllPlayers.Single(p => p.IsLocalHumanPlayer);
+            Player foe = level.AllPlayers.Single(p => p.IsBot);
+            while (level.LevelController.LevelState == LevelState.InGame)
+            {
+                window.RunUntil(() => foe.IsAlive || level.LevelController.LevelState != LevelState.InGame, 10);
+                if (level.LevelController.LevelState == LevelState.InGame)
+                {
+                    foe.DoHit(10000, DamageType.Melee, foe.Position, hero, hero, null);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Back on the main menu, nobody signed in (without asserting, so a test's own failure
+        /// is the one reported).
+        /// </summary>
+        void EndOnMainMenu()
+        {
+            if (Level != null)
+            {
+                Game.ReturnToMenu();
+            }
+            for (int frame = 0; frame < 600 && (Level != null || Game.GetScreen<FadeScreen>().IsActivated); frame++)
+            {
+                Game.RunOneFrame();
+            }
+            GameStatus.Instance.IsTournament = false;
+            foreach (SignedInGamer gamer in Gamer.SignedInGamers.ToList())
+            {
+                Guide.SignOut(gamer);
+            }
+            // The last level's bots are left over.
+            GameStatus.Instance.Players.Clear();
+            Game.RunOneFrame();
+        }
+
+        [Fact]
+        public void WinningATournamentLevelSetsItsBitAndReturnsToTheHub()
+        {
+            try
+            {
+                PlayerProfile profile = PlayerProfile.CreateGuest();
+                profile.IsTutorialComplete = true;
+                StartTournament(profile);
+
+                EnterNextLevel();
+                Assert.Equal(0, GameStatus.Instance.TournamentLevelId);
+                Assert.False(GameStatus.Instance.IsTournamentHubLevel);
+                Assert.Equal(TournamentCharacter.Robot, Level.AllPlayers.Single(p => p.IsBot).PlayerInstanceSettings.BotInstance.Character);
+
+                BeatFoe();
+                Assert.True(profile.Tournament.GetIsComplete(0));
+                Assert.False(profile.Tournament.GetIsComplete(1));
+
+                window.RunUntil(() => GameStatus.Instance.IsTournamentHubLevel && Level.LevelController.LevelState == LevelState.InGame, 20);
+                Assert.Equal(TournamentLevelResult.None, GameStatus.Instance.TournamentLastResult);
+            }
+            finally
+            {
+                EndOnMainMenu();
+            }
+        }
+    }
+}
