@@ -118,6 +118,12 @@ namespace Velrovia
 
 		uint nextEntityId = 1;
 
+		/// <summary>
+		/// The last id given while the layout (ObjectSettingsFile) was made: the entities the
+		/// screen makes after it draw over it.
+		/// </summary>
+		uint lastLayoutEntityId;
+
 		struct PendingCommand
 		{
 			public EntityCommand Command;
@@ -174,6 +180,7 @@ namespace Velrovia
 			{
 				CreateAndInitialiseEntity(settings);
 			}
+			lastLayoutEntityId = nextEntityId - 1;
 
 			// Every entity made so far (the layout's, and those they made) is post-initialised now
 			// they all exist; one made later, as it joins the screen.
@@ -603,7 +610,8 @@ namespace Velrovia
 
 		/// <summary>
 		/// Draws the visible active entities that are IDrawable2D in one SpriteBatch, by LayerID
-		/// then DrawOrder (then the order they were activated).
+		/// then DrawOrder, then the layout's before those the screen made after it (the chat
+		/// screen's lines over its panel), then the order they were activated.
 		/// </summary>
 		public virtual void Draw(SpriteBatch spriteBatch)
 		{
@@ -696,13 +704,23 @@ namespace Velrovia
 			RenderBatch.Apply(group, parentGame.GraphicsDevice, Camera3D.View, Camera3D.Projection);
 		}
 
-		static int Compare(IDrawable2D a, IDrawable2D b)
+		int Compare(IDrawable2D a, IDrawable2D b)
 		{
 			if (a.LayerID != b.LayerID)
 			{
 				return a.LayerID.CompareTo(b.LayerID);
 			}
-			return a.DrawOrder.CompareTo(b.DrawOrder);
+			if (a.DrawOrder != b.DrawOrder)
+			{
+				return a.DrawOrder.CompareTo(b.DrawOrder);
+			}
+			return IsMadeAfterLayout(a).CompareTo(IsMadeAfterLayout(b));
+		}
+
+		bool IsMadeAfterLayout(IDrawable2D drawable)
+		{
+			Entity entity = drawable as Entity;
+			return entity != null && entity.Id > lastLayoutEntityId;
 		}
 	}
 }
