@@ -112,7 +112,8 @@ namespace Velrovia
 		readonly List<Entity> entitiesActiveChanged = new List<Entity>();
 
 		/// <summary>
-		/// Entities whose settings say ActivateByDefault: activated with the screen.
+		/// Entities whose settings say ActivateByDefault: activated with the screen, when it is next
+		/// activated.
 		/// </summary>
 		readonly List<Entity> defaultActiveEntities = new List<Entity>();
 
@@ -510,8 +511,8 @@ namespace Velrovia
 		}
 
 		/// <summary>
-		/// Activates the entities whose settings say ActivateByDefault; the entities made or
-		/// activated otherwise stay as they are, also when the screen is deactivated.
+		/// Activates the entities whose settings say ActivateByDefault (those made since the last
+		/// activation); entities stay as they are, also when the screen is deactivated.
 		/// </summary>
 		protected virtual void OnActivate()
 		{
@@ -522,6 +523,9 @@ namespace Velrovia
 					entity.Activate();
 				}
 			}
+			// Once: afterwards the screen's own code decides which stay active (the pause menu
+			// swaps its grids only when the game's team mode changes).
+			defaultActiveEntities.Clear();
 		}
 
 		protected virtual void OnDeactivate()

@@ -264,6 +264,8 @@ namespace SquareHeroes
 
             SteamManager.Update();
             Network.Update(dt);
+            // The host ends a vote whose time is up, or whose level is gone.
+            Voting.Update(dt);
 
             // A notification stays over the screens opened after it (the fade, which fronts
             // itself as it updates, still goes over it).
