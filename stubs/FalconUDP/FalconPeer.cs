@@ -362,7 +362,14 @@ namespace FalconUDP
             byte[] userData = d.ReadBytes(d.BytesRemaining);
 
             RemotePeer peer;
-            if (!peersByEndPoint.TryGetValue(from, out peer))
+            if (peersByEndPoint.TryGetValue(from, out peer) && peer.PeerGuid != remoteGuid)
+            {
+                // Another peer at that address (a game restarted on the same port): the one
+                // there before is gone.
+                DropPeer(peer);
+                peer = null;
+            }
+            if (peer == null)
                 peer = FindPeer(remoteGuid);
             if (peer == null)
             {
