@@ -167,11 +167,8 @@ namespace SquareHeroes
 
             GameOptionsStorage.Load();
             GameOptions options = GameStatus.Instance.Options;
-            graphics.PreferredBackBufferWidth = options.WindowedResWidth;
-            graphics.PreferredBackBufferHeight = options.WindowedResHeight;
             graphics.SynchronizeWithVerticalRetrace = options.VSync;
-            graphics.IsFullScreen = options.IsFullscreen;
-            graphics.ApplyChanges();
+            SetScreenMode(options.IsFullscreen, options.WindowedResWidth, options.WindowedResHeight);
 
             InitializeSteamResult steamResult = SteamManager.TryInitialize(STEAM_APP_ID);
             Log(LogCategory.Info, "Steam", steamResult.ToString());
@@ -265,6 +262,8 @@ namespace SquareHeroes
 
             SteamManager.Update();
             Network.Update(dt);
+            // The host ends a vote whose time is up, or whose level is gone.
+            Voting.Update(dt);
 
             // A notification stays over the screens opened after it (the fade, which fronts
             // itself as it updates, still goes over it).
@@ -296,7 +295,7 @@ namespace SquareHeroes
             LocalPlayerController.ButtonShowScores = false;
 
             LevelScreen level = CurrentLevel;
-            if (level == null || level != loadedLevel)
+            if (level == null || level.IsLevelPaused)
             {
                 return;
             }
@@ -395,6 +394,8 @@ namespace SquareHeroes
 
         public void SetDrawEnabledAndHandleInputOnActiveScreensOfType<T>(bool enabled) where T : GameScreen
         {
+            // Those activated in this frame too (a level's loadouts, shown just before its foe dialog).
+            ProcessAddRemoveInserts();
             foreach (GameScreen screen in ActiveScreens)
             {
                 if (screen is T)
@@ -692,7 +693,7 @@ namespace SquareHeroes
         /// </summary>
         void LeaveLevel()
         {
-            LevelScreen level = loadedLevel;
+            LevelScreen level = CurrentLevel;
             if (level == null)
             {
                 return;
@@ -730,13 +731,13 @@ namespace SquareHeroes
         }
 
         /// <summary>
-        /// Back to the menus (or, after a tournament level, to the hub): the level is left and the
-        /// network session with it; a session that ended otherwise than by leaving is told.
+        /// Back to the menus (or, from a tournament level or its final, to the hub): the level is
+        /// left and the network session with it; a session that ended otherwise than by leaving
+        /// is told.
         /// </summary>
         public void ReturnToMenu(NetworkSessionEndReason reason)
         {
-            if (GameStatus.Instance.IsTournament && GameStatus.Instance.TournamentLevelId == -2
-                && (!GameStatus.Instance.IsTournamentHubLevel || GameStatus.Instance.IsFinalLevel))
+            if (GameStatus.Instance.IsTournament && (!GameStatus.Instance.IsTournamentHubLevel || GameStatus.Instance.IsFinalLevel))
             {
                 LoadTournamentHub();
                 return;
@@ -989,8 +990,8 @@ namespace SquareHeroes
         }
 
         /// <summary>
-        /// The tournament's levels, read once. Their scenarios' bots, dialogs and tournament
-        /// conditions are read from this data, though options.xml leaves them out.
+        /// The tournament's levels, read once. Their scenarios' bots and dialogs are read from this
+        /// data, though options.xml leaves them out.
         /// </summary>
         List<LevelScenario> Tournament
         {
@@ -999,12 +1000,8 @@ namespace SquareHeroes
                 if (tournament == null)
                 {
                     XmlAttributeOverrides overrides = new XmlAttributeOverrides();
-                    foreach (string member in new[] { "Bots", "TournamentExtraWinCondition", "TournamentMinWinGap", "TournamentMaxDeaths", "TournamentDialogs" })
-                    {
-                        overrides.Add(typeof(LevelScenario), member, new XmlAttributes());
-                    }
-                    overrides.Add(typeof(TournamentDialogEntry), "IsScientist", new XmlAttributes());
-                    overrides.Add(typeof(TournamentDialogEntry), "SoundToPlay", new XmlAttributes());
+                    overrides.Add(typeof(LevelScenario), "Bots", new XmlAttributes());
+                    overrides.Add(typeof(LevelScenario), "TournamentDialogs", new XmlAttributes());
 
                     string path = Path.Combine(AppContext.BaseDirectory, Content.RootDirectory, TOURNAMENT_FILE + ".xml");
                     using (FileStream stream = File.OpenRead(path))
