@@ -200,7 +200,7 @@ namespace SquareHeroes {
 			NetworkGamer gamer = e.Gamer;
 			List<PlayerInstanceSettings> players = GameStatus.Instance.Players;
 			if (gamer.IsLocal) {
-				PlayerInstanceSettings local = players.Find(p => p.IsLocalHumanPlayer && p.Profile != null && p.Profile.GamerTag == gamer.Gamertag);
+				PlayerInstanceSettings local = GameStatus.Instance.GetPlayerByGamerId(((LocalNetworkGamer)gamer).SignedInGamer.Id);
 				if (local != null) {
 					local.NetworkGamer = gamer;
 					local.NetworkGamerId = (ushort)gamer.Id;

@@ -1,0 +1,267 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Net;
+using Velrovia;
+using Velrovia.Inputs;
+using Velrovia.UI;
+using SquareHeroes.Menu;
+using Xunit;
+
+namespace SquareHeroes.Tests
+{
+    /// <summary>
+    /// The game's network play on loopback: the shared game window signs a guest in and hosts a LAN
+    /// game from Create Game; a second machine, run in a load context of its own (NetworkSession
+    /// keeps its session in statics), finds and joins it and speaks the game's packets. Each test
+    /// ends back on the main menu with nobody signed in.
+    /// </summary>
+    [Collection("Game window")]
+    public class NetworkTests : IDisposable
+    {
+        readonly GameWindow window;
+        readonly Func<string, string> remote;
+
+        public NetworkTests(GameWindow window)
+        {
+            this.window = window;
+            window.BackToMainMenu();
+            HostLanGame();
+            remote = (Func<string, string>)NetworkSessionTests.LoadInNewContext(typeof(RemoteMachine)).GetMethod(nameof(RemoteMachine.Join))
+                .Invoke(null, new object[] { NetworkSessionTests.FreePort(), window.Game.Config.LocalPort });
+            Assert.Equal("joined", PumpUntil(null, "joined"));
+            // The host has made the joining gamer its player.
+            window.RunUntil(() => window.Game.CurrentLevel.AllPlayers.Count == 2);
+        }
+
+        public void Dispose()
+        {
+            remote("leave");
+            window.Game.ReturnToMenu();
+            window.RunUntil(() => !window.Game.GetScreen<FadeScreen>().IsActivated, 5);
+            window.BackToMainMenu();
+            foreach (SignedInGamer gamer in Gamer.SignedInGamers.ToList())
+                Guide.SignOut(gamer);
+            window.RunUntil(() => GameStatus.Instance.Players.Count == 0);
+        }
+
+        /// <summary>
+        /// A guest signs in, as from the sign-in list; Create Game with a Local Network connection,
+        /// Play, and Ready in the loadout.
+        /// </summary>
+        void HostLanGame()
+        {
+            ProfileSelectScreen profileSelect = window.Game.GetScreen<ProfileSelectScreen>();
+            Guide.StopSignIn();
+            Guide.ShowSignIn(1, true);
+            window.RunUntil(() => profileSelect.IsActivated);
+            Guide.SignInGamer(profileSelect.Gamers.Single(g => g.Gamertag == Guide.GuestGamerTag), PlatformUserType.None, "test", "en");
+            window.RunUntil(() => GameStatus.Instance.Players.Count == 1, 10);
+            profileSelect.Deactivate();
+            Guide.StopSignIn();
+            window.RunUntil(() => window.Game.GetTopScreenThatCanFocus() is MainMenu);
+
+            // The guest plays at the keyboard it pressed Create Game on.
+            Input.LastNormalisedInputDevice = InputDevice.Keyboard1;
+            Execute("mnuCreateGame");
+            CreateGameMenu create = Assert.IsType<CreateGameMenu>(window.Game.GetTopScreenThatCanFocus());
+            create.SetSelectedItem(create.GetEntity<MenuItem>("mnuType").MenuItemId);
+            for (int i = 0; i < 3 && create.GetEntity<Text>("btnTypeOption").TextValue != GameSessionType.LAN.GetTranslatedValue(window.Game.Resources); i++)
+                window.Press(Keys.Right);
+            Execute("mnuPlay");
+            // In the level the chat console stays on top, passing the keys down.
+            window.RunUntil(() => window.Game.GetTopFocusNonConsoleScreen() is LoadoutScreen, 10);
+            LoadoutScreen loadout = (LoadoutScreen)window.Game.GetTopFocusNonConsoleScreen();
+            window.RunUntil(() => loadout.HasInput);
+            loadout.SetSelectedItem(loadout.GetEntity<MenuItem>("mnuReady").MenuItemId);
+            window.Feed(Keys.Enter);
+            loadout.Update(0);
+            window.RunUntil(() => window.Game.GetTopFocusNonConsoleScreen() is LevelScreen);
+        }
+
+        void Execute(string item)
+        {
+            MenuScreen menu = Assert.IsAssignableFrom<MenuScreen>(window.Game.GetTopScreenThatCanFocus());
+            menu.SetSelectedItem(menu.GetEntity<MenuItem>(item).MenuItemId);
+            window.Press(Keys.Enter);
+        }
+
+        /// <summary>
+        /// Gives the remote machine the command, then runs the game and the remote in turn until
+        /// the remote reports the state wanted (10 s at most); returns its last state.
+        /// </summary>
+        string PumpUntil(string command, string wanted)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(10);
+            string state = remote(command);
+            while (state != wanted && DateTime.UtcNow < end)
+            {
+                window.Game.RunOneFrame();
+                Thread.Sleep(5);
+                state = remote(null);
+            }
+            return state;
+        }
+
+        /// <summary>
+        /// A line typed into the in-game chat, Enter included, as the chat line reads the keys.
+        /// </summary>
+        void TypeInChat(string line)
+        {
+            ConsoleScreen console = window.Game.GetScreen<ConsoleScreen>();
+            console.IsChatVisible = true;
+            window.Game.RunOneFrame();
+            Input.TypedCharacters.Clear();
+            Input.TypedCharacters.AddRange(line + "\r");
+            console.Update(0);
+            Input.TypedCharacters.Clear();
+        }
+
+        bool ConsoleShows(string text)
+        {
+            return window.Game.GetScreen<ConsoleScreen>().GetAllEntities<Text>().Any(t => t.TextValue.Contains(text));
+        }
+
+        [Fact]
+        public void ChatReachesTheOtherMachine()
+        {
+            remote("chat hello host");
+            window.RunUntil(() => { remote(null); return ConsoleShows("hello host"); });
+
+            TypeInChat("hello remote");
+            Assert.Equal("chat hello remote", PumpUntil(null, "chat hello remote"));
+        }
+
+        [Fact]
+        public void MapChangeVotedForOnBothMachinesLoadsItOnBoth()
+        {
+            LevelScreen first = window.Game.CurrentLevel;
+            // The remote asks for the second map (level 1) and counts as its first yes.
+            remote("vote level 1");
+            window.RunUntil(() => { remote(null); return Voting.IsVoteInProgress; });
+            Assert.Equal(0, GameStatus.Instance.Scenario.LevelId);
+
+            // The host's yes, as typed in the chat: two of two.
+            TypeInChat("/yes");
+            Assert.Equal("switch level 1", PumpUntil(null, "switch level 1"));
+            Assert.False(Voting.IsVoteInProgress);
+            Assert.Equal(1, GameStatus.Instance.Scenario.LevelId);
+            window.RunUntil(() => window.Game.CurrentLevel != null && window.Game.CurrentLevel != first, 10);
+        }
+    }
+
+    /// <summary>
+    /// The other machine, inside its own load context: a gamer signed in, the host's LAN game
+    /// found and joined as the game's Network class joins it; its commands send the game's chat
+    /// and vote-start packets, and its state is the last chat or level switch it received.
+    /// </summary>
+    public static class RemoteMachine
+    {
+        static NetworkSession session;
+        static string state = "finding";
+        static readonly PacketReader reader = new PacketReader();
+        static readonly PacketWriter writer = new PacketWriter();
+
+        /// <summary>The value of a game enum the tests can't name (internal to the game).</summary>
+        static byte Value(string type, string name)
+        {
+            return Convert.ToByte(Enum.Parse(typeof(SquareHeroesGame).Assembly.GetType("SquareHeroes." + type), name));
+        }
+
+        public static Func<string, string> Join(int port, int hostPort)
+        {
+            Version version = typeof(SquareHeroesGame).Assembly.GetName().Version;
+            SignedInGamer.AddSignedInGamer(new SignedInGamer { Id = 2, Gamertag = "Remote", DisplayName = "Remote" });
+            NetworkSession.SetSessionStaticVars(port, hostPort, new IPEndPoint(IPAddress.Loopback, 1), PlatformUserType.None, false);
+            NetworkSession.SetUniqueGameName("SquareHeroes");
+            NetworkSession.SetGameVersion((ushort)((version.Major << 8) | version.Minor));
+            NetworkSession.FindAsync(NetworkSessionType.SystemLink, 1, null, found =>
+            {
+                state = "found " + found.Count;
+                if (found.Count > 0)
+                {
+                    NetworkSession.JoinAsync(found[0], (result, joined, reason) =>
+                    {
+                        session = joined;
+                        state = joined != null ? "joining" : result + " " + reason;
+                    });
+                }
+            });
+            return command =>
+            {
+                if (command != null)
+                    Run(command.Split(' '));
+                if (session == null || session.IsDisposed)
+                {
+                    NetworkSession.__PumpFalconPeer();
+                    return state;
+                }
+                session.Update();
+                // Joined once the host's gamer is known here (sends go to the remote gamers).
+                if (state == "joining" && session.RemoteGamers.Count > 0)
+                    state = "joined";
+                while (!session.IsDisposed && session.LocalGamers[0].IsDataAvailable)
+                {
+                    NetworkGamer sender;
+                    session.LocalGamers[0].ReceiveData(reader, out sender);
+                    Read();
+                }
+                return state;
+            };
+        }
+
+        static void Run(string[] words)
+        {
+            switch (words[0])
+            {
+                case "chat":
+                    writer.WriteByte(Value("NetworkPacketType", "Chat"));
+                    writer.WriteStringPrefixSize(string.Join(" ", words.Skip(1)), Encoding.UTF8);
+                    session.LocalGamers[0].SendData(writer, SendDataOptions.Chat);
+                    break;
+                case "vote":
+                    // A change of scenario to that level, written as LevelScenario writes it.
+                    writer.WriteByte(Value("NetworkPacketType", "VoteStartRequest"));
+                    writer.WriteByte((byte)VoteType.ChangeScenario);
+                    writer.WriteByte((byte)GameSessionType.LAN);
+                    writer.WriteByte((byte)GameMode.Deathmatch);
+                    writer.WriteByte((byte)WinCondition.Minutes);
+                    writer.WriteByte(4);
+                    writer.WriteUInt16(ushort.Parse(words[2]));
+                    writer.WriteUInt16(4);
+                    writer.WriteInt32(1);
+                    writer.WriteInt16(0);
+                    writer.WriteByte((byte)BotSkill.Medium);
+                    writer.WriteByte(0);
+                    writer.WriteByte((byte)MapRotation.Off);
+                    session.LocalGamers[0].SendData(writer, SendDataOptions.ReliableInOrder, session.Host);
+                    break;
+                case "leave":
+                    if (session != null && !session.IsDisposed)
+                        session.Dispose();
+                    break;
+            }
+        }
+
+        /// <summary>A chat line, or a switch of levels (a GameEvent whose scenario gives the level).</summary>
+        static void Read()
+        {
+            byte type = reader.ReadByte();
+            if (type == Value("NetworkPacketType", "Chat"))
+            {
+                state = "chat " + reader.ReadStringPrefixedWithSize(Encoding.UTF8);
+            }
+            else if (type == Value("NetworkPacketType", "GameEvent") && reader.ReadByte() == Value("GameEventType", "SwitchLevels"))
+            {
+                // Session type, mode, win condition and its value, then the level.
+                for (int i = 0; i < 4; i++)
+                    reader.ReadByte();
+                state = "switch level " + reader.ReadUInt16();
+            }
+        }
+    }
+}
