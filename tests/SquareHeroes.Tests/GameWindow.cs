@@ -75,14 +75,15 @@ namespace SquareHeroes.Tests
 
         /// <summary>
         /// A key press as the top screen that takes input sees it in its update (once it has input,
-        /// a frame after the screens above have gone); then a frame is
+        /// a frame after the screens above have gone; in a level, the screen under the chat
+        /// console, which stays on top and passes the keys down); then a frame is
         /// run (the key is up again: the display's keyboard has none down), which applies the
         /// screens activated and deactivated.
         /// </summary>
         public void Press(Keys key)
         {
-            RunUntil(() => Game.GetTopScreenThatCanFocus().HasInput);
-            GameScreen screen = Game.GetTopScreenThatCanFocus();
+            RunUntil(() => Game.GetTopFocusNonConsoleScreen().HasInput);
+            GameScreen screen = Game.GetTopFocusNonConsoleScreen();
             Feed(key);
             screen.Update(0);
             Game.RunOneFrame();

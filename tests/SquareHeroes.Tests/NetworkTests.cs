@@ -70,8 +70,15 @@ namespace SquareHeroes.Tests
             Execute("mnuCreateGame");
             CreateGameMenu create = Assert.IsType<CreateGameMenu>(window.Game.GetTopScreenThatCanFocus());
             create.SetSelectedItem(create.GetEntity<MenuItem>("mnuType").MenuItemId);
-            for (int i = 0; i < 3 && create.GetEntity<Text>("btnTypeOption").TextValue != GameSessionType.LAN.GetTranslatedValue(window.Game.Resources); i++)
+            for (int i = 0; i < 3 && create.scenario.SessionType != GameSessionType.LAN; i++)
                 window.Press(Keys.Right);
+            Assert.Equal(GameSessionType.LAN, create.scenario.SessionType);
+            // A deathmatch for four on the first map, whatever the menu kept from before.
+            create.scenario.Mode = GameMode.Deathmatch;
+            create.scenario.LevelId = 0;
+            create.scenario.MaxPlayers = 4;
+            create.scenario.BotCount = 0;
+            create.scenario.WinConditionOption = new WinConditionOption { Condition = WinCondition.Minutes, Value = 4 };
             Execute("mnuPlay");
             // In the level the chat console stays on top, passing the keys down.
             window.RunUntil(() => window.Game.GetTopFocusNonConsoleScreen() is LoadoutScreen, 10);
@@ -166,12 +173,6 @@ namespace SquareHeroes.Tests
         static readonly PacketReader reader = new PacketReader();
         static readonly PacketWriter writer = new PacketWriter();
 
-        /// <summary>The value of a game enum the tests can't name (internal to the game).</summary>
-        static byte Value(string type, string name)
-        {
-            return Convert.ToByte(Enum.Parse(typeof(SquareHeroesGame).Assembly.GetType("SquareHeroes." + type), name));
-        }
-
         public static Func<string, string> Join(int port, int hostPort)
         {
             Version version = typeof(SquareHeroesGame).Assembly.GetName().Version;
@@ -219,25 +220,15 @@ namespace SquareHeroes.Tests
             switch (words[0])
             {
                 case "chat":
-                    writer.WriteByte(Value("NetworkPacketType", "Chat"));
+                    writer.WriteByte((byte)NetworkPacketType.Chat);
                     writer.WriteStringPrefixSize(string.Join(" ", words.Skip(1)), Encoding.UTF8);
                     session.LocalGamers[0].SendData(writer, SendDataOptions.Chat);
                     break;
                 case "vote":
-                    // A change of scenario to that level, written as LevelScenario writes it.
-                    writer.WriteByte(Value("NetworkPacketType", "VoteStartRequest"));
+                    // A change of scenario to that level, asked of the host as Voting asks it.
+                    writer.WriteByte((byte)NetworkPacketType.VoteStartRequest);
                     writer.WriteByte((byte)VoteType.ChangeScenario);
-                    writer.WriteByte((byte)GameSessionType.LAN);
-                    writer.WriteByte((byte)GameMode.Deathmatch);
-                    writer.WriteByte((byte)WinCondition.Minutes);
-                    writer.WriteByte(4);
-                    writer.WriteUInt16(ushort.Parse(words[2]));
-                    writer.WriteUInt16(4);
-                    writer.WriteInt32(1);
-                    writer.WriteInt16(0);
-                    writer.WriteByte((byte)BotSkill.Medium);
-                    writer.WriteByte(0);
-                    writer.WriteByte((byte)MapRotation.Off);
+                    new LevelScenario { SessionType = GameSessionType.LAN, Mode = GameMode.Deathmatch, LevelId = int.Parse(words[2]), MaxPlayers = 4 }.WriteToPacket(writer);
                     session.LocalGamers[0].SendData(writer, SendDataOptions.ReliableInOrder, session.Host);
                     break;
                 case "leave":
@@ -250,17 +241,15 @@ namespace SquareHeroes.Tests
         /// <summary>A chat line, or a switch of levels (a GameEvent whose scenario gives the level).</summary>
         static void Read()
         {
-            byte type = reader.ReadByte();
-            if (type == Value("NetworkPacketType", "Chat"))
+            switch ((NetworkPacketType)reader.ReadByte())
             {
-                state = "chat " + reader.ReadStringPrefixedWithSize(Encoding.UTF8);
-            }
-            else if (type == Value("NetworkPacketType", "GameEvent") && reader.ReadByte() == Value("GameEventType", "SwitchLevels"))
-            {
-                // Session type, mode, win condition and its value, then the level.
-                for (int i = 0; i < 4; i++)
-                    reader.ReadByte();
-                state = "switch level " + reader.ReadUInt16();
+                case NetworkPacketType.Chat:
+                    state = "chat " + reader.ReadStringPrefixedWithSize(Encoding.UTF8);
+                    break;
+                case NetworkPacketType.GameEvent:
+                    if ((GameEventType)reader.ReadByte() == GameEventType.SwitchLevels)
+                        state = "switch level " + LevelScenario.ReadFromPacket(reader).LevelId;
+                    break;
             }
         }
     }

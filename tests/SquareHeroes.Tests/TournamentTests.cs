@@ -97,7 +97,7 @@ namespace SquareHeroes.Tests
             ReadDialog(Game.GetScreen<DialogFoeScreen>("dialogFoe"));
 
             LoadoutScreen loadout = Game.GetScreen<LoadoutScreen>("loadout0");
-            window.RunUntil(() => Game.GetTopScreenThatCanFocus() == loadout);
+            window.RunUntil(() => Game.GetTopFocusNonConsoleScreen() == loadout);
             loadout.SetSelectedItem(loadout.GetEntity<MenuItem>("mnuReady").MenuItemId);
             window.Press(Keys.Enter);
             window.RunUntil(() => Level.LevelController.LevelState == LevelState.InGame, 10);
