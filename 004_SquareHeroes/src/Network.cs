@@ -219,7 +219,7 @@ namespace SquareHeroes {
 				remote.Faction = GameStatus.Instance.GetDefaultFaction();
 				PacketWriter.WriteByte((byte)NetworkPacketType.PlayerFactionChange);
 				PacketWriter.WriteUInt16(remote.NetworkGamerId);
-				PacketWriter.WriteByte((byte)remote.Faction);
+				PacketWriter.WriteInt32((int)remote.Faction);
 				SendDataToAll(PacketWriter, SendDataOptions.ReliableInOrder);
 			}
 			players.Add(remote);
@@ -365,14 +365,14 @@ namespace SquareHeroes {
 
 		internal static void SendTeamCaptureGnome(Faction faction) {
 			PacketWriter.WriteByte((byte)NetworkPacketType.GnomeTeamCaptured);
-			PacketWriter.WriteByte((byte)faction);
+			PacketWriter.WriteInt32((int)faction);
 			SendDataToAll(PacketWriter, SendDataOptions.ReliableInOrder);
 		}
 
 		internal static void SendSwitchTeams(Player player, Faction faction) {
 			PacketWriter.WriteByte((byte)NetworkPacketType.SwitchTeams);
 			PacketWriter.WriteUInt16(player.NetworkId);
-			PacketWriter.WriteByte((byte)faction);
+			PacketWriter.WriteInt32((int)faction);
 			SendDataToAll(PacketWriter, SendDataOptions.ReliableInOrder);
 		}
 
@@ -382,7 +382,7 @@ namespace SquareHeroes {
 		internal static void SendRequestTeamChange(Player player, Faction faction) {
 			PacketWriter.WriteByte((byte)NetworkPacketType.RequestSwitchTeams);
 			PacketWriter.WriteUInt16(player.NetworkId);
-			PacketWriter.WriteByte((byte)faction);
+			PacketWriter.WriteInt32((int)faction);
 			SendDataTo(PacketWriter, SendDataOptions.ReliableInOrder, FirstLocalGamer, Host);
 		}
 
@@ -725,7 +725,7 @@ namespace SquareHeroes {
 			// made yet.
 			case NetworkPacketType.PlayerFactionChange: {
 				ushort gamerId = reader.ReadUInt16();
-				Faction faction = (Faction)reader.ReadByte();
+				Faction faction = (Faction)reader.ReadInt32();
 				PlayerInstanceSettings pis = GameStatus.Instance.Players.Find(p => p.NetworkGamer != null && p.NetworkGamer.Id == gamerId);
 				if (pis != null) {
 					pis.Faction = faction;
@@ -801,7 +801,7 @@ namespace SquareHeroes {
 
 			case NetworkPacketType.SwitchTeams: {
 				NetworkLevelManager.TryGetPlayer(reader.ReadUInt16(), out player);
-				Faction faction = (Faction)reader.ReadByte();
+				Faction faction = (Faction)reader.ReadInt32();
 				if (level != null && player != null) {
 					player.SwitchTeamsTo(faction, false);
 				}
@@ -810,7 +810,7 @@ namespace SquareHeroes {
 
 			case NetworkPacketType.RequestSwitchTeams: {
 				NetworkLevelManager.TryGetPlayer(reader.ReadUInt16(), out player);
-				Faction faction = (Faction)reader.ReadByte();
+				Faction faction = (Faction)reader.ReadInt32();
 				if (level != null && player != null && IsHost) {
 					level.OnSwitchTeamsRequested(player, faction);
 				}
@@ -826,7 +826,7 @@ namespace SquareHeroes {
 			}
 
 			case NetworkPacketType.GnomeTeamCaptured: {
-				Faction faction = (Faction)reader.ReadByte();
+				Faction faction = (Faction)reader.ReadInt32();
 				if (level != null) {
 					level.LevelController.NetworkTeamCapturedGnome(faction);
 				}
@@ -1101,7 +1101,7 @@ namespace SquareHeroes {
 		static void WriteLevelStatus(LevelStatus status) {
 			PacketWriter.WriteByte((byte)status.LevelState);
 			PacketWriter.WriteSingle(status.Seconds);
-			PacketWriter.WriteByte((byte)status.Faction);
+			PacketWriter.WriteInt32((int)status.Faction);
 			PacketWriter.WriteByte((byte)status.PlayerStates.Length);
 			foreach (KeyValuePair<ushort, PlayerState> kvp in status.PlayerStates) {
 				PacketWriter.WriteUInt16(kvp.Key);
@@ -1130,7 +1130,7 @@ namespace SquareHeroes {
 			LevelStatus status = new LevelStatus();
 			status.LevelState = (LevelState)reader.ReadByte();
 			status.Seconds = reader.ReadSingle();
-			status.Faction = (Faction)reader.ReadByte();
+			status.Faction = (Faction)reader.ReadInt32();
 			status.PlayerStates = ReadPlayerStates(reader);
 			if (GameStatus.Instance.IsAnyGnomeMode) {
 				status.GnomeSpawnManagerStatus = GnomeSpawnManagerStatus.ReadFromPacket(reader);
