@@ -23,9 +23,10 @@ namespace SquareHeroes.Tests
     public sealed class GameWindow : IDisposable
     {
         /// <summary>
-        /// The command line the game is started with.
+        /// The command line the game is started with: its network peer on a free port, and no
+        /// server where it looks for one, so test runs side by side don't reach each other.
         /// </summary>
-        public static readonly string[] Args = { "/serveraddr", "127.0.0.1", "/log", "Info" };
+        public static readonly string[] Args = { "/serveraddr", "127.0.0.1", "/serverport", NetworkSessionTests.FreePort().ToString(), "/localport", NetworkSessionTests.FreePort().ToString(), "/log", "Info" };
 
         public readonly SquareHeroesGame Game;
 
