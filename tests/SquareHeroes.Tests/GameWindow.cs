@@ -23,9 +23,10 @@ namespace SquareHeroes.Tests
     public sealed class GameWindow : IDisposable
     {
         /// <summary>
-        /// The command line the game is started with.
+        /// The command line the game is started with: its network peer on a free port, and no
+        /// server where it looks for one, so test runs side by side don't reach each other.
         /// </summary>
-        public static readonly string[] Args = { "/serveraddr", "127.0.0.1", "/log", "Info" };
+        public static readonly string[] Args = { "/serveraddr", "127.0.0.1", "/serverport", NetworkSessionTests.FreePort().ToString(), "/localport", NetworkSessionTests.FreePort().ToString(), "/log", "Info" };
 
         public readonly SquareHeroesGame Game;
 
@@ -75,14 +76,15 @@ namespace SquareHeroes.Tests
 
         /// <summary>
         /// A key press as the top screen that takes input sees it in its update (once it has input,
-        /// a frame after the screens above have gone); then a frame is
+        /// a frame after the screens above have gone; in a level, the screen under the chat
+        /// console, which stays on top and passes the keys down); then a frame is
         /// run (the key is up again: the display's keyboard has none down), which applies the
         /// screens activated and deactivated.
         /// </summary>
         public void Press(Keys key)
         {
-            RunUntil(() => Game.GetTopScreenThatCanFocus().HasInput);
-            GameScreen screen = Game.GetTopScreenThatCanFocus();
+            RunUntil(() => Game.GetTopFocusNonConsoleScreen().HasInput);
+            GameScreen screen = Game.GetTopFocusNonConsoleScreen();
             Feed(key);
             screen.Update(0);
             Game.RunOneFrame();
