@@ -700,6 +700,8 @@ namespace SquareHeroes
                     screen.Deactivate();
                 }
             }
+            // The console the level opened while it was made is listed below it.
+            GetScreen<ConsoleScreen>().Deactivate();
 
             level.IsLevelPaused = true;
         }

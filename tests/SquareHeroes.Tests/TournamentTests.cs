@@ -136,6 +136,7 @@ namespace SquareHeroes.Tests
                 Game.RunOneFrame();
             }
             GameStatus.Instance.IsTournament = false;
+            Game.GetScreen<ProfileSelectScreen>().Deactivate();
             foreach (SignedInGamer gamer in Gamer.SignedInGamers.ToList())
             {
                 Guide.SignOut(gamer);
@@ -165,6 +166,116 @@ namespace SquareHeroes.Tests
 
                 window.RunUntil(() => GameStatus.Instance.IsTournamentHubLevel && Level.LevelController.LevelState == LevelState.InGame, 20);
                 Assert.Equal(TournamentLevelResult.None, GameStatus.Instance.TournamentLastResult);
+            }
+            finally
+            {
+                EndOnMainMenu();
+            }
+        }
+
+        [Fact]
+        public void WinningTheFinalShowsTheCreditsAndCompletesTheTournament()
+        {
+            try
+            {
+                PlayerProfile profile = PlayerProfile.CreateGuest();
+                profile.IsTutorialComplete = true;
+                for (int id = 0; id < 18; id++)
+                {
+                    profile.Tournament.SetIsComplete(id);
+                }
+                StartTournament(profile);
+
+                // The door leads to the final, against the alien king, on the hub.
+                EnterNextLevel();
+                Assert.True(GameStatus.Instance.IsFinalLevel);
+                Assert.True(GameStatus.Instance.IsTournamentHubLevel);
+                Assert.True(Level.AllPlayers.Single(p => p.IsBot).IsAlienKing);
+
+                BeatFoe();
+                Assert.True(profile.Tournament.GetIsComplete(18));
+
+                // The scientist's word on the win, then the credits, which end on the main menu.
+                Assert.Equal("FoeDialog_Win_A", GameStatus.Instance.Scenario.TournamentDialogs[0].Dialog);
+                ReadDialog(Game.GetScreen<DialogFoeScreen>("dialogFoe"));
+                CreditsScreen credits = Game.GetScreen<CreditsScreen>("creditsScreen");
+                window.RunUntil(() => credits.IsActivated, 5);
+                while (credits.IsActivated)
+                {
+                    credits.Update(2);
+                }
+                window.RunUntil(() => Level == null && Game.GetTopScreenThatCanFocus() is MainMenu, 5);
+                Assert.Equal(19, profile.TournamentLevelsComplete);
+            }
+            finally
+            {
+                EndOnMainMenu();
+            }
+        }
+
+        /// <summary>
+        /// The tutorial's screen and level updated for that long with those keys down, as the
+        /// game's frames would.
+        /// </summary>
+        void Play(TutorialScreen tutorial, float seconds, params Keys[] keys)
+        {
+            LevelScreen level = Level;
+            for (float t = 0; t < seconds; t += 1 / 60f)
+            {
+                Input.LastKeyboardState = Input.CurrentKeyboardState;
+                Input.CurrentKeyboardState = new KeyboardState(keys);
+                tutorial.Update(1 / 60f);
+                level.Update(1 / 60f);
+                Game.ProcessAddRemoveInserts();
+            }
+        }
+
+        static bool IsStepShown(TutorialScreen tutorial, TutorialState step)
+        {
+            return tutorial.IsActivated && tutorial.GetEntity<Text>("text0" + (int)step).IsVisible;
+        }
+
+        [Fact]
+        public void TutorialCompletesOnTheInputsItsStepsAskFor()
+        {
+            try
+            {
+                // A new hero: the tutorial starts on the hub.
+                PlayerProfile profile = PlayerProfile.CreateDefault("Tess");
+                StartTournament(profile);
+                TutorialScreen tutorial = Game.GetScreen<TutorialScreen>();
+                Assert.True(IsStepShown(tutorial, TutorialState.Hello));
+                Player hero = Level.AllPlayers.Single(p => p.IsLocalHumanPlayer);
+
+                Play(tutorial, 11);
+                Assert.True(IsStepShown(tutorial, TutorialState.Melee));
+                Play(tutorial, 2.5f);
+                Assert.True(Level.GetEntity<EnemySpawnZone>("aliens1").IsActivated);
+
+                // The loot of the aliens whacked buys the first gun; E takes it in hand.
+                hero.CollectLoot(hero.GetCostOfNextUnlock(), PickupType.JewelRed);
+                Play(tutorial, 1.2f);
+                Assert.True(IsStepShown(tutorial, TutorialState.WeaponToggle));
+                Play(tutorial, 0.1f, Keys.E);
+                Play(tutorial, 1.2f);
+                Assert.Equal(WeaponSlot.Light, hero.ActiveWeaponSlot);
+                Assert.True(IsStepShown(tutorial, TutorialState.Aiming));
+
+                // More aliens shot: the heavy gun; then E held opens the radial menu, the arrow
+                // up picks the melee weapon, and letting go of E takes it.
+                hero.CollectLoot(hero.GetCostOfNextUnlock(), PickupType.JewelRed);
+                Play(tutorial, 1.2f);
+                Assert.True(IsStepShown(tutorial, TutorialState.RadialMenu));
+                Play(tutorial, 0.5f, Keys.E);
+                Play(tutorial, 0.3f, Keys.E, Keys.Up);
+                Play(tutorial, 1.2f, Keys.Up);
+                Assert.Equal(WeaponSlot.Melee, hero.ActiveWeaponSlot);
+                Assert.True(IsStepShown(tutorial, TutorialState.Goodbye));
+
+                Play(tutorial, 11);
+                Assert.False(tutorial.IsActivated);
+                Assert.True(profile.IsTutorialComplete);
+                Assert.True(profile.Achievements.GetIsComplete(AchievementKey.Rookie));
             }
             finally
             {
