@@ -395,18 +395,21 @@ namespace Velrovia
 		public List<T> GetAllEntities<T>() where T : Entity
 		{
 			List<T> found = new List<T>();
-			foreach (List<Entity> entities in new[] { AllEntities, entitiesToAdd })
+			AddAllOfType(AllEntities, found);
+			AddAllOfType(entitiesToAdd, found);
+			return found;
+		}
+
+		static void AddAllOfType<T>(List<Entity> entities, List<T> found) where T : Entity
+		{
+			foreach (Entity entity in entities)
 			{
-				foreach (Entity entity in entities)
+				T typed = entity as T;
+				if (typed != null)
 				{
-					T typed = entity as T;
-					if (typed != null)
-					{
-						found.Add(typed);
-					}
+					found.Add(typed);
 				}
 			}
-			return found;
 		}
 
 		internal Entity GetEntityById(uint id)
