@@ -67,13 +67,21 @@ namespace SquareHeroes
         }
 
         /// <summary>
-        /// The level being played (or being left behind the fade), null in the menus.
+        /// The level being played, from its initialization behind the fade; the level left stays
+        /// it, paused, until the fade hides it (its entities still updating in the frame it is
+        /// left read it); null in the menus.
         /// </summary>
-        public LevelScreen CurrentLevel { get; private set; }
+        public LevelScreen CurrentLevel
+        {
+            get { return loadedLevel; }
+        }
 
+        /// <summary>
+        /// While a level is played or being loaded.
+        /// </summary>
         public bool IsLevelLoaded
         {
-            get { return CurrentLevel != null; }
+            get { return currentLevel != null; }
         }
 
         /// <summary>
@@ -120,6 +128,8 @@ namespace SquareHeroes
             get { return busyCount > 0; }
         }
 
+        LevelScreen currentLevel;
+        LevelScreen loadedLevel;
         NotificationsManager notificationsManager;
         DedicatedServerManager dedicatedServer;
         List<LevelScenario> tournament;
@@ -157,11 +167,8 @@ namespace SquareHeroes
 
             GameOptionsStorage.Load();
             GameOptions options = GameStatus.Instance.Options;
-            graphics.PreferredBackBufferWidth = options.WindowedResWidth;
-            graphics.PreferredBackBufferHeight = options.WindowedResHeight;
             graphics.SynchronizeWithVerticalRetrace = options.VSync;
-            graphics.IsFullScreen = options.IsFullscreen;
-            graphics.ApplyChanges();
+            SetScreenMode(options.IsFullscreen, options.WindowedResWidth, options.WindowedResHeight);
 
             InitializeSteamResult steamResult = SteamManager.TryInitialize(STEAM_APP_ID);
             Log(LogCategory.Info, "Steam", steamResult.ToString());
@@ -255,6 +262,8 @@ namespace SquareHeroes
 
             SteamManager.Update();
             Network.Update(dt);
+            // The host ends a vote whose time is up, or whose level is gone.
+            Voting.Update(dt);
 
             // A notification stays over the screens opened after it (the fade, which fronts
             // itself as it updates, still goes over it).
@@ -631,9 +640,7 @@ namespace SquareHeroes
         /// <summary>
         /// Plays the scenario: its bots get players (run here when hosting or offline), the level
         /// being played is left, and behind the fade the new level replaces it, on top of the
-        /// menus. The new level, returned, is CurrentLevel once the fade is dark and it is
-        /// initialized; until then the level left is (frozen, though one left from its own update
-        /// finishes that update).
+        /// menus, initialized when the fade is dark; returned at once.
         /// </summary>
         public LevelScreen LoadScenario(LevelScenario scenario)
         {
@@ -644,6 +651,7 @@ namespace SquareHeroes
 
             string path = scenario.LevelId < 0 ? TOURNAMENT_HUB_LEVEL : Settings.Levels[scenario.LevelId].Path;
             LevelScreen level = new LevelScreen(path, GameStatus.Instance.IsNetworkGame);
+            currentLevel = level;
             Log(LogCategory.Info, "LoadScenario", path + "\r\n" + scenario.ToString());
 
             GetScreen<FadeScreen>().DoActionWithFade(() =>
@@ -651,9 +659,12 @@ namespace SquareHeroes
                 UnloadLevel();
 
                 AddScreen("level", level);
-                CurrentLevel = level;
+                loadedLevel = level;
                 level.Initialize(this);
                 level.Activate();
+                // The level activates the console as it initializes, before it is active itself:
+                // the console goes back over it.
+                GetScreen<ConsoleScreen>().BringToFront();
 
                 OnTournamentLevelLoaded();
 
@@ -708,17 +719,17 @@ namespace SquareHeroes
 
         void UnloadLevel()
         {
-            LevelScreen level = CurrentLevel;
+            LevelScreen level = loadedLevel;
             if (level == null)
             {
                 return;
             }
 
+            loadedLevel = null;
             level.Deactivate();
             level.Deinitialize();
             RemoveScreen(level);
             level.Content.Unload();
-            CurrentLevel = null;
         }
 
         /// <summary>
@@ -753,6 +764,7 @@ namespace SquareHeroes
         public void ReturnToMenu()
         {
             LeaveLevel();
+            currentLevel = null;
             GameStatus.Instance.IsFinalLevel = false;
 
             Network.LeaveAnyNetworkSession();
