@@ -300,8 +300,9 @@ namespace SquareHeroes.Tests
             PickupType type = (PickupType)crate.PickupId;
             Vector2 at = crate.Position;
 
-            while (crate.IsAlive)
+            for (int blow = 0; crate.IsAlive; blow++)
             {
+                Assert.True(blow < 100, "the crate breaks");
                 crate.DoHit(50, DamageType.Melee, me.Position, me, me, me.ActiveWeapon);
                 Match.Step(window, 20);
             }

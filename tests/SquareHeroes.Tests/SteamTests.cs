@@ -8,7 +8,6 @@ using SquareHeroes.Menu;
 using SquareHeroes.Profile;
 using Velrovia;
 using Steamworks;
-using Velrovia;
 using Xunit;
 
 namespace SquareHeroes.Tests

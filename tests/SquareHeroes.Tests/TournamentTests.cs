@@ -77,8 +77,9 @@ namespace SquareHeroes.Tests
         void ReadDialog(DialogFoeScreen dialog)
         {
             window.RunUntil(() => dialog.IsActivated, 10);
-            while (dialog.IsActivated)
+            for (int entry = 0; dialog.IsActivated; entry++)
             {
+                Assert.True(entry < 40, "the dialog ends");
                 RunFor(0.6);
                 if (dialog.IsActivated)
                 {
@@ -111,8 +112,9 @@ namespace SquareHeroes.Tests
             LevelScreen level = Level;
             Player hero = level.AllPlayers.Single(p => p.IsLocalHumanPlayer);
             Player foe = level.AllPlayers.Single(p => p.IsBot);
-            while (level.LevelController.LevelState == LevelState.InGame)
+            for (int blow = 0; level.LevelController.LevelState == LevelState.InGame; blow++)
             {
+                Assert.True(blow < 30, "the match ends");
                 window.RunUntil(() => foe.IsAlive || level.LevelController.LevelState != LevelState.InGame, 10);
                 if (level.LevelController.LevelState == LevelState.InGame)
                 {
@@ -200,8 +202,9 @@ namespace SquareHeroes.Tests
                 ReadDialog(Game.GetScreen<DialogFoeScreen>("dialogFoe"));
                 CreditsScreen credits = Game.GetScreen<CreditsScreen>("creditsScreen");
                 window.RunUntil(() => credits.IsActivated, 5);
-                while (credits.IsActivated)
+                for (int step = 0; credits.IsActivated; step++)
                 {
+                    Assert.True(step < 2000, "the credits end");
                     credits.Update(2);
                 }
                 window.RunUntil(() => Level == null && Game.GetTopScreenThatCanFocus() is MainMenu, 5);
