@@ -155,6 +155,8 @@ namespace SquareHeroes {
 		internal static void JoinGameAsync(AvailableNetworkSession availableSession, Action<NetworkSessionJoinResult, string> callback, string password) {
 			NetworkSession.JoinAsync(availableSession, (result, joinedSession, failReason) => {
 				if (result == NetworkSessionJoinResult.Success) {
+					// Players left from an earlier session (its host, its bots) are not in this one.
+					GameStatus.Instance.Players.RemoveAll(p => p.IsRemoteNetworkPlayer);
 					isPostJoinSettingsPending = true;
 					HookSession(joinedSession);
 				}

@@ -11,7 +11,6 @@ namespace Microsoft.Xna.Framework.GamerServices
     public enum SignInOptions
     {
         None = 0,
-        OnlineSignIn = 1,
         Hidden = 128,
     }
 
