@@ -86,7 +86,7 @@ namespace SquareHeroes
                             Network.CreateGameAsync(NetworkSessionType.PlayerMatch, prop, s.MaxPlayers, false);
                         }
 
-                    } , SignInOptions.Hidden); 
+                    } , SignInOptions.OnlineSignIn | SignInOptions.Hidden); 
             }
         }
 

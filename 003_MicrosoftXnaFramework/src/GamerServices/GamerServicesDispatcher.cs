@@ -11,6 +11,7 @@ namespace Microsoft.Xna.Framework.GamerServices
     public enum SignInOptions
     {
         None = 0,
+        OnlineSignIn = 1,
         Hidden = 128,
     }
 
