@@ -754,9 +754,9 @@ namespace SquareHeroes
 			}
 			else if ( GameStatus.Instance.IsKingslayerMode )
 			{
-				// In Kingslayer, every human and every non-Robot bot is put on Red. A Robot bot
-				// keeps the faction it came with.
-				if ( !playerInst.IsBot || playerInst.BotInstance.Character != TournamentCharacter.Robot )
+				// In Kingslayer, every human and every bot but the alien king is put on Red. The
+				// alien king keeps the faction it came with.
+				if ( !playerInst.IsBot || playerInst.BotInstance.Character != TournamentCharacter.AlienKing )
 				{
 					// in kingslayer mode, don't allow the alien king to be on red faction
 					playerInst.Faction = Faction.Red;

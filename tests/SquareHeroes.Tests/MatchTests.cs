@@ -253,6 +253,20 @@ namespace SquareHeroes.Tests
             Assert.Equal(new[] { me }, level.AllPlayers.Where(p => p.IsWinner));
         }
 
+        [Fact]
+        public void KingslayerSetsTheAlienKingAgainstTheHeroesAndEndsOnceHeIsSlain()
+        {
+            LevelScreen level = Match.Play(window, GameMode.Kingslayer, WinCondition.Lives, 1, 1);
+            Player me = Match.Me(level);
+            Player king = level.AllPlayers.Single(p => p.IsAlienKing);
+            Assert.Equal(Faction.Red, me.Faction);
+            Assert.Equal(Faction.Blue, king.Faction);
+
+            Match.RunUntil(window, () => king.IsAlive && king.IsActivated, 600);
+            KillBy(me, king);
+            Match.RunUntil(window, () => level.LevelController.IsPostGame, 600);
+        }
+
         /// <summary>
         /// Both in open air at (0, 5) and 3 along the hero's aim, everyone's input off so they stay.
         /// </summary>
