@@ -1164,7 +1164,9 @@ namespace SquareHeroes {
 
 		static void ApplyPlayerDeath(PlayerDeathParams death) {
 			Player victim, attacker;
-			if (!NetworkLevelManager.TryGetPlayer(death.VictimId, out victim)) {
+			// A victim already dead here (a team switch kills the player on the host and on its
+			// owner) has had its death, so the owner's announcement does not kill it a second time.
+			if (!NetworkLevelManager.TryGetPlayer(death.VictimId, out victim) || !victim.IsAlive) {
 				return;
 			}
 			if (NetworkLevelManager.TryGetPlayer(death.AttackerId, out attacker)) {
