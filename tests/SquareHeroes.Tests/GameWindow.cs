@@ -5,6 +5,7 @@ using Microsoft.Xna.Framework.Input;
 using Velrovia;
 using Velrovia.Inputs;
 using Velrovia.IO;
+using Velrovia.UI;
 using SquareHeroes.Menu;
 using Xunit;
 
@@ -88,6 +89,16 @@ namespace SquareHeroes.Tests
             Feed(key);
             screen.Update(0);
             Game.RunOneFrame();
+        }
+
+        /// <summary>
+        /// The item of the top menu selected and Enter pressed on it.
+        /// </summary>
+        public void Execute(string item)
+        {
+            MenuScreen menu = Assert.IsAssignableFrom<MenuScreen>(Game.GetTopScreenThatCanFocus());
+            menu.SetSelectedItem(menu.GetEntity<MenuItem>(item).MenuItemId);
+            Press(Keys.Enter);
         }
 
         /// <summary>

@@ -66,9 +66,8 @@ namespace SquareHeroes.Tests
             // The keys pressed so far were the keyboard's.
             Input.LastNormalisedInputDevice = InputDevice.Keyboard1;
 
-            MainMenu main = Assert.IsType<MainMenu>(window.Game.GetTopScreenThatCanFocus());
-            main.SetSelectedItem(main.GetEntity<MenuItem>("mnuCreateGame").MenuItemId);
-            window.Press(Keys.Enter);
+            Assert.IsType<MainMenu>(window.Game.GetTopScreenThatCanFocus());
+            window.Execute("mnuCreateGame");
             CreateGameMenu create = Assert.IsType<CreateGameMenu>(window.Game.GetTopScreenThatCanFocus());
 
             create.SetSelectedItem(create.GetEntity<MenuItem>("mnuType").MenuItemId);
@@ -85,8 +84,7 @@ namespace SquareHeroes.Tests
             create.scenario.MapRotation = MapRotation.On;
             create.scenario.WinConditionOption = new WinConditionOption { Condition = condition, Value = value };
 
-            create.SetSelectedItem(create.GetEntity<MenuItem>("mnuPlay").MenuItemId);
-            window.Press(Keys.Enter);
+            window.Execute("mnuPlay");
             RunUntil(window, () => window.Game.CurrentLevel != null, 300);
             return Ready(window, window.Game.CurrentLevel);
         }

@@ -37,13 +37,6 @@ namespace SquareHeroes.Tests
         /// <summary>
         /// Selects the top menu's item and presses Enter on it.
         /// </summary>
-        void Execute(string item)
-        {
-            MenuScreen menu = Assert.IsAssignableFrom<MenuScreen>(window.Game.GetTopScreenThatCanFocus());
-            menu.SetSelectedItem(menu.GetEntity<MenuItem>(item).MenuItemId);
-            window.Press(Keys.Enter);
-        }
-
         [Fact]
         public void SettingsChangedThroughTheScreensItemsAreInOptionsXmlAfterOk()
         {
@@ -52,15 +45,15 @@ namespace SquareHeroes.Tests
             float sfx = options.SoundEffectsLevel;
             try
             {
-                Execute("mnuSettings");
+                window.Execute("mnuSettings");
                 SettingsScreen settings = Top<SettingsScreen>();
 
                 Assert.Equal("mnuVolumeSfx", settings.CurrentItem.Name);
                 window.Press(Keys.Right);
                 settings.SetSelectedItem(settings.GetEntity<MenuItem>("mnuLanguage").MenuItemId);
                 window.Press(Keys.Right);
-                Execute("mnuUPNP");
-                Execute("mnuOk");
+                window.Execute("mnuUPNP");
+                window.Execute("mnuOk");
 
                 // UPnP changed: a box says it takes effect at the next start; then the language's.
                 window.Press(Keys.Enter);
@@ -86,9 +79,9 @@ namespace SquareHeroes.Tests
         [Fact]
         public void KeyReboundInControlsEditIsTheOneMappedAfterwardsUntilDefaultsAreRestored()
         {
-            Execute("mnuSettings");
-            Execute("mnuControls");
-            Execute("mnuEditKeys");
+            window.Execute("mnuSettings");
+            window.Execute("mnuControls");
+            window.Execute("mnuEditKeys");
             ControlsEditScreen edit = Top<ControlsEditScreen>();
             Grid grid = edit.GetEntity<Grid>("gridInputs");
             while (grid.FocusedRowId != (int)PlayerInputs.MoveDown)
@@ -99,7 +92,7 @@ namespace SquareHeroes.Tests
             // Enter picks the row; the next key pressed is its new key.
             window.Press(Keys.Enter);
             window.Press(Keys.K);
-            Execute("mnuOk");
+            window.Execute("mnuOk");
             Top<ControlsScreen>();
 
             window.Feed(Keys.K);
@@ -107,14 +100,14 @@ namespace SquareHeroes.Tests
             window.Feed(Keys.S);
             Assert.False(PlayerInputState.KeyInputJustDown(PlayerInputs.MoveDown));
 
-            Execute("mnuEditKeys");
-            Execute("mnuSetDefaults");
-            Execute("mnuOk");
+            window.Execute("mnuEditKeys");
+            window.Execute("mnuSetDefaults");
+            window.Execute("mnuOk");
             window.Feed(Keys.S);
             Assert.True(PlayerInputState.KeyInputJustDown(PlayerInputs.MoveDown));
 
             window.Press(Keys.Escape);
-            Execute("mnuOk");
+            window.Execute("mnuOk");
             window.RunUntil(() => window.Game.GetTopScreenThatCanFocus() is MainMenu);
         }
 
@@ -126,7 +119,7 @@ namespace SquareHeroes.Tests
             window.Game.Exiting += onExiting;
             try
             {
-                Execute("mnuExit");
+                window.Execute("mnuExit");
                 MessageBoxScreen box = Top<MessageBoxScreen>();
                 Assert.Equal("Are you sure you want to quit?", box.GetEntity<Text>("txtMessage").TextValue);
 
@@ -136,7 +129,7 @@ namespace SquareHeroes.Tests
                 Assert.False(exiting);
                 Top<MainMenu>();
 
-                Execute("mnuExit");
+                window.Execute("mnuExit");
                 window.Press(Keys.Left);
                 window.Press(Keys.Enter);
                 window.Game.RunOneFrame();
@@ -176,7 +169,7 @@ namespace SquareHeroes.Tests
         [Fact]
         public void OptionItemsWrapAround()
         {
-            Execute("mnuSettings");
+            window.Execute("mnuSettings");
             SettingsScreen settings = Top<SettingsScreen>();
             settings.SetSelectedItem(settings.GetEntity<MenuItem>("mnuLanguage").MenuItemId);
             Text language = settings.GetEntity<Text>("txtLanguageOption");
@@ -187,7 +180,7 @@ namespace SquareHeroes.Tests
             window.Press(Keys.Right);
             Assert.Equal("English", language.TextValue);
 
-            Execute("mnuOk");
+            window.Execute("mnuOk");
             window.RunUntil(() => window.Game.GetTopScreenThatCanFocus() is MainMenu);
         }
     }

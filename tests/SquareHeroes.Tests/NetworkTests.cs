@@ -67,7 +67,7 @@ namespace SquareHeroes.Tests
 
             // The guest plays at the keyboard it pressed Create Game on.
             Input.LastNormalisedInputDevice = InputDevice.Keyboard1;
-            Execute("mnuCreateGame");
+            window.Execute("mnuCreateGame");
             CreateGameMenu create = Assert.IsType<CreateGameMenu>(window.Game.GetTopScreenThatCanFocus());
             create.SetSelectedItem(create.GetEntity<MenuItem>("mnuType").MenuItemId);
             for (int i = 0; i < 3 && create.scenario.SessionType != GameSessionType.LAN; i++)
@@ -79,7 +79,7 @@ namespace SquareHeroes.Tests
             create.scenario.MaxPlayers = 4;
             create.scenario.BotCount = 0;
             create.scenario.WinConditionOption = new WinConditionOption { Condition = WinCondition.Minutes, Value = 4 };
-            Execute("mnuPlay");
+            window.Execute("mnuPlay");
             // In the level the chat console stays on top, passing the keys down.
             window.RunUntil(() => window.Game.GetTopFocusNonConsoleScreen() is LoadoutScreen, 10);
             LoadoutScreen loadout = (LoadoutScreen)window.Game.GetTopFocusNonConsoleScreen();
@@ -88,13 +88,6 @@ namespace SquareHeroes.Tests
             window.Feed(Keys.Enter);
             loadout.Update(0);
             window.RunUntil(() => window.Game.GetTopFocusNonConsoleScreen() is LevelScreen);
-        }
-
-        void Execute(string item)
-        {
-            MenuScreen menu = Assert.IsAssignableFrom<MenuScreen>(window.Game.GetTopScreenThatCanFocus());
-            menu.SetSelectedItem(menu.GetEntity<MenuItem>(item).MenuItemId);
-            window.Press(Keys.Enter);
         }
 
         /// <summary>

@@ -65,9 +65,8 @@ namespace SquareHeroes.Tests
             hero.Profile = profile;
             Input.LastNormalisedInputDevice = InputDevice.Keyboard1;
 
-            MainMenu menu = Assert.IsType<MainMenu>(Game.GetTopScreenThatCanFocus());
-            menu.SetSelectedItem(menu.GetEntity<MenuItem>("mnuPlay").MenuItemId);
-            window.Press(Keys.Enter);
+            Assert.IsType<MainMenu>(Game.GetTopScreenThatCanFocus());
+            window.Execute("mnuPlay");
             window.RunUntil(() => GameStatus.Instance.IsTournamentHubLevel && Level.LevelController.LevelState == LevelState.InGame, 10);
         }
 
