@@ -261,8 +261,14 @@ namespace SquareHeroes.Tests
             Assert.Equal(Faction.Blue, king.Faction);
 
             Match.RunUntil(window, () => king.IsAlive && king.IsActivated, 600);
+            int xp = me.Profile.XP;
+            int won = me.Profile.Stats.GamesWonKingslayer;
             KillBy(me, king);
             Match.RunUntil(window, () => level.LevelController.IsPostGame, 600);
+            // The hero who slew him wins.
+            Assert.Equal(new[] { me }, level.AllPlayers.Where(p => p.IsWinner));
+            Assert.True(me.Profile.XP > xp);
+            Assert.Equal(won + 1, me.Profile.Stats.GamesWonKingslayer);
         }
 
         /// <summary>

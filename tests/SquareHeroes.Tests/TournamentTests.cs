@@ -91,9 +91,12 @@ namespace SquareHeroes.Tests
         /// Through the hub's door (as the door does) to the next level: its foe dialog read, the
         /// loadout readied, the match under way.
         /// </summary>
-        void EnterNextLevel()
+        void EnterNextLevel(bool throughDoor = true)
         {
-            Game.LoadNextScenario();
+            if (throughDoor)
+            {
+                Game.LoadNextScenario();
+            }
             ReadDialog(Game.GetScreen<DialogFoeScreen>("dialogFoe"));
 
             LoadoutScreen loadout = Game.GetScreen<LoadoutScreen>("loadout0");
@@ -181,14 +184,22 @@ namespace SquareHeroes.Tests
             {
                 PlayerProfile profile = PlayerProfile.CreateGuest();
                 profile.IsTutorialComplete = true;
-                for (int id = 0; id < 18; id++)
+                for (int id = 0; id < 17; id++)
                 {
                     profile.Tournament.SetIsComplete(id);
                 }
                 StartTournament(profile);
 
-                // The door leads to the final, against the alien king, on the hub.
+                // The door leads to level 17, Kingslayer: the hero who slays the alien king wins it.
                 EnterNextLevel();
+                Assert.Equal(17, GameStatus.Instance.TournamentLevelId);
+                Assert.True(GameStatus.Instance.IsKingslayerMode);
+                BeatFoe();
+                Assert.True(profile.Tournament.GetIsComplete(17));
+
+                // Then the final, against the alien king, on the hub.
+                window.RunUntil(() => GameStatus.Instance.IsFinalLevel && Level != null, 30);
+                EnterNextLevel(false);
                 Assert.True(GameStatus.Instance.IsFinalLevel);
                 Assert.True(GameStatus.Instance.IsTournamentHubLevel);
                 Assert.True(Level.AllPlayers.Single(p => p.IsBot).IsAlienKing);

@@ -1363,7 +1363,7 @@ namespace SquareHeroes.Entities
 					screen.LevelController.TransitionToPostGame();
 				}
 			}
-			else if (!GameStatus.Instance.IsAnyCoopMode)
+			else if (!GameStatus.Instance.IsAnyCoopMode || victim.IsAlienKing)
 			{
 				DoDeathmatchKill(victim);
 			}
