@@ -538,7 +538,8 @@ namespace SquareHeroes
         /// <summary>
         /// A signed-in gamer becomes a local player, with the profile of its gamer data on the
         /// device it signed in from: the new profile's, else Auto for the first player, else the
-        /// last device used when it is free, else a free one.
+        /// last device used when it is free, else a free one. The profile, with the gamer's id, is
+        /// then persisted as its gamer data, as after a match.
         /// </summary>
         void OnGamerSignedIn(object sender, SignedInEventArgs e)
         {
@@ -582,6 +583,7 @@ namespace SquareHeroes
                 }
 
                 GameStatus.Instance.Players.Add(PlayerInstanceSettings.CreateFromPlayerProfile(profile, device));
+                PersistPlayerProfiles();
             }
 
             GetScreen<MainMenu>().OnGamerSignedIn(gamer);

@@ -1,13 +1,18 @@
+extern alias GameServerStandIn;
+
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Net;
 using Velrovia;
 using Velrovia.Inputs;
 using Velrovia.IO;
 using Velrovia.UI;
 using SquareHeroes.Menu;
 using Xunit;
+using StandIn = GameServerStandIn::GameServer;
 
 namespace SquareHeroes.Tests
 {
@@ -112,6 +117,25 @@ namespace SquareHeroes.Tests
                 Press(Game.GetTopScreenThatCanFocus() is MessageBoxScreen ? Keys.Enter : Keys.Escape);
             }
             RunUntil(() => Game.GetTopScreenThatCanFocus() is MainMenu);
+        }
+
+        /// <summary>
+        /// The game-server stand-in on the game's server port, its heroes kept in that file; the
+        /// action returned stops it, once the game has dropped it.
+        /// </summary>
+        public Action StartServer(string data)
+        {
+            var server = new StandIn.Server(Game.Config.ServerPort, data);
+            Assert.True(server.Start().Success);
+            var stop = new CancellationTokenSource();
+            var thread = new Thread(() => server.Run(stop.Token)) { IsBackground = true };
+            thread.Start();
+            return () =>
+            {
+                stop.Cancel();
+                thread.Join();
+                RunUntil(() => !NetworkSession.IsConnectedToServer);
+            };
         }
 
         /// <summary>

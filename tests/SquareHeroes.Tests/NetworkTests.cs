@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -9,30 +10,35 @@ using Microsoft.Xna.Framework.Net;
 using Velrovia;
 using Velrovia.Inputs;
 using Velrovia.UI;
+using SquareHeroes.Entities;
 using SquareHeroes.Menu;
 using Xunit;
 
 namespace SquareHeroes.Tests
 {
     /// <summary>
-    /// The game's network play on loopback: the shared game window signs a guest in and hosts a LAN
-    /// game from Create Game; a second machine, run in a load context of its own (NetworkSession
-    /// keeps its session in statics), finds and joins it and speaks the game's packets. Each test
-    /// ends back on the main menu with nobody signed in.
+    /// The game's network play on loopback, with the game-server stand-in on the game's server
+    /// port: the shared game window makes two new heroes and hosts a LAN game from Create Game
+    /// with one; a second machine, run in a load context of its own (NetworkSession keeps its
+    /// session in statics), plays the other, finds and joins the game and speaks the game's
+    /// packets. Each test ends back on the main menu with nobody signed in.
     /// </summary>
     [Collection("Game window")]
     public class NetworkTests : IDisposable
     {
         readonly GameWindow window;
         readonly Func<string, string> remote;
+        readonly Action stopServer;
+        SignedInGamer alpha, bravo;
 
         public NetworkTests(GameWindow window)
         {
             this.window = window;
             window.BackToMainMenu();
+            stopServer = window.StartServer(Path.Combine(Path.GetTempPath(), "SquareHeroesTests", Guid.NewGuid().ToString("N") + ".json"));
             HostLanGame();
             remote = (Func<string, string>)NetworkSessionTests.LoadInNewContext(typeof(RemoteMachine)).GetMethod(nameof(RemoteMachine.Join))
-                .Invoke(null, new object[] { NetworkSessionTests.FreePort(), window.Game.Config.LocalPort });
+                .Invoke(null, new object[] { NetworkSessionTests.FreePort(), window.Game.Config.LocalPort, bravo.Id, bravo.Gamertag, bravo.GamerData });
             Assert.Equal("joined", PumpUntil(null, "joined"));
             // The host has made the joining gamer its player.
             window.RunUntil(() => window.Game.CurrentLevel.AllPlayers.Count == 2);
@@ -47,11 +53,30 @@ namespace SquareHeroes.Tests
             foreach (SignedInGamer gamer in Gamer.SignedInGamers.ToList())
                 Guide.SignOut(gamer);
             window.RunUntil(() => GameStatus.Instance.Players.Count == 0);
+            stopServer();
+            GamersLocalStorage.TryDeleteStoredGamer(alpha.Id);
+            GamersLocalStorage.TryDeleteStoredGamer(bravo.Id);
         }
 
         /// <summary>
-        /// A guest signs in, as from the sign-in list; Create Game with a Local Network connection,
-        /// Play, and Ready in the loadout.
+        /// A hero made with New Hero on the sign-in list (name typed, OK), signed in once made.
+        /// </summary>
+        SignedInGamer NewHero(string name)
+        {
+            ProfileCreateScreen create = window.Game.GetScreen<ProfileCreateScreen>();
+            create.IsEditMode = false;
+            create.Activate();
+            create.GetEntity<TextInput>("txtNameInput").TextValue = name;
+            MenuItem ok = create.GetEntity<MenuItem>("mnuOK");
+            ok.OnItemExecuted(ok);
+            window.RunUntil(() => GameStatus.Instance.Players.Count == 1, 10);
+            return Gamer.SignedInGamers.Single(g => g.Gamertag == name);
+        }
+
+        /// <summary>
+        /// Bravo is made and signed in as the other machine's game would (it plays him with the gamer
+        /// data his sign-in left), then Alpha; Create Game with a Local Network connection, Play,
+        /// and Ready in the loadout.
         /// </summary>
         void HostLanGame()
         {
@@ -59,13 +84,15 @@ namespace SquareHeroes.Tests
             Guide.StopSignIn();
             Guide.ShowSignIn(1, true);
             window.RunUntil(() => profileSelect.IsActivated);
-            Guide.SignInGamer(profileSelect.Gamers.Single(g => g.Gamertag == Guide.GuestGamerTag), PlatformUserType.None, "test", "en");
-            window.RunUntil(() => GameStatus.Instance.Players.Count == 1, 10);
+            bravo = NewHero("Bravo");
+            Guide.SignOut(bravo);
+            window.RunUntil(() => GameStatus.Instance.Players.Count == 0);
+            alpha = NewHero("Alpha");
             profileSelect.Deactivate();
             Guide.StopSignIn();
             window.RunUntil(() => window.Game.GetTopScreenThatCanFocus() is MainMenu);
 
-            // The guest plays at the keyboard it pressed Create Game on.
+            // The hero plays at the keyboard it pressed Create Game on.
             Input.LastNormalisedInputDevice = InputDevice.Keyboard1;
             window.Execute("mnuCreateGame");
             CreateGameMenu create = Assert.IsType<CreateGameMenu>(window.Game.GetTopScreenThatCanFocus());
@@ -152,12 +179,29 @@ namespace SquareHeroes.Tests
             Assert.Equal(1, GameStatus.Instance.Scenario.LevelId);
             window.RunUntil(() => window.Game.CurrentLevel != null && window.Game.CurrentLevel != first, 10);
         }
+
+        [Fact]
+        public void MatchOfTwoNewHeroesIsPostedUnderBothIdsAndGlobalRankingListsBoth()
+        {
+            // The other machine is ready too: the match starts with both heroes; its minutes run out.
+            remote("ready");
+            LevelController controller = window.Game.CurrentLevel.LevelController;
+            window.RunUntil(() => { remote(null); return controller.IsInGame; }, 10);
+            controller.SecondsRemainingTillMatchEnd = 0.01f;
+            window.RunUntil(() => { remote(null); return controller.IsPostGame; });
+
+            // The first page of Global Ranking.
+            string ranked = null;
+            NetworkSession.GetLeaderboardData(1, 20, values => ranked = string.Join(", ", values.Rows.Select(r => r.Gamertag)));
+            window.RunUntil(() => { remote(null); return ranked != null; });
+            Assert.Equal("Alpha, Bravo", ranked);
+        }
     }
 
     /// <summary>
     /// The other machine, inside its own load context: a gamer signed in, the host's LAN game
-    /// found and joined as the game's Network class joins it; its commands send the game's chat
-    /// and vote-start packets, and its state is the last chat or level switch it received.
+    /// found and joined as the game's Network class joins it; its commands send the game's chat,
+    /// vote-start and ready packets, and its state is the last chat or level switch it received.
     /// </summary>
     public static class RemoteMachine
     {
@@ -166,10 +210,10 @@ namespace SquareHeroes.Tests
         static readonly PacketReader reader = new PacketReader();
         static readonly PacketWriter writer = new PacketWriter();
 
-        public static Func<string, string> Join(int port, int hostPort)
+        public static Func<string, string> Join(int port, int hostPort, int gamerId, string gamertag, byte[] gamerData)
         {
             Version version = typeof(SquareHeroesGame).Assembly.GetName().Version;
-            SignedInGamer.AddSignedInGamer(new SignedInGamer { Id = 2, Gamertag = "Remote", DisplayName = "Remote" });
+            SignedInGamer.AddSignedInGamer(new SignedInGamer { Id = gamerId, Gamertag = gamertag, DisplayName = gamertag, GamerData = gamerData });
             NetworkSession.SetSessionStaticVars(port, hostPort, new IPEndPoint(IPAddress.Loopback, 1), PlatformUserType.None, false);
             NetworkSession.SetUniqueGameName("SquareHeroes");
             NetworkSession.SetGameVersion((ushort)((version.Major << 8) | version.Minor));
@@ -222,6 +266,11 @@ namespace SquareHeroes.Tests
                     writer.WriteByte((byte)NetworkPacketType.VoteStartRequest);
                     writer.WriteByte((byte)VoteType.ChangeScenario);
                     new LevelScenario { SessionType = GameSessionType.LAN, Mode = GameMode.Deathmatch, LevelId = int.Parse(words[2]), MaxPlayers = 4 }.WriteToPacket(writer);
+                    session.LocalGamers[0].SendData(writer, SendDataOptions.ReliableInOrder, session.Host);
+                    break;
+                case "ready":
+                    // The machine's humans are ready, as its loadouts closed send it.
+                    writer.WriteByte((byte)NetworkPacketType.NotifyMachineReady);
                     session.LocalGamers[0].SendData(writer, SendDataOptions.ReliableInOrder, session.Host);
                     break;
                 case "leave":

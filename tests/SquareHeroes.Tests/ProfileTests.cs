@@ -1,10 +1,16 @@
+extern alias GameServerStandIn;
+
 using System;
+using System.IO;
+using System.Linq;
+using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Net;
 using Velrovia.UI;
 using SquareHeroes.Menu;
 using SquareHeroes.Profile;
 using SquareHeroes.Resources;
 using Xunit;
+using StandIn = GameServerStandIn::GameServer;
 
 namespace SquareHeroes.Tests
 {
@@ -131,6 +137,52 @@ namespace SquareHeroes.Tests
             {
                 create.Deactivate();
                 window.RunUntil(() => game.GetTopScreenThatCanFocus() is MainMenu);
+            }
+        }
+
+        [Fact]
+        public void RetrievedHeroIsListedWithItsProfileAfterARestart()
+        {
+            SquareHeroesGame game = window.Game;
+            // A hero of level 12 the game's server holds, none stored on this machine.
+            string data = Path.Combine(Path.GetTempPath(), "SquareHeroesTests", Guid.NewGuid().ToString("N") + ".json");
+            PlayerProfile held = PlayerProfile.CreateDefault("Keeper");
+            held.Level = 12;
+            held.XP = 5400;
+            int id = new StandIn.HeroStore(data).Add("Keeper", "", SignInScreen.GetPassHash("test"), default, 0, held.ToBytes()).Id;
+            Action stopServer = window.StartServer(data);
+            ProfileSelectScreen select = game.GetScreen<ProfileSelectScreen>();
+            try
+            {
+                // Choose Your Hero, Retrieve Hero, the name typed, OK: the hero signs in.
+                Guide.StopSignIn();
+                Guide.ShowSignIn(1, true);
+                window.RunUntil(() => select.IsActivated);
+                ProfileRetrieveScreen retrieve = game.GetScreen<ProfileRetrieveScreen>();
+                retrieve.Activate();
+                retrieve.GetEntity<TextInput>("txtNameInput").TextValue = "Keeper";
+                MenuItem ok = retrieve.GetEntity<MenuItem>("mnuOK");
+                ok.OnItemExecuted(ok);
+                window.RunUntil(() => GameStatus.Instance.Players.Count == 1 && !retrieve.IsActivated, 10);
+                Guide.SignOut(Gamer.SignedInGamers.Single());
+
+                // The game started again: Choose Your Hero reads the stored heroes anew.
+                Guide.StopSignIn();
+                Guide.ShowSignIn(1, true);
+                window.RunUntil(() => select.IsActivated);
+                PlayerProfile listed = Assert.IsType<PlayerProfile>(select.Gamers.Single(g => g.Gamertag == "Keeper").Tag);
+                Assert.Equal(12, listed.Level);
+                Assert.Equal(5400, listed.XP);
+            }
+            finally
+            {
+                foreach (SignedInGamer gamer in Gamer.SignedInGamers.ToList())
+                    Guide.SignOut(gamer);
+                select.Deactivate();
+                Guide.StopSignIn();
+                window.RunUntil(() => game.GetTopScreenThatCanFocus() is MainMenu && GameStatus.Instance.Players.Count == 0);
+                stopServer();
+                GamersLocalStorage.TryDeleteStoredGamer(id);
             }
         }
     }
