@@ -1,9 +1,11 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
@@ -196,12 +198,30 @@ namespace SquareHeroes.Tests
             window.RunUntil(() => { remote(null); return ranked != null; });
             Assert.Equal("Alpha, Bravo", ranked);
         }
+
+        [Fact]
+        public void RemoteHeroHoveringStillStaysAtItsOwnersHeight()
+        {
+            // The remote machine's hero spawns on the host once that machine is ready.
+            LevelScreen level = window.Game.CurrentLevel;
+            Player hero = level.AllPlayers.Single(p => p.IsRemoteNetworkPlayer);
+            remote("ready");
+            window.RunUntil(() => { remote(null); return hero.IsActivated && hero.IsAlive; }, 10);
+
+            // Its owner lets go of W 3 units above the spawn and hovers there, sending that once.
+            Vector2 hover = hero.Position + new Vector2(0f, 3f);
+            remote(string.Format(CultureInfo.InvariantCulture, "hover {0} {1}", hover.X, hover.Y));
+            double end = level.TotalTime + 3;
+            window.RunUntil(() => { remote(null); return level.TotalTime > end; }, 10);
+            Assert.InRange(hero.Position.Y, hover.Y - 0.5f, hover.Y + 0.5f);
+        }
     }
 
     /// <summary>
     /// The other machine, inside its own load context: a gamer signed in, the host's LAN game
     /// found and joined as the game's Network class joins it; its commands send the game's chat,
-    /// vote-start and ready packets, and its state is the last chat or level switch it received.
+    /// vote-start, ready and input packets, and its state is the last chat or level switch it
+    /// received.
     /// </summary>
     public static class RemoteMachine
     {
@@ -272,6 +292,13 @@ namespace SquareHeroes.Tests
                     // The machine's humans are ready, as its loadouts closed send it.
                     writer.WriteByte((byte)NetworkPacketType.NotifyMachineReady);
                     session.LocalGamers[0].SendData(writer, SendDataOptions.ReliableInOrder, session.Host);
+                    break;
+                case "hover":
+                    // Its hero's input with nothing held, and where the hero is (LocalPlayerController).
+                    writer.WriteByte((byte)NetworkPacketType.PlayerInputUpdate);
+                    new PlayerInputState().Write(writer);
+                    writer.WriteVector2(new Vector2(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture)));
+                    session.LocalGamers[0].SendData(writer, SendDataOptions.ReliableInOrder);
                     break;
                 case "leave":
                     if (session != null && !session.IsDisposed)
