@@ -537,9 +537,10 @@ namespace SquareHeroes
 
         /// <summary>
         /// A signed-in gamer becomes a local player, with the profile of its gamer data on the
-        /// device it signed in from: the new profile's, else Auto for the first player, else the
-        /// last device used when it is free, else a free one. The profile, with the gamer's id, is
-        /// then persisted as its gamer data, as after a match.
+        /// device it signed in from: the one New Hero was pressed on (none when the create screen
+        /// opened by itself), else Auto for the first player, else the last device used when it
+        /// is free, else a free one. The profile, with the gamer's id, is then persisted as its
+        /// gamer data, as after a match.
         /// </summary>
         void OnGamerSignedIn(object sender, SignedInEventArgs e)
         {
@@ -564,7 +565,7 @@ namespace SquareHeroes
                 AchievementManager.SyncSteamAchievements(profile);
 
                 InputDevice device;
-                if (NewProfileInputDevice.HasValue)
+                if (NewProfileInputDevice.HasValue && NewProfileInputDevice != InputDevice.Unknown)
                 {
                     device = NewProfileInputDevice.Value;
                     NewProfileInputDevice = null;
@@ -615,10 +616,12 @@ namespace SquareHeroes
         }
 
         /// <summary>
-        /// Joins a friend's Steam lobby; SteamManager finds the friend's game from it.
+        /// Joins a friend's Steam lobby; SteamManager finds the friend's game from it. A lone
+        /// player still on Auto plays on the last device used, as from Find Games.
         /// </summary>
         public void JoinSteamLobby(ulong lobbyId)
         {
+            GameStatus.Instance.AutoSwitchSinglePlayerInputDeviceToLastUsed();
             SteamMatchmaking.JoinLobby(new CSteamID(lobbyId));
         }
 

@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Velrovia;
+using Velrovia.Inputs;
 using Velrovia.IO;
 using Velrovia.UI;
 using SquareHeroes.Entities;
@@ -182,6 +183,46 @@ namespace SquareHeroes.Tests
 
             window.Execute("mnuOk");
             window.RunUntil(() => window.Game.GetTopScreenThatCanFocus() is MainMenu);
+        }
+
+        /// <summary>
+        /// Esc goes down on the display's keyboard for a frame, as the game reads it: every screen
+        /// that updates sees it, the main menu under the top one too.
+        /// </summary>
+        void Esc()
+        {
+            Match.Hold(Keys.Escape);
+            window.Game.RunOneFrame();
+            Match.Release(Keys.Escape);
+            window.Game.RunOneFrame();
+        }
+
+        [Fact]
+        public void EscInSettingsAndInTheHeroEditorOfAKeyboardHeroOpensNoSignIn()
+        {
+            try
+            {
+                Match.Hero(window);
+                // The keys pressed so far were the keyboard's.
+                Input.LastNormalisedInputDevice = InputDevice.Keyboard1;
+                ProfileSelectScreen signIn = window.Game.GetScreen<ProfileSelectScreen>();
+
+                window.Execute("mnuSettings");
+                Top<SettingsScreen>();
+                Esc();
+                Assert.False(signIn.IsActivated);
+                window.Execute("mnuOk");
+                window.RunUntil(() => window.Game.GetTopScreenThatCanFocus() is MainMenu);
+
+                window.Execute("mnuProfile0");
+                Top<ProfileEditScreen>();
+                Esc();
+                Assert.False(signIn.IsActivated);
+            }
+            finally
+            {
+                Match.Leave(window);
+            }
         }
     }
 }

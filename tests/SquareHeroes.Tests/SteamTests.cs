@@ -1,12 +1,19 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Entities;
 using SquareHeroes.Menu;
 using SquareHeroes.Profile;
 using Velrovia;
+using Velrovia.Inputs;
+using Velrovia.IO;
+using Velrovia.UI;
 using Steamworks;
 using Xunit;
 
@@ -26,7 +33,7 @@ namespace SquareHeroes.Tests
         const uint AppId = 0;
 
         readonly GameWindow window;
-        readonly string[] variables = { "STEAM_STANDIN_USER", "STEAM_STANDIN_ID", "STEAM_STANDIN_DIR", "STEAM_STANDIN_GAMEPAD_TEXT" };
+        readonly string[] variables = { "STEAM_STANDIN_USER", "STEAM_STANDIN_ID", "STEAM_STANDIN_DIR", "STEAM_STANDIN_GAMEPAD_TEXT", "STEAM_STANDIN_JOIN_FRIEND" };
         readonly string[] values;
         readonly bool offline = Guide.SimulateOffline;
         readonly string folder = Path.Combine(Path.GetTempPath(), "SquareHeroesTests", Guid.NewGuid().ToString("N"));
@@ -154,6 +161,64 @@ namespace SquareHeroes.Tests
             Assert.Equal("gg well", entered);
         }
 
+        /// <summary>
+        /// Bobby, new to Steam, makes his hero on the game's server stand-in (the create screen
+        /// opens by itself, before any key); his friend Alice hosts an internet game on it and asks
+        /// him through Steam to join. He answers Yes at the keyboard, joins and plays in her match.
+        /// </summary>
+        [Fact]
+        public void NewSteamUserJoinsAFriendsInternetGameByHerJoinRequestAndPlaysInHerMatch()
+        {
+            Directory.CreateDirectory(folder);
+            Action stopServer = window.StartServer(Path.Combine(folder, "heroes.json"));
+            var alice = (Func<string, string>)NetworkSessionTests.LoadInNewContext(typeof(SteamFriend)).GetMethod(nameof(SteamFriend.Host)).Invoke(null, new object[] { window.Game.Config.ServerPort });
+            try
+            {
+                window.RunUntil(() => alice(null) == "hosting", 10);
+
+                Guide.SimulateOffline = false;
+                Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "Bobby");
+                Environment.SetEnvironmentVariable("STEAM_STANDIN_JOIN_FRIEND", "Alice");
+                Assert.Equal(InitializeSteamResult.Success, SteamManager.TryInitialize(AppId));
+                window.Game.RunOneFrame();
+                // No key pressed yet, as when the game has just started.
+                Input.LastNormalisedInputDevice = InputDevice.Unknown;
+                ProfileSelectScreen profileSelect = ShowSignIn();
+                window.RunUntil(() => window.Game.GetTopScreenThatCanFocus() is ProfileCreateScreen, 10);
+                window.Execute("mnuOK");
+                window.RunUntil(() => GameStatus.Instance.Players.Count == 1 && profileSelect.HasInput, 10);
+                profileSelect.SetSelectedItem(profileSelect.GetEntity<MenuItem>("mnuClose").MenuItemId);
+                window.Press(Keys.Enter);
+
+                // Alice's lobby, as her Steam client keeps it, with her host name.
+                File.AppendAllLines(Path.Combine(folder, "users.txt"), new[] { "76561190000000910\tAlice" });
+                File.AppendAllLines(Path.Combine(folder, "lobbies.txt"), new[] { "910\t76561190000000910", "910\t76561190000000910\thost_name\tAlice" });
+                window.RunUntil(() => window.Game.GetTopScreenThatCanFocus() is MessageBoxScreen, 5);
+                // The keys pressed from here are the keyboard's.
+                Input.LastNormalisedInputDevice = InputDevice.Keyboard1;
+                window.Press(Keys.Left);
+                window.Press(Keys.Enter);
+                window.RunUntil(() => { alice(null); return window.Game.CurrentLevel != null; }, 15);
+
+                LevelScreen level = Match.Ready(window, window.Game.CurrentLevel);
+                Match.Step(window, 60);
+                Player bobby = Match.Me(level);
+                Assert.Equal("Bobby", bobby.PlayerInstanceSettings.PlayerName);
+                Assert.Equal(InputDevice.Keyboard1, bobby.PlayerInstanceSettings.InputDevice);
+                Assert.True(bobby.IsAlive);
+                Assert.Contains(level.AllPlayers, p => p.IsRemoteNetworkPlayer && p.PlayerInstanceSettings.PlayerName == "Alice");
+            }
+            finally
+            {
+                int[] heroes = GameStatus.Instance.Players.Where(p => p.IsLocalHumanPlayer).Select(p => p.Profile.GamerId).ToArray();
+                Match.Leave(window);
+                foreach (int id in heroes)
+                    GamersLocalStorage.TryDeleteStoredGamer(id);
+                alice("close");
+                stopServer();
+            }
+        }
+
         [Fact]
         public void WithoutTheClientSteamFailsAndTheStoredHeroesAreListedForSignIn()
         {
@@ -168,6 +233,87 @@ namespace SquareHeroes.Tests
 
             Assert.DoesNotContain(SignedInGamer.SignedInGamers, g => g.Id == 801 || g.Id == 802);
             Assert.Equal(new[] { "SteamOnly", "Local", Guide.GuestGamerTag }, profileSelect.Gamers.Where(g => g.GamerId >= 800 || g.GamerId == 0).Select(g => g.Gamertag));
+        }
+    }
+
+    /// <summary>
+    /// Alice's machine, in a load context of its own (NetworkSession keeps its session in statics):
+    /// her hero made on the server stand-in and signed in, an internet game hosted under her name
+    /// as the game hosts one. Asked for the game's settings, it answers as the game's host does
+    /// (Network.SendGameSettings): a deathmatch on the first map, her player, her level in play.
+    /// </summary>
+    public static class SteamFriend
+    {
+        static NetworkSession session;
+        static string state = "signing in";
+        static readonly PacketReader reader = new PacketReader();
+        static readonly PacketWriter writer = new PacketWriter();
+
+        public static Func<string, string> Host(int serverPort)
+        {
+            ApplicationData.Root = Path.Combine(Path.GetTempPath(), "SquareHeroesTests", Guid.NewGuid().ToString("N"));
+            Logger.Init(LogCategory.Warning, LogOptions.None);
+            Version version = typeof(SquareHeroesGame).Assembly.GetName().Version;
+            NetworkSession.SetSessionStaticVars(NetworkSessionTests.FreePort(), NetworkSessionTests.FreePort(), new IPEndPoint(IPAddress.Loopback, serverPort), PlatformUserType.None, false);
+            NetworkSession.SetUniqueGameName("SquareHeroes");
+            NetworkSession.SetGameVersion((ushort)((version.Major << 8) | version.Minor));
+            // A game's window takes over the keyboard MonoGame reads; the shared game keeps it.
+            FieldInfo keys = typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static);
+            object shared = keys.GetValue(null);
+            Game game = new Game();
+            keys.SetValue(null, shared);
+            Guide.Initialise(game);
+            Guide.HookUpUICallbacks((pos, msg) => { }, (icon, title, msg) => { }, gamers => { });
+            Guide.ShowSignIn(1, true);
+            Guide.CreateGamer("Alice", "alice@example.com", "test", true, false, PlatformUserType.None, 0, new byte[] { 1 }, (stored, created) =>
+                Guide.SignInGamer(stored, PlatformUserType.None, "test", "en", (result, signedIn) =>
+                    NetworkSession.CreateAsync(NetworkSessionType.PlayerMatch, 1, 4, 0, new NetworkSessionProperties(), hosted =>
+                    {
+                        session = hosted.ReturnValue;
+                        state = hosted.Success ? "hosting" : hosted.NonSuccessMessage;
+                    }, false, null)));
+            return command =>
+            {
+                if (command == "close")
+                {
+                    if (session != null && !session.IsDisposed)
+                        session.Dispose();
+                    NetworkSession.StopFalconPeerIfStarted();
+                    game.Dispose();
+                }
+                else if (session == null)
+                    NetworkSession.__PumpFalconPeer();
+                else
+                {
+                    session.Update();
+                    while (session.LocalGamers[0].IsDataAvailable)
+                    {
+                        NetworkGamer sender;
+                        session.LocalGamers[0].ReceiveData(reader, out sender);
+                        if ((NetworkPacketType)reader.ReadByte() == NetworkPacketType.RequestGameSettings)
+                            SendGameSettings(sender);
+                    }
+                }
+                return state;
+            };
+        }
+
+        static void SendGameSettings(NetworkGamer joiner)
+        {
+            writer.WriteByte((byte)NetworkPacketType.GameSettings);
+            new LevelScenario { SessionType = GameSessionType.Internet, Mode = GameMode.Deathmatch, LevelId = 0, MaxPlayers = 4, WinConditionOption = new WinConditionOption { Condition = WinCondition.Minutes, Value = 4 } }.WriteToPacket(writer);
+            writer.WriteByte(1);
+            new PlayerInstanceSettings { PlayerName = "Alice", NetworkGamer = session.Host }.WriteToPacket(writer);
+            // The level, four minutes to go: its state, seconds, faction, no player states, no
+            // crates, no kill yet.
+            writer.WriteBool(true);
+            writer.WriteByte((byte)LevelState.InGame);
+            writer.WriteSingle(240);
+            writer.WriteInt32(0);
+            writer.WriteByte(0);
+            writer.WriteBool(false);
+            writer.WriteBool(false);
+            session.LocalGamers[0].SendData(writer, SendDataOptions.ReliableInOrder, joiner);
         }
     }
 }

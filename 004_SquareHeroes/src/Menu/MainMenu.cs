@@ -454,6 +454,8 @@ namespace SquareHeroes.Menu
 
         private void OnSettingsClicked( MenuItem mi )
         {
+            GameStatus.Instance.AutoSwitchSinglePlayerInputDeviceToLastUsed();
+
             ParentGame.GetScreen<SettingsScreen>().Activate();
         }
         
@@ -472,6 +474,8 @@ namespace SquareHeroes.Menu
                 Guide.ShowSignIn( 1, false );
                 return;
             }
+
+            GameStatus.Instance.AutoSwitchSinglePlayerInputDeviceToLastUsed();
 
             ProfileEditScreen menu = ( ProfileEditScreen )ParentGame.GetScreen<ProfileEditScreen>();
             menu.CurrentProfile = gamerCard.CurrentProfile;
