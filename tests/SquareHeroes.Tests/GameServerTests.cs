@@ -32,8 +32,7 @@ namespace SquareHeroes.Tests
         readonly List<Func<string, string>> clients = new List<Func<string, string>>();
         /// <summary>The clients' load contexts, held so that none is collected while its client runs.</summary>
         readonly List<AssemblyLoadContext> contexts = new List<AssemblyLoadContext>();
-        CancellationTokenSource stop;
-        Thread thread;
+        Action stopServer;
 
         public GameServerTests()
         {
@@ -43,17 +42,12 @@ namespace SquareHeroes.Tests
 
         void StartServer()
         {
-            var server = new StandIn.Server(port, data);
-            Assert.True(server.Start().Success);
-            stop = new CancellationTokenSource();
-            thread = new Thread(() => server.Run(stop.Token)) { IsBackground = true };
-            thread.Start();
+            stopServer = GameWindow.StartServer(port, data);
         }
 
         void StopServer()
         {
-            stop.Cancel();
-            thread.Join();
+            stopServer();
         }
 
         public void Dispose()

@@ -120,12 +120,12 @@ namespace SquareHeroes.Tests
         }
 
         /// <summary>
-        /// The game-server stand-in on the game's server port, its heroes kept in that file; the
-        /// action returned stops it, once the game has dropped it.
+        /// The game-server stand-in on that port, its heroes kept in that file, run on a thread of
+        /// its own; the action returned stops it.
         /// </summary>
-        public Action StartServer(string data)
+        public static Action StartServer(int port, string data)
         {
-            var server = new StandIn.Server(Game.Config.ServerPort, data);
+            var server = new StandIn.Server(port, data);
             Assert.True(server.Start().Success);
             var stop = new CancellationTokenSource();
             var thread = new Thread(() => server.Run(stop.Token)) { IsBackground = true };
@@ -134,6 +134,19 @@ namespace SquareHeroes.Tests
             {
                 stop.Cancel();
                 thread.Join();
+            };
+        }
+
+        /// <summary>
+        /// The game-server stand-in on the game's server port; the action returned stops it, once
+        /// the game has dropped it.
+        /// </summary>
+        public Action StartServer(string data)
+        {
+            Action stop = StartServer(Game.Config.ServerPort, data);
+            return () =>
+            {
+                stop();
                 RunUntil(() => !NetworkSession.IsConnectedToServer);
             };
         }

@@ -35,9 +35,6 @@ namespace SquareHeroes.Tests
             return Assert.IsType<T>(window.Game.GetTopScreenThatCanFocus());
         }
 
-        /// <summary>
-        /// Selects the top menu's item and presses Enter on it.
-        /// </summary>
         [Fact]
         public void SettingsChangedThroughTheScreensItemsAreInOptionsXmlAfterOk()
         {
