@@ -47,8 +47,11 @@ namespace SquareHeroes.Tests
         {
             ApplicationData.Root = Path.Combine(Path.GetTempPath(), "SquareHeroesTests", Guid.NewGuid().ToString("N"));
 
-            // As Program.Main starts it; RunOneFrame opens the window, initializes and runs a frame.
+            // As Program.Main starts it; RunOneFrame opens the window, initializes and runs a frame:
+            // one update of 1/60 s, however long the machine took since the last, so the game's
+            // time keeps to the frames run.
             Game = new SquareHeroesGame(Args);
+            Game.MaxElapsedTime = Game.TargetElapsedTime;
             Game.RunOneFrame();
 
             SplashScreen splash = Game.GetScreen<SplashScreen>();
@@ -152,14 +155,14 @@ namespace SquareHeroes.Tests
         }
 
         /// <summary>
-        /// Runs frames until the condition holds.
+        /// Runs frames until the condition holds, within that many seconds of the game's time (as
+        /// long in real time at the least: a frame waits for its 1/60 s).
         /// </summary>
         public void RunUntil(Func<bool> condition, double maxSeconds = 3)
         {
-            DateTime end = DateTime.Now.AddSeconds(maxSeconds);
-            while (!condition())
+            for (int frame = 0; !condition(); frame++)
             {
-                Assert.True(DateTime.Now < end, "timed out; active screens: " + string.Join(", ", Game.ActiveScreens.ConvertAll(s => s.Name)));
+                Assert.True(frame < maxSeconds * 60, "timed out; active screens: " + string.Join(", ", Game.ActiveScreens.ConvertAll(s => s.Name)));
                 Game.RunOneFrame();
             }
         }

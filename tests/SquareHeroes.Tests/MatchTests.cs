@@ -20,11 +20,14 @@ namespace SquareHeroes.Tests
     /// <summary>
     /// A level of the shared game, played as Create Game starts it and driven a frame at a time:
     /// each step is one of the game's updates of 1/60 s, run faster than real time, every tenth
-    /// drawn. Held keys go down on the display's keyboard, as the game reads it each frame.
+    /// drawn (drawn only: the game's own tick would update it again by the real time gone, so
+    /// its time would run ahead of the steps on a slow machine). Held keys go down on the
+    /// display's keyboard, as the game reads it each frame.
     /// </summary>
     public static class Match
     {
         static readonly MethodInfo update = typeof(Game).GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly MethodInfo draw = typeof(Game).GetMethod("DoDraw", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly List<Keys> keysDown = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         static TimeSpan total;
         static int frames;
@@ -114,17 +117,18 @@ namespace SquareHeroes.Tests
             {
                 frames++;
                 total += TimeSpan.FromSeconds(1 / 60.0);
+                var time = new GameTime(total, TimeSpan.FromSeconds(1 / 60.0));
                 try
                 {
-                    update.Invoke(window.Game, new object[] { new GameTime(total, TimeSpan.FromSeconds(1 / 60.0)) });
+                    update.Invoke(window.Game, new object[] { time });
+                    if (frames % 10 == 0)
+                    {
+                        draw.Invoke(window.Game, new object[] { time });
+                    }
                 }
                 catch (TargetInvocationException e)
                 {
                     System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                }
-                if (frames % 10 == 0)
-                {
-                    window.Game.RunOneFrame();
                 }
             }
         }

@@ -40,8 +40,10 @@ namespace SquareHeroes.Tests
 
         void RunFor(double seconds)
         {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            window.RunUntil(() => DateTime.Now > end, seconds + 1);
+            for (int frame = 0; frame < seconds * 60; frame++)
+            {
+                Game.RunOneFrame();
+            }
         }
 
         /// <summary>
