@@ -137,8 +137,8 @@ namespace Microsoft.Xna.Framework.GamerServices
                     if (TryReadOldGamersFromFile(out oldGamers))
                     {
                         // Inside a bulk update this write only queues the migrated list as the
-                        // pending bulk list, yet the old file is still deleted below.
-                        if (WriteGamersToFile(oldGamers))
+                        // pending bulk list, so the old file is kept, as they are not on disk yet.
+                        if (WriteGamersToFile(oldGamers) && !isInBulkUpdate)
                         {
                             Logger.Log(LogCategory.Info, "MigrateAnyOldGamers", string.Format("Migrated {0} gamers from {1} to {2}", oldGamers.Count, oldFilePath, GamersCacheFilePath));
                             // Delete the old file to prevent confusion 
