@@ -309,8 +309,10 @@ namespace Microsoft.Xna.Framework.GamerServices {
         }
 
         internal void ProcessRequestProfileResponse(RequestProfileResponse response) {
-            // There is no pending-callback check here, unlike the other handlers; if nothing is
-            // pending, the null callback is invoked.
+            // As in the other handlers, a reply with no pending callback is dropped.
+            if (!this.IsRetrievingProfile)
+                return;
+
             this.CallRequestProfileCallback(true, null, response);
         }
 
