@@ -390,7 +390,9 @@ namespace SquareHeroes.AI.Path
 				byte count = p.ReadByte();
 				for (int i = 0; i < count; ++i)
 				{
-					Path.Enqueue(GetWaypoint(p.ReadByte(), p.ReadByte()));
+					PathWaypoint wp = GetWaypoint(p.ReadByte(), p.ReadByte());
+					if (wp != null)
+						Path.Enqueue(wp);
 				}
 			}
 			else
