@@ -73,8 +73,7 @@ namespace SquareHeroes.Entities
             // Load gibs
             if ( !String.IsNullOrEmpty( Settings.GibsFile ) )
             {
-                // Nothing is created when GibsFile is empty, but OnKilled dereferences gibs with
-                // no null check.
+                // Nothing is created when GibsFile is empty, and OnKilled then skips the gibs.
                 GibGroupSettings gibsSettings = parentScreen.ParentGame.Content.Load<GibGroupSettings>( Settings.GibsFile );
                 gibsSettings.GibLife = GIBS_LIFE_SPAN;
                 gibs = (GibGroup) gibsSettings.CreateEntity();
@@ -135,7 +134,7 @@ namespace SquareHeroes.Entities
             }
 
             // Gibs
-            if ( !gibs.IsActivated )
+            if ( gibs != null && !gibs.IsActivated )
             {
                 gibs.Position = Position;
                 gibs.Activate();
