@@ -327,7 +327,7 @@ namespace SquareHeroes.Entities
                         // secondFactionCount ends up as the number of players counted for the
                         // leader. It is 0 after a tie. With 3 red and 0 blue in the zone it ends
                         // up as 3.
-                        secondFactionCount = playersInZone.Count - secondFactionCount;
+                        secondFactionCount = count;
                     }
                 }
                 if (amountCaptured > 0)
