@@ -42,6 +42,7 @@ namespace SquareHeroes.Entities
             // Reset so the first Update after activation measures only time since the stopwatch
             // started here.
             this.elapsedAtLastUpdate = TimeSpan.Zero;
+            this.stopwatch.Reset();
             this.stopwatch.Start();
         }
 
@@ -104,7 +105,10 @@ namespace SquareHeroes.Entities
                 }
             }
             else
+            {
+                this.elapsedAtLastUpdate = this.stopwatch.Elapsed;
                 return;
+            }
 
             int timeLeft = (int)this.timeRemaining;
             // The text is rebuilt only when the whole-second value changes, e.g. 125.7s shows
