@@ -41,7 +41,9 @@ namespace SquareHeroes.Entities
         {
             // Floor turns negative time into -1, which serves as the end signal below. For
             // example, 0.99 becomes 0 ("Fight!") and -0.01 becomes -1 (hide).
-            int secondsRemaining = (int)Math.Floor(timeRemaining);
+            int secondsRemaining = Math.Max(-1, (int)Math.Floor(timeRemaining));
+            if (secondsRemaining < 0 && onTimeUpCallback != null)
+                secondsRemaining = 0;
             // Text and callbacks change only when the whole-second value changes, not on every
             // frame.
             if (secondsRemaining != secondsRemainingLast)
@@ -104,6 +106,7 @@ namespace SquareHeroes.Entities
         {
             onTimeUpCallback = onTimeUp;
             timeRemaining = DURATION - secondsAlreadyEllapsed;
+            secondsRemainingLast = int.MaxValue;
             UpdateText ();
             IsVisible = true;
 
