@@ -863,6 +863,10 @@ namespace SquareHeroes.Entities
 		protected void DoHitImpulse(SquareHeroesEntity source, DamageType damageType)
 		{
 			// Calculate the direction the entity should be thrown by the weapon
+			if (source == null)
+			{
+				return;
+			}
 			Vector2 hitDirection = Position - source.Position;
 			float hitDistance = hitDirection.Length();
 
