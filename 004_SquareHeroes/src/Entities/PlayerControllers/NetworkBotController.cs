@@ -33,8 +33,8 @@ namespace SquareHeroes.Entities.PlayerControllers
             base.OnPostInitialise();
 
             pathManager = player.ParentScreen.GetEntity<AIPathManager>();
-            // Without a path manager no path or settings are made, and Update and NetworkBotPath
-            // rely on currentPath being set.
+            // Without a path manager no path or settings are made; Update then skips aiming, and
+            // NetworkBotPath relies on currentPath being set.
             if (pathManager == null) {return;}
 
             currentPath = new BezierSegment(pathManager, false, 5);
@@ -111,7 +111,7 @@ namespace SquareHeroes.Entities.PlayerControllers
 
             // Aim stays fixed on the frame a shot fires, so the shot leaves in the direction it
             // was fired.
-            if (player.inputState.JustFired == false)
+            if (player.inputState.JustFired == false && currentPath != null)
             {
                 BotUtils.AimAtTarget(
                     player, currentTarget, lineOfSight, currentPath.Next == null ? 0 : currentPath.Next.Id, Settings.Accuracy);
