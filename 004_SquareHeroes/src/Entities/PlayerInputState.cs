@@ -410,22 +410,22 @@ namespace SquareHeroes.Entities
         {
             Vector2 moveDir = Vector2.Zero;
 
-            if (KeyInputDown(PlayerInputs.MoveUp))
+            if (KeyInputDown(keys, PlayerInputs.MoveUp))
             {
                 moveDir.Y += 1;
             }
 
-            if (KeyInputDown(PlayerInputs.MoveDown))
+            if (KeyInputDown(keys, PlayerInputs.MoveDown))
             {
                 moveDir.Y -= 1;
             }
 
-            if (KeyInputDown(PlayerInputs.MoveLeft))
+            if (KeyInputDown(keys, PlayerInputs.MoveLeft))
             {
                 moveDir.X -= 1;
             }
 
-            if (KeyInputDown(PlayerInputs.MoveRight))
+            if (KeyInputDown(keys, PlayerInputs.MoveRight))
             {
                 moveDir.X += 1;
             }
