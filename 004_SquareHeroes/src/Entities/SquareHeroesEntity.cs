@@ -489,7 +489,7 @@ namespace SquareHeroes.Entities
                 body = physics.Bodies[0];
                 body.UserData = this;
                 body.Position = Settings.Position;
-                body.Rotation = MathHelper.ToRadians(Settings.Rotation);
+                body.Rotation = Settings.Rotation;
 
                 if (Settings.CollisionCategories != CollisionCategory.Default)
                 {
@@ -540,10 +540,10 @@ namespace SquareHeroes.Entities
             if (body != null)
             {
                 body.Enabled = true;
-            }
 
-            // This also needs to be set as Base.Position is used for final world render
-            Position = body.Position;
+                // This also needs to be set as Base.Position is used for final world render
+                Position = body.Position;
+            }
 
             this.hitPointsMaximum = Settings.HitPointsMax;
             // Every activation starts at full health with no kill credit left over.
@@ -560,9 +560,12 @@ namespace SquareHeroes.Entities
         {
             base.OnDeactivate();
 
-            body.Enabled = false;
-            // Clears velocity so a reused entity does not keep old motion.
-            body.ResetDynamics();
+            if (body != null)
+            {
+                body.Enabled = false;
+                // Clears velocity so a reused entity does not keep old motion.
+                body.ResetDynamics();
+            }
 
             hud.Deactivate();
         }
@@ -916,7 +919,7 @@ namespace SquareHeroes.Entities
                 {
                     return Settings.DeathDurationOverride;
                 }
-                else if (deathAnims.Anims.Count > 0)
+                else if (deathAnims != null && deathAnims.Anims.Count > 0)
                 {
                     // Uses the first death anim's length, which may differ from the one
                     // GetNextAnim actually plays.
