@@ -142,9 +142,10 @@ namespace SquareHeroes.Entities
             distortEmitter.Position = (Body.Position + Settings.OffsetOfMiddle).AsVec3();
             teleportingEmitter.Position = (Body.Position + Settings.OffsetOfMiddle).AsVec3();
             activeEmitter.Position = (Body.Position + Settings.OffsetOfMiddle).AsVec3();
-            // The open model follows the body at the origin, without the middle offset used for
+            // The models follow the body at the origin, without the middle offset used for
             // emitters and sensors.
             teleporterOpenModel.Position = Body.Position.AsVec3();
+            teleporterClosedModel.Position = Body.Position.AsVec3();
             sensorEntering.SetPosition(Body.Position + Settings.OffsetOfMiddle);
             sensorExiting.SetPosition(Body.Position + Settings.OffsetOfMiddle);
             teleporterClosedCollision.SetPosition(Body.Position);
