@@ -55,11 +55,11 @@ namespace SquareHeroes.Menu
                 if (value != isFullConsoleVisible)
                 {
                     isFullConsoleVisible = value;
-                    SetChatInputEnabled(value);
-                    chatInput.IsVisible = value;
+                    SetChatInputEnabled(IsChatVisible);
+                    chatInput.IsVisible = IsChatVisible;
                     messageQueue.IsFullQueueVisible = value;
                     background.IsVisible = value;
-                    chatBackground.IsVisible = value;
+                    chatBackground.IsVisible = IsChatVisible;
                     if (!isFullConsoleVisible)
                     {
                         chatInput.Clear();
