@@ -354,7 +354,7 @@ namespace SquareHeroes.Menu
 				// UpdatePadIds. The first just-pressed button wins.
 				for (GamePadButton lstButton = GamePadButton.A - 12; lstButton < GamePadButton.DevSelect; ++lstButton)
 				{
-					if (Input.PadJustDown(i, lstButton))
+					if (Input.PadJustDown(Input.UpdatePadIds[i], lstButton))
 					{
 						newButton = lstButton;
 						return true;
