@@ -253,6 +253,7 @@ namespace SquareHeroes.Menu
 				UpdateGUIMaxPlayers();
 				
 				ValidateLevel();
+				ValidateMaxPlayers();
 				ValidateWinCondition();
 				
 				return true;
@@ -509,6 +510,7 @@ namespace SquareHeroes.Menu
 			}
 
 			ValidateLevel();
+			ValidateMaxPlayers();
 			ValidateWinCondition();
 		}
 		
