@@ -273,6 +273,10 @@ namespace SquareHeroes.Menu
                     base.Draw2D(spriteBatch);
                 }
             }
+            else
+            {
+                base.Draw2D(spriteBatch);
+            }
         }
         
         internal void PlayAnim(string animName)
