@@ -831,8 +831,9 @@ namespace SquareHeroes.Menu
             if (level != null && level.LevelController.LevelState != LevelState.CountingDownToStartGame)
             {
                 SquareHeroesGame.Instance.CurrentLevel.IsPlayerInputDisabled = false;
-                level.LevelController.ResumeAnyCountdownTimer();
             }
+
+            level?.LevelController.ResumeAnyCountdownTimer();
 
             OnActivatedChanged();
         }
