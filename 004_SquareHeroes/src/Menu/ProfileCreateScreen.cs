@@ -259,7 +259,10 @@ namespace SquareHeroes.Menu
       GetEntity<MenuItem>("mnuOK").MenuItemEnabled = enable;
       GetEntity<MenuItem>("mnuCancel").MenuItemEnabled = enable;
       GetEntity<MenuItem>("mnuName").MenuItemEnabled = enable;
-      GetEntity<MenuItem>("mnuEmail").MenuItemEnabled = enable;
+      if (this.txtEmailInput != null)
+      {
+        GetEntity<MenuItem>("mnuEmail").MenuItemEnabled = enable;
+      }
 
       if (!enable)
       {
