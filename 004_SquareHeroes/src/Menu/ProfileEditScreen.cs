@@ -384,8 +384,8 @@ namespace SquareHeroes.Menu
 
         bool unl = this.CurrentProfile != null && mws.IsUnlockedBy(this.CurrentProfile);
 
-        // Marks the slot whose list index equals Loadout.Slot1 as selected.
-        this.menuItemsMelees[i].ToggleItem(this.startPosMelees + i == this.CurrentProfile.Loadout.Slot1);
+        // Marks the slot whose weapon SlotId equals Loadout.Slot1 as selected.
+        this.menuItemsMelees[i].ToggleItem(mws.SlotId == this.CurrentProfile.Loadout.Slot1);
 
         Image im = this.imagesMelees[i];
         // Locked items are drawn as black silhouettes.
@@ -518,7 +518,7 @@ namespace SquareHeroes.Menu
             Input.ButtonDownGeneric(ButtonGeneric.Select)) &&
            Input.ButtonDownGeneric(ButtonGeneric.LButtonShoulder)))
       {
-        // timeHeld only ever increases, so after five seconds in total of holding these
+        // timeHeld counts the current unbroken hold, so after five seconds of holding these
         // combinations the profile is raised to the highest level.
         timeHeld += dt;
         if (timeHeld > 5f)
@@ -531,6 +531,10 @@ namespace SquareHeroes.Menu
             UpdateMeleeImages();
           }
         }
+      }
+      else
+      {
+        timeHeld = 0f;
       }
     }
   }
