@@ -79,15 +79,19 @@ namespace SquareHeroes.Menu
                         if (!ProfileCreateScreen.ValidateEmail(nameInput))
                             return;
 
-                        // The name field is left as it is here, and reset to null only on activate
-                        // or deactivate, so one of the two values stays null for the request.
+                        // The name field is cleared here, so one of the two values stays null
+                        // for the request.
                         email = nameInput;
+                        gamertag = null;
                     }
                     else
                     {
                         // Validate the gamertag using offending word filter
                         if (ProfileCreateScreen.ValidateNewGametag(nameInput))
+                        {
                             gamertag = nameInput;
+                            email = null;
+                        }
                         else
                             return;
                     }
