@@ -342,7 +342,7 @@ namespace SquareHeroes.Menu
 		void ProfileRowSelected(Grid grd, int rowId)
 		{
 			// Ignored while input is disabled during sign-in.
-			if(rowId > -1 && mnuProfilesGrid.MenuItemEnabled)
+			if(rowId > -1 && rowId < this.profileList.Count && mnuProfilesGrid.MenuItemEnabled)
 			{
 				// Column 1 holds the delete button.
 				if(grd.FocusedCollId == 1)
