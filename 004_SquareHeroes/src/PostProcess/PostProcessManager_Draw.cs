@@ -198,7 +198,7 @@ namespace SquareHeroes.PostProcess
                 bloomCombineParam[ "BaseSaturation" ].SetValue( bloomSettings.BaseSaturation ) ;
 
                 // Slot 1 holds the base image. The blurred bloom is the quad texture in slot 0.
-                gd.Textures[ 1 ] = renderTarget2 ;
+                gd.Textures[ 1 ] = distortionEnabled ? renderTarget2 : renderTarget0 ;
                 bloomCombineEffect.Parameters[ "MatrixTransform" ].SetValue( spriteMatrix ) ;
                 DrawFullscreenQuad( renderTargetBlur1, w, h, bloomCombineEffect ) ;
             }
