@@ -461,7 +461,7 @@ namespace SquareHeroes.Profile {
             // Alien kills give 1 XP per 3 kills, and only in coop modes. The integer division
             // drops the remainder, so 7 new alien kills give 2 XP.
             if (GameStatus.Instance.IsAnyCoopMode) {
-                difference += (int)((KillsAlien - prevStats.KillsAlien) / 3);
+                difference += (int)(((long)KillsAlien - (long)prevStats.KillsAlien) / 3);
             }
 
             return difference;
