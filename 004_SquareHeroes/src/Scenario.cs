@@ -165,7 +165,8 @@ namespace SquareHeroes
             result.Mode = (GameMode)packet.ReadByte();
             result.winCondition.Condition = (WinCondition)packet.ReadByte();
             result.winCondition.Value = packet.ReadByte();            
-            result.LevelId = packet.ReadUInt16();
+            ushort levelId = packet.ReadUInt16();
+            result.LevelId = (levelId == ushort.MaxValue) ? -1 : levelId;
             result.MaxPlayers = packet.ReadUInt16();
             result.PseudoRandSeed = packet.ReadInt32();
             result.BotCount = packet.ReadInt16();
