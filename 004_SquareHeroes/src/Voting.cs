@@ -116,7 +116,7 @@ namespace SquareHeroes
                 Vote(startingPlayer, true, false);
 
                 //Notify external objects
-                if (OnIsVoteInProgressChanged != null)
+                if (activeVote != null && OnIsVoteInProgressChanged != null)
                     OnIsVoteInProgressChanged(true);
             }
         }
@@ -174,7 +174,7 @@ namespace SquareHeroes
                 Vote(startingPlayer, true, false);
 
                 //Notify external objects
-                if (OnIsVoteInProgressChanged != null)
+                if (activeVote != null && OnIsVoteInProgressChanged != null)
                     OnIsVoteInProgressChanged(true);
             }
         }
@@ -219,7 +219,7 @@ namespace SquareHeroes
                 Vote(startingPlayer, true, false);
 
                 //Notify external objects
-                if (OnIsVoteInProgressChanged != null)
+                if (activeVote != null && OnIsVoteInProgressChanged != null)
                     OnIsVoteInProgressChanged(true);
             }
         }
@@ -268,7 +268,7 @@ namespace SquareHeroes
                 Vote(startingPlayer, true, false);
 
                 //Notify external objects
-                if (OnIsVoteInProgressChanged != null)
+                if (activeVote != null && OnIsVoteInProgressChanged != null)
                     OnIsVoteInProgressChanged(true);
             }
         }
@@ -450,6 +450,8 @@ namespace SquareHeroes
         internal static void ProcessVote(PacketReader packetReader, NetworkGamer sender, Player player)
         {
             bool voteYes = packetReader.ReadBoolean();
+            if (activeVote == null || votes.ContainsKey(player) || SquareHeroesGame.Instance.CurrentLevel == null)
+                return;
             OnPlayerVoted(player, voteYes);
         }
 
