@@ -123,7 +123,7 @@ namespace SquareHeroes.Weapons
                     if (this.Holder.IsLocalPlayer && this.Holder.IsAlive)
                     {
                         // if we're holding something down because of this weapon we switched away from, we should fire it now
-                        this.Fire();
+                        this.FireHoldDownProjectile();
                         // Marks the shot as taken so the same click does not fire the newly
                         // selected weapon.
                         this.Holder.didFire = true; //don't fire again for click state
