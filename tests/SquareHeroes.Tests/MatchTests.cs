@@ -256,6 +256,74 @@ namespace SquareHeroes.Tests
         }
 
         [Fact]
+        public void TeamGnomeIsCapturedByTheTeamWithMorePlayersAtItAtTheirPace()
+        {
+            LevelScreen level = Match.Play(window, GameMode.TeamGnomeHunt, WinCondition.Gnomes, 5, 3);
+            Player me = Match.Me(level);
+            Gnome gnome = level.LevelController.GnomeSpawnManager.Gnome;
+            Match.RunUntil(window, () => gnome.IsActivated && level.AllPlayers.All(p => p.IsAlive && p.IsActivated), 60 * 60);
+            level.IsPlayerInputDisabled = true;
+            List<Player> atGnome = level.AllPlayers.Where(p => p.Faction == me.Faction).ToList();
+            atGnome.Add(level.AllPlayers.First(p => p.Faction != me.Faction));
+
+            Action<int> keepAtGnome = frames =>
+            {
+                for (int i = 0; i < frames; i++)
+                {
+                    foreach (Player p in atGnome)
+                    {
+                        p.SetPosition(gnome.Position);
+                        p.SetVelocity(Vector2.Zero);
+                    }
+                    Match.Step(window, 1);
+                }
+            };
+
+            // Two against one: the two capture at one and a half times the pace of one.
+            int capture = (int)(gnome.GnomeSettings.TimeToCapture / 1.5f * 60);
+            keepAtGnome(capture - 10);
+            Assert.Equal(0, level.LevelController.GetFactionScore(me.Faction));
+            keepAtGnome(20);
+            Assert.Equal(1, level.LevelController.GetFactionScore(me.Faction));
+            Assert.Equal(0, level.LevelController.GetFactionScore(atGnome.Last().Faction));
+        }
+
+        [Fact]
+        public void CountdownShownInItsLastSecondStillStartsTheMatch()
+        {
+            LevelScreen level = Match.Play(window, GameMode.Deathmatch, WinCondition.Minutes, 4, 0);
+            // As a client that joins with 4.5 of the host's 5 s gone shows it.
+            MatchStartingText countdown = MatchStartingText.CreateInstance(level, "Fonts\\MenuFont");
+            bool started = false;
+            countdown.Show(() => started = true, 4.5f);
+            Match.Step(window, 60);
+            Assert.True(started);
+            Assert.False(countdown.IsActivated);
+        }
+
+        [Fact]
+        public void GundashPlayerMovesWithTheKeysOfItsOwnLayout()
+        {
+            LevelScreen level = Match.Play(window, GameMode.Deathmatch, WinCondition.Minutes, 4, 0);
+            Player me = Match.Me(level);
+            // The third gundash layout: I, K, J, L move.
+            me.PlayerInstanceSettings.InputDevice = InputDevice.Player3;
+            me.SetPosition(new Vector2(0, 5));
+            Match.Step(window, 2);
+
+            float x = me.Position.X;
+            Match.Hold(Keys.D);
+            Match.Step(window, 20);
+            Match.Release(Keys.D);
+            Assert.Equal(x, me.Position.X, 2);
+
+            Match.Hold(Keys.L);
+            Match.Step(window, 20);
+            Match.Release(Keys.L);
+            Assert.True(me.Position.X > x + 0.5f);
+        }
+
+        [Fact]
         public void KingslayerSetsTheAlienKingAgainstTheHeroesAndEndsOnceHeIsSlain()
         {
             LevelScreen level = Match.Play(window, GameMode.Kingslayer, WinCondition.Lives, 1, 1);
