@@ -39,8 +39,9 @@ namespace SquareHeroes.Entities
 
         void UpdateText ()
         {
-            // Floor turns negative time into -1, which serves as the end signal below. For
-            // example, 0.99 becomes 0 ("Fight!") and -0.01 becomes -1 (hide).
+            // Floor turns negative time into -1, which serves as the end signal below once the
+            // start callback has run; until then it counts as 0. For example, 0.99 becomes 0
+            // ("Fight!") and -0.01 becomes -1 (hide).
             int secondsRemaining = Math.Max(-1, (int)Math.Floor(timeRemaining));
             if (secondsRemaining < 0 && onTimeUpCallback != null)
                 secondsRemaining = 0;
