@@ -299,6 +299,7 @@ namespace SquareHeroes.Entities
         public CrateManagerStatus GetCurrentStatus()
         {
             CrateManagerStatus status = new CrateManagerStatus();
+            status.CurrentSpawnId = crateSpawnId;
 
             // Crates are reported only while the level is in game and at least one crate is active
             // and alive.
@@ -320,7 +321,6 @@ namespace SquareHeroes.Entities
                 }
                 else
                 {
-                    status.CurrentSpawnId = crateSpawnId;
                     status.CratesSpawnIds = new byte[activeCratesList.Count];
                     status.CratesPositions = new byte[activeCratesList.Count];
                     status.CratesPickUpIds = new byte[activeCratesList.Count];

@@ -57,8 +57,9 @@ namespace SquareHeroes.Profile {
 
         public void SetAllComplete()
         {
-            // Sets the low 30 bits (2^30 - 1) and clears every bit above them.
-            statusBits = 1073741823L;
+            // Sets the low 31 bits (2^31 - 1), one for each achievement up to Rookie, and clears
+            // every bit above them.
+            statusBits = 2147483647L;
         }
 
         public void UnSetIsComplete(AchievementKey key) {

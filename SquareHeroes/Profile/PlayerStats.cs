@@ -468,8 +468,7 @@ namespace SquareHeroes.Profile {
         }
 
         /// <summary>
-        /// Also advances prevStats so the next call counts only newer gains. Games won are not
-        /// copied, so later calls count the same wins again.
+        /// Also advances prevStats so the next call counts only newer gains.
         /// </summary>
         public int GetXPDifferenceAndApplyTo(PlayerStats prevStats)
         {
@@ -492,6 +491,10 @@ namespace SquareHeroes.Profile {
             prevStats.StreaksBroken = this.StreaksBroken;
             prevStats.FirstKills = this.FirstKills;
             prevStats.GnomesCaptured = this.GnomesCaptured;
+            prevStats.GamesWonInternet = this.GamesWonInternet;
+            prevStats.GamesWonLan = this.GamesWonLan;
+            prevStats.GamesWonLocal = this.GamesWonLocal;
+            prevStats.GamesWonTournament = this.GamesWonTournament;
 
             // for aliens, we need to carry over any remainders from dividing by 3
             if (KillsAlien - prevStats.KillsAlien >= 3)

@@ -213,6 +213,8 @@ namespace Velrovia.UI
 
         public override void OnSettingsTransformed()
         {
+            Position = Settings.Position;
+            system.EmitRegionSize = Settings.Size;
             HandleScreenSizeChange(parentScreen.ParentGame.ScreenWidth, parentScreen.ParentGame.ScreenHeight);
         }
 

@@ -223,6 +223,9 @@ namespace SquareHeroes.Tests
             Assert.True(level.LevelController.IsPostGame);
             Assert.Equal(new[] { me }, level.AllPlayers.Where(p => p.IsWinner));
             Assert.True(profile.XP > xp);
+            // The win's XP, once applied to the last stats, is not counted again.
+            profile.Stats.GetXPDifferenceAndApplyTo(me.lastProfileStats);
+            Assert.Equal(0, profile.Stats.GetXPDifferenceAndApplyTo(me.lastProfileStats));
 
             InGameLeaderboard scores = window.Game.GetScreen<InGameLeaderboard>();
             Assert.True(scores.IsActivated);
@@ -401,6 +404,9 @@ namespace SquareHeroes.Tests
             List<Pickup> given = level.GetAllEntities<Pickup>().Where(p => p.IsActivated && p.PickupType == type).ToList();
             Assert.Equal(type == PickupType.Coin ? 12 : 1, given.Count);
             Assert.All(given, p => Assert.InRange(Vector2.Distance(p.Position, at), 0, 1.5f));
+
+            // With no crate left standing, a joining peer is still sent the id the crates are up to.
+            Assert.Equal(crate.SpawnId, level.CrateManager.GetCurrentStatus().CurrentSpawnId);
         }
 
         [Fact]

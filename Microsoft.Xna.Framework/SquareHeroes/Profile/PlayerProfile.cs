@@ -36,8 +36,8 @@ namespace SquareHeroes.Profile {
         }
 
         public void SetAllComplete() {
-            // Sets the low 30 bits, bits 0 to 29.
-            this.statusBits = 1073741823L;
+            // Sets the low 31 bits, bits 0 to 30 (Rookie).
+            this.statusBits = 2147483647L;
         }
 
         public void UnSetIsComplete(AchievementKey key) {
