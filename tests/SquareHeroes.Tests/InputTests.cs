@@ -4,6 +4,8 @@ using Xunit;
 
 namespace SquareHeroes.Tests
 {
+    // The game window's frames read the keyboard into the same Input state.
+    [Collection("Game window")]
     public class InputTests
     {
         [Fact]
